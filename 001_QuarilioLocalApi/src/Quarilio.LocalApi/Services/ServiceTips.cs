@@ -1,0 +1,3 @@
+namespace GalraVia.Inventario.Services;
+
+public sealed record ServiceTipSummary(decimal Allocated, int Receipts);

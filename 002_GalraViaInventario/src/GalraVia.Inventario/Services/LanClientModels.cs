@@ -1,0 +1,40 @@
+using System;
+using System.Text.Json;
+
+namespace GalraVia.Inventario.Services;
+
+public sealed record LanConfigurationHealth(
+    JsonElement Settings,
+    JsonElement Receipt);
+
+public sealed record LanBusinessSettingsResult(
+    LanBusinessSettings Current,
+    JsonElement History);
+
+public sealed record LanCompensationEmployee(
+    int Id,
+    string Name,
+    string Photo,
+    string Phone,
+    string Mode,
+    decimal Commission,
+    bool Active,
+    bool TipsEnabled);
+
+public sealed record LanCompensationReport(
+    LanCompensationEmployee Employee,
+    JsonElement Sales,
+    JsonElement Shares,
+    JsonElement PeriodTips,
+    JsonElement HistoricalTips,
+    JsonElement History,
+    long UnverifiedAttributions);
+
+public sealed record LanRefundPreview(RefundableBottle Match);
+
+public sealed class LanConfirmedRefundRejection : InvalidOperationException
+{
+    public LanConfirmedRefundRejection(string message) : base(message)
+    {
+    }
+}
