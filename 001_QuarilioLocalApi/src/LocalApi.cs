@@ -1,8 +1,6 @@
 using System.Text.Json;
 using GalraVia.Inventario.Services;
 using Microsoft.Data.SqlClient;
-using Microsoft.AspNetCore.Http.Features;
-using Microsoft.AspNetCore.Server.Kestrel.Core;
 
 namespace GalraVia.Inventario.Services;
 

@@ -4,8 +4,6 @@ using System.Security.Cryptography.X509Certificates;
 using GalraVia.Inventario.Domain;
 using GalraVia.Inventario.Services;
 using Microsoft.Data.SqlClient;
-using Microsoft.AspNetCore.Mvc; using Microsoft.AspNetCore.RateLimiting;
-using Microsoft.AspNetCore.Server.Kestrel.Https;
 using System.Threading.RateLimiting;
 
 namespace GalraVia.Inventario.Services;

@@ -5,7 +5,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.Data.SqlClient;
 using GalraVia.Inventario.Domain;
-using GalraVia.Inventario.Printing;
 
 namespace GalraVia.Inventario.Services;
 

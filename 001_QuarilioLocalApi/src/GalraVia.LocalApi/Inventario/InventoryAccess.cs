@@ -1,7 +1,6 @@
 using System.Data;
 using System.Security.Cryptography;
 using System.Text;
-using GalraVia.Inventario.Hardware;
 using Microsoft.Data.SqlClient;
 
 namespace GalraVia.Inventario.Services;

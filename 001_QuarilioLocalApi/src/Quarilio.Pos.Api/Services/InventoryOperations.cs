@@ -4,7 +4,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Microsoft.Data.SqlClient;
-using Quarilio.Pos.Api.Security;
 using GalraVia.Inventario.Domain;
 namespace GalraVia.Inventario.Services;
 public sealed class InventoryOperations

@@ -274,7 +274,7 @@ public sealed class ServiceTouchService : ITouchOperations
                     quantity,
                     serving,
                     ct,
-                    freeService: true);
+                    draft: true);
         }
         catch (SqlException ex)
             when (ex.Errors.Count > 0 &&

@@ -28,3 +28,6 @@ internal sealed class CelebrationCalendar(string connectionString)
             .Select(group => new Celebration(group.Key.Occasion, group.Key.Name, [.. group.Select(row => row.Phone)]))];
     }
 }
+
+/// <summary>Una celebración del día: su título, el mensaje y los países (códigos ISO) que la celebran.</summary>
+public sealed record Celebration(string Title, string Message, IReadOnlyList<string> Countries);

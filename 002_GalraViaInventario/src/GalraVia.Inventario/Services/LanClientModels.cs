@@ -38,3 +38,12 @@ public sealed class LanConfirmedRefundRejection : InvalidOperationException
     {
     }
 }
+
+public sealed class LanConfirmedPaymentRejection : InvalidOperationException
+{
+    public LanConfirmedPaymentRejection(int sqlErrorNumber) : base(sqlErrorNumber == 51302
+        ? "La mesa ya figura cobrada con otra operación. Actualiza Caja y revisa el comprobante."
+        : "El cobro fue rechazado y la operación no se completó.")
+    {
+    }
+}

@@ -6,15 +6,6 @@ using Microsoft.Data.SqlClient;
 
 namespace GalraVia.Inventario.Services;
 
-public static class RegisterPaymentFailure
-{
-    // SQL Class >= 20 afecta la conexión/resultado y puede ocultarse si el COMMIT cliente falla.
-    // Solo los números de error conocidos con Class menor a 20 cuentan como rechazo confirmado.
-    public static bool IsConfirmedRejection(SqlException error)=>
-        error.Errors.Count>0 && error.Errors.Cast<SqlError>()
-            .All(e=>e.Class<20 && e.Number is 1205 or 51007 or 51008 or 51009 or 51010 or 51011 or 51015 or 51016 or 51121 or 51122 or 51300 or 51301 or 51302 or 51303 or 51304 or 51305 or 51306 or 54607 or 54809 or 54956 or 54961 or 54962 or 54982);
-}
-
 public sealed record PaymentReconciliation(long? SaleId,string TabStatus,long? TabSaleId,bool OperationMatchesTab,
     bool Cancelled=false);
 

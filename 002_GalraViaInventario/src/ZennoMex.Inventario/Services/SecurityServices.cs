@@ -114,5 +114,3 @@ public static class SecurityAuditText
         return "Se registró un cambio de seguridad.";
     }
 }
-public sealed record ServiceStaffMember(int Id, string Name, string Photo, string Phone, string Mode, decimal Commission, bool Active, bool TipsEnabled);
-public sealed record ServiceStaffTable(long Id, string Table, int Version, decimal Total);

@@ -5,7 +5,6 @@ using System.Runtime.Versioning;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Microsoft.Win32;
-using static GalraVia.Inventario.Infrastructure.SqlIntegerParser;
 
 namespace GalraVia.Inventario.Services;
 

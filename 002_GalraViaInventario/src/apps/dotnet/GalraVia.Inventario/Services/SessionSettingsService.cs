@@ -1,4 +1,3 @@
-using GalraVia.Inventario.Models;
 using Microsoft.Data.SqlClient;
 using System.Data;
 
