@@ -530,12 +530,12 @@ internal class Program
                 request.ReceiverPin.Length < 4 || request.ReceiverPin.Length > 12 ||
                 request.ReceiverPin.Any(c => c is < '0' or > '9'))
                 throw new UnauthorizedAccessException();
-            var host = "LAN:" + (context.Connection.RemoteIpAddress?.ToString() ?? "unknown");
+            var host = "LAN:" + context.Items["Quarilio.TerminalKey"]?.ToString();
             var destination = await touch.TransferByReceiverPinAsync(
                 request.OperationKey,
                 new TouchOperator(session.StaffId, "", session.StaffSqlToken),
                 id, request.ExpectedVersion, request.ReceiverPin, host, ct);
-            return Results.Ok(new { destination });
+            return Results.Ok(new { version = destination });
         }).RequireRateLimiting("auth");
         api.MapGet("/staff/touch/tables/{id:long}/detail",
             async (HttpContext context, long id, CancellationToken ct) =>

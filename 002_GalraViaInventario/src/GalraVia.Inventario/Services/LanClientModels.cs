@@ -1,11 +1,12 @@
 using System;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace GalraVia.Inventario.Services;
 
 public sealed record LanConfigurationHealth(
-    JsonElement Settings,
-    JsonElement Receipt);
+    [property: JsonPropertyName("health")] JsonElement Settings,
+    [property: JsonPropertyName("receipts")] JsonElement Receipt);
 
 public sealed record LanBusinessSettingsResult(
     LanBusinessSettings Current,

@@ -90,12 +90,12 @@ public sealed class LanTerminalClient : IDisposable
     public Task<List<TableOrderLine>> TouchDetailAsync(long tabId, CancellationToken ct = default) =>
         SendAsync<List<TableOrderLine>>(HttpMethod.Get, $"staff/touch/tables/{tabId}/detail", null, true, ct);
     public Task<MiniCloseReceipt> TouchRequestPaymentAsync(long tabId, int version, CancellationToken ct = default) =>
-        SendAsync<MiniCloseReceipt>(HttpMethod.Post, $"staff/touch/tables/{tabId}/request-payment", new { version }, true, ct);
+        SendAsync<MiniCloseReceipt>(HttpMethod.Post, $"staff/touch/tables/{tabId}/request-payment", new { expectedVersion = version }, true, ct);
     public async Task TouchConfirmDraftsAsync(CancellationToken ct = default) => await SendAsync<LanNewVersion>(HttpMethod.Post, "staff/touch/orders/confirm", null, true, ct);
     public Task<LanNewVersion> TouchRemoveDraftAsync(Guid operationKey, long tabId, long lineId, int version, CancellationToken ct = default) =>
-        SendAsync<LanNewVersion>(HttpMethod.Post, $"staff/touch/tables/{tabId}/lines/{lineId}/remove", new { operationKey, version }, true, ct);
+        SendAsync<LanNewVersion>(HttpMethod.Post, $"staff/touch/tables/{tabId}/lines/{lineId}/remove", new { operationKey, expectedVersion = version }, true, ct);
     public Task<LanNewVersion> TouchAddLineAsync(Guid operationKey, long tabId, int version, int productId, int quantity, decimal serving, CancellationToken ct = default) =>
-        SendAsync<LanNewVersion>(HttpMethod.Post, $"staff/touch/tables/{tabId}/products", new { operationKey, version, productId, quantity, serving }, true, ct);
+        SendAsync<LanNewVersion>(HttpMethod.Post, $"staff/touch/tables/{tabId}/products", new { operationKey, expectedVersion = version, productId, quantity, servingMl = serving }, true, ct);
     public Task<TouchOrderOutcome> TouchOutcomeAsync(Guid operationKey, CancellationToken ct = default) =>
         SendAsync<TouchOrderOutcome>(HttpMethod.Get, $"staff/touch/orders/{operationKey:D}", null, true, ct);
 
