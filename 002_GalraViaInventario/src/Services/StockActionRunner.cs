@@ -21,6 +21,33 @@ public sealed class StockActionRunner(string connectionString, InventoryIdentity
         await new InventoryAccess(cs).RequireAsync(user, permission);
     }
 
+    /// <summary>Registra la operación antes de enviarla y la libera al conocer su resultado o su rechazo definitivo.</summary>
+    public async Task ExecuteAsync(StockAction a)
+    {
+        Validate(a);
+        string permission = a.Kind switch { StockActionKind.Receive => "receive", StockActionKind.Adjust or StockActionKind.WithdrawLot => "adjust", _ => "bottles" };
+        await RequirePermissionAsync(permission);
+        Record(a);
+        var operations = new InventoryOperations(cs, user);
+        try
+        {
+            _ = a.Kind switch
+            {
+                StockActionKind.Receive => await operations.ReceiveLotAsync(a.ProductId, a.Quantity, a.ExpiryDate, a.UserName, a.Key, bottleCodes: a.BottleCodes),
+                StockActionKind.Adjust => await operations.AdjustAsync(a.ProductId, -a.Quantity, a.UserName, a.Key),
+                StockActionKind.OpenBottle => await operations.OpenBottleAsync(a.ProductId, a.UserName, a.Key),
+                StockActionKind.Shot => await operations.ConsumeShotAsync(a.ProductId, a.Quantity, a.UserName, a.Key),
+                _ => await operations.WithdrawLotAsync(a.ProductId, a.LotId!.Value, a.Quantity, a.Reason!, a.UserName, a.Key),
+            };
+        }
+        catch (SqlException error) when (IsDefinitiveStockRejection(error))
+        {
+            if (await operations.TryCancelRejectedChangeAsync(a.Key, permission)) Resolve(a);
+            throw;
+        }
+        Resolve(a);
+    }
+
     /// <summary>Devuelve una operación que quedó pendiente, o null si no hay ninguna.</summary>
     public StockAction? Pending()
     {
