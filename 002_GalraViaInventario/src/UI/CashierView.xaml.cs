@@ -107,7 +107,7 @@ public partial class CashierView : UserControl
             await using var guard = new SqlConnection(InventoryConnection.RequiredConnectionString);
             await guard.OpenAsync();
             await ApplicationSession.AuthorizeAsync(
-                guard, requireLocalCashierPeriod: false);
+                guard, false);
             var recoveredShift = await cashierSessions.GetOpenShiftAsync(identity.UserId);
             var pending = paymentJournal.ReadAll();
             if (pending.Count > 0)
@@ -928,7 +928,7 @@ public partial class CashierView : UserControl
             SessionDescription.Text = QuarilioLanguage.Format("Sesión: {0} · Turno abierto", name);
             if (selected is not null) CashierTabs.SelectedIndex = 0;
             if (Window.GetWindow(this) is ShellWindow shell)
-                await shell.OpenServiceWorkstationAsync(autoSelectFirstTableWhenSafe: true);
+                await shell.OpenServiceWorkstationAsync(true);
         }
         catch (Exception ex) { ShowFailure(QuarilioLanguage.Text("No se pudo abrir el turno: ") + UiMessages.Friendly(ex)); }
         finally { busy = false; }

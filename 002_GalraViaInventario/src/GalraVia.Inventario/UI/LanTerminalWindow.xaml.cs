@@ -411,7 +411,7 @@ public partial class LanTerminalWindow : Window
             if (MascotDialog.Show(this, QuarilioLanguage.Text("¿Cerrar el turno actual tras comprobar los cobros?"),
                     QuarilioLanguage.Text("QUARILIO · Cierre"), MessageBoxButton.YesNo, MessageBoxImage.Question) !=
                 MessageBoxResult.Yes) return;
-            pending = shiftClosing.Record(cashierId, sessionShift, cash);
+            pending = shiftClosing.Record(cashierId, sessionShift, cash, null);
         }
         CloseShiftButton.Content = QuarilioLanguage.Text("Recuperar cierre");
         var closed = await shiftClosing.ConfirmAsync(cashierId, pending,
@@ -519,7 +519,7 @@ public partial class LanTerminalWindow : Window
             var sale = await api.PayAsync(tab.Id, key, tab.Version, shiftId.Value, method, receivedCash,
                 method == "MIXTO" ? paymentCash : null,
                 method == "MIXTO" ? paymentCard : null,
-                paymentZelle, paymentReference, remaining, authorizedReason);
+                zelleAmount: paymentZelle, zelleReference: paymentReference, discountAmount: remaining, discountPassword: authorizedReason);
             journal.MarkResolved(key);
             lastSale = sale.SaleId;
             RefundSaleId.Text = sale.SaleId.ToString(System.Globalization.CultureInfo.InvariantCulture);

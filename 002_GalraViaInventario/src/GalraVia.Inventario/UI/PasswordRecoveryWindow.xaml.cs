@@ -24,7 +24,7 @@ public partial class PasswordRecoveryWindow : Window
         GeneratePanel.Visibility = user == null ? Visibility.Collapsed : Visibility.Visible;
         CodePanel.Visibility = user == null ? Visibility.Visible : Visibility.Collapsed;
         Loaded += (_, _) =>
-            (showingCodes ? Action : user == null ? Code : CurrentPassword).Focus();
+            (showingCodes ? Action : user == null ? Code : (UIElement)CurrentPassword).Focus();
     }
 
     /// <summary>Sustituye el formulario con los códigos recién generados.</summary>

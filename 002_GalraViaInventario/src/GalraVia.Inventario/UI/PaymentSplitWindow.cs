@@ -1,3 +1,6 @@
+using System.Windows;
+using System.Windows.Controls;
+
 namespace GalraVia.Inventario.UI;
 
 public sealed class PaymentSplitWindow : Window

@@ -1,4 +1,6 @@
 using System.Globalization;
+using System.Windows;
+using System.Windows.Controls;
 
 namespace GalraVia.Inventario.UI;
 
