@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -11,6 +12,7 @@ public partial class ProductEditorWindow : Window
     private readonly GalraVia.Inventario.Services.ProductPhotoStore photos;
     private readonly GalraVia.Inventario.Services.StockActionRunner actions;
     private readonly int id;
+    private readonly string originalPhoto;
     private bool busy;
 
     public bool Saved { get; private set; }
@@ -37,7 +39,7 @@ public partial class ProductEditorWindow : Window
         SizeBox.Text = product?.SizeMl.ToString(CultureInfo.CurrentCulture) ?? "";
         PriceBox.Text = product?.SalePrice.ToString(CultureInfo.CurrentCulture) ?? "";
         ExpiryCheck.IsChecked = product?.TracksExpiry ?? false;
-        PhotoBox.Text = product?.PhotoPath ?? "";
+        PhotoBox.Text = originalPhoto = product?.PhotoPath ?? "";
         UpdatePhoto();
         DialogPlacement.Wire(this);
         SourceInitialized += (_, _) => DesktopWindowAppearance.Apply(this);
@@ -94,6 +96,40 @@ public partial class ProductEditorWindow : Window
     {
         Status.Text = message;
         NotificationWindow.Present(this, message, NoticeKind.Error);
+    }
+
+    private async Task SaveAsync()
+    {
+        if (busy) return;
+        if (string.IsNullOrWhiteSpace(BarcodeBox.Text) || string.IsNullOrWhiteSpace(NameBox.Text) || string.IsNullOrWhiteSpace(CategoryBox.Text))
+        { Error(QuarilioLanguage.Text("Código, nombre y categoría son obligatorios.")); return; }
+        if (!Number(SizeBox.Text, out var size) || size <= 0 || decimal.Round(size, 3) != size)
+        { Error(QuarilioLanguage.Text("Indica un tamaño positivo en ml, con hasta tres decimales.")); return; }
+        if (!Number(PriceBox.Text, out var price) || price < 0 || decimal.Round(price, 2) != price)
+        { Error(QuarilioLanguage.Text("Indica un precio de venta válido, con hasta dos decimales.")); return; }
+        busy = true;
+        SaveButton.IsEnabled = CancelButton.IsEnabled = Fields.IsEnabled = false;
+        Status.Text = QuarilioLanguage.Text("Guardando producto…");
+        try
+        {
+            var photo = PhotoBox.Text.Trim();
+            if (photo.Length > 0 && photo != originalPhoto &&
+                !string.Equals(Path.GetDirectoryName(Path.GetFullPath(photo)), GalraVia.Inventario.Services.ProductPhotoStore.Folder, StringComparison.OrdinalIgnoreCase))
+                photo = photos.Import(photo);
+            await actions.RequirePermissionAsync("products");
+            var product = new GalraVia.Inventario.Domain.Product(id, BarcodeBox.Text.Trim(), NameBox.Text.Trim(), CategoryBox.Text.Trim(),
+                size, price, ExpiryCheck.IsChecked == true, photo);
+            var savedId = await new GalraVia.Inventario.Services.InventoryOperations(cs, user).SaveProductAsync(product);
+            SavedProduct = product with { Id = savedId };
+            Saved = true;
+        }
+        catch (Exception exception) { Error(UiMessages.Friendly(exception)); }
+        finally
+        {
+            busy = false;
+            SaveButton.IsEnabled = CancelButton.IsEnabled = Fields.IsEnabled = true;
+        }
+        if (Saved) Close();
     }
 
     private async void Save_Click(object sender, RoutedEventArgs e)

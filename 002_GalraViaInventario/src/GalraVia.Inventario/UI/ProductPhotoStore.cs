@@ -7,7 +7,7 @@ namespace GalraVia.Inventario.Services;
 /// <summary>Fotografías de productos copiadas en %LOCALAPPDATA%\QUARILIO\Productos.</summary>
 public sealed class ProductPhotoStore
 {
-    static readonly string Folder = Path.Combine(
+    internal static readonly string Folder = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "QUARILIO", "Productos");
 
     public string Import(string sourcePath)
