@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using GalraVia.Inventario.Services;
@@ -67,5 +68,31 @@ public sealed class ApiRulesTests
             Assert.Throws<InvalidDataException>(() => new TerminalEnrollment(path));
         }
         finally { File.Delete(path); }
+    }
+
+    [Fact]
+    public void LicenceGateStaysInForceOnThisMachine()
+    {
+        var folder = Directory.CreateTempSubdirectory("quarilio-licence-").FullName;
+        try
+        {
+            var licence = new CommercialLicenseService(LicenseIssuerConfiguration.PinnedSha256, Path.Combine(folder, "QUARILIO_LICENSE_PUBLIC.pem"), folder);
+            Assert.Equal("La activación de QUARILIO requiere Windows.", Assert.Throws<PlatformNotSupportedException>(() => licence.Check("SERVER")).Message);
+            Assert.False(licence.Check("CLIENT").Permitted);
+        }
+        finally { Directory.Delete(folder, true); }
+    }
+
+    [Fact]
+    public async Task PinAttemptsAreSlowedAfterThreeFailuresFromOneTerminalOnly()
+    {
+        var terminal = "LAN:" + Guid.NewGuid().ToString("N");
+        for (var i = 0; i < 3; i++) Assert.False(await PinAttemptPacer.VerifyAsync(terminal, () => Task.FromResult(false), ok => ok, default));
+        var paced = Stopwatch.StartNew();
+        Assert.True(await PinAttemptPacer.VerifyAsync(terminal, () => Task.FromResult(true), ok => ok, default));
+        Assert.True(paced.ElapsedMilliseconds >= 450);
+        var other = Stopwatch.StartNew();
+        await PinAttemptPacer.VerifyAsync("LAN:" + Guid.NewGuid().ToString("N"), () => Task.FromResult(true), ok => ok, default);
+        Assert.True(other.ElapsedMilliseconds < 450);
     }
 }
