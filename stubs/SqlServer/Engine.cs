@@ -176,6 +176,7 @@ sealed class Session : ISqlSession
         {
             var u = Log[i];
             if (!tableVariables && u.T.IsTemp) continue;
+            u.T.InvalidateIndexes();
             switch (u.Kind)
             {
                 case UndoKind.Insert: RemoveRef(u.T.Rows, u.Row); break;

@@ -112,28 +112,33 @@ sealed partial class Frame
         return f(new Ctx { Row = row }) == true;
     }
 
+    void BuildIndex(Table t, UniqueKey k)
+    {
+        k.Index = new Dictionary<object?[], List<object?[]>>(ST.KeyComparer.I);
+        foreach (var r in t.Rows) AddToIndex(t, k, r);
+    }
+
+    void AddToIndex(Table t, UniqueKey k, object?[] r)
+    {
+        if (k.Index == null || !InFilter(t, k, r)) return;
+        var key = k.Cols.Select(ci => r[ci]).ToArray();
+        if (!k.Index.TryGetValue(key, out var l)) k.Index[key] = l = [];
+        l.Add(r);
+    }
+
     void UniqueCheck(Table t, object?[] row)
     {
         foreach (var k in t.Keys)
         {
             if (!InFilter(t, k, row)) continue;
-            foreach (var r in t.Rows)
-            {
-                if (ReferenceEquals(r, row)) continue;
-                bool same = true;
-                foreach (var ci in k.Cols)
-                {
-                    var a = row[ci]; var b = r[ci];
-                    if (a == null || b == null) { if (a != b) { same = false; break; } continue; }
-                    if (ST.Compare(a, b) != 0) { same = false; break; }
-                }
-                if (!same || !InFilter(t, k, r)) continue;
-                var vals = string.Join(", ", k.Cols.Select(ci => row[ci] == null ? "<NULL>" : ST.ToStr(row[ci]!, 0, t.Cols[ci].Type)));
-                var obj = t.IsTemp ? t.Name : $"{t.Schema}.{t.Name}";
-                if (k.IsConstraint)
-                    throw new SqlServerError(2627, $"Violation of {(k.IsPrimary ? "PRIMARY KEY" : "UNIQUE KEY")} constraint '{k.Name}'. Cannot insert duplicate key in object '{obj}'. The duplicate key value is ({vals}).", 14);
-                throw new SqlServerError(2601, $"Cannot insert duplicate key row in object '{obj}' with unique index '{k.Name}'. The duplicate key value is ({vals}).", 14);
-            }
+            if (k.Index == null) BuildIndex(t, k);
+            var key = k.Cols.Select(ci => row[ci]).ToArray();
+            if (!k.Index!.TryGetValue(key, out var cands) || cands.All(r => ReferenceEquals(r, row))) continue;
+            var vals = string.Join(", ", k.Cols.Select(ci => row[ci] == null ? "<NULL>" : ST.ToStr(row[ci]!, 0, t.Cols[ci].Type)));
+            var obj = t.IsTemp ? t.Name : $"{t.Schema}.{t.Name}";
+            if (k.IsConstraint)
+                throw new SqlServerError(2627, $"Violation of {(k.IsPrimary ? "PRIMARY KEY" : "UNIQUE KEY")} constraint '{k.Name}'. Cannot insert duplicate key in object '{obj}'. The duplicate key value is ({vals}).", 14);
+            throw new SqlServerError(2601, $"Cannot insert duplicate key row in object '{obj}' with unique index '{k.Name}'. The duplicate key value is ({vals}).", 14);
         }
     }
 
@@ -169,6 +174,7 @@ sealed partial class Frame
             CheckNotNull(t, row, "INSERT");
             UniqueCheck(t, row);
             t.Rows.Add(row); LogInsert(t, row);
+            foreach (var k in t.Keys) AddToIndex(t, k, row);
             res.Add(row);
         }
         if (t.IdentityCol >= 0 && res.Count > 0)
@@ -304,6 +310,7 @@ sealed partial class Frame
             }
             changes.Add((tr, nv));
         }
+        if (changes.Count > 0) t.InvalidateIndexes();
         foreach (var (row, nv) in changes)
         {
             ComputeColumns(t, nv);
@@ -343,6 +350,7 @@ sealed partial class Frame
         {
             foreach (var r in t.Rows) if (del.Contains(r)) LogDelete(t, r);
             t.Rows.RemoveAll(r => del.Contains(r));
+            t.InvalidateIndexes();
         }
         S.RowCount = del.Count; EmitCount(del.Count);
     }

@@ -196,7 +196,7 @@ sealed partial class Frame
             case TruncateTableStatement tr:
             {
                 var t = ResolveTable(tr.TableName);
-                Dml(() => { foreach (var r in t.Rows.ToList()) LogDelete(t, r); t.Rows.Clear(); if (t.IdentityCol >= 0) t.IdUsed = false; }, true);
+                Dml(() => { foreach (var r in t.Rows.ToList()) LogDelete(t, r); t.Rows.Clear(); t.InvalidateIndexes(); if (t.IdentityCol >= 0) t.IdUsed = false; }, true);
                 return Flow.Normal;
             }
             default: ExecDdl(st); return Flow.Normal;
@@ -503,6 +503,7 @@ sealed partial class Frame
                     AddColumnConstraints(t, cd, t.Cols.Count - 1);
                 }
                 foreach (var tc in def.TableConstraints) AddTableConstraint(t, tc);
+                t.InvalidateIndexes();
                 return;
             }
             case AlterTableConstraintModificationStatement or AlterTableAlterColumnStatement or AlterTableSetStatement or AlterIndexStatement:
@@ -520,6 +521,7 @@ sealed partial class Frame
                         for (int i = 0; i < t.Rows.Count; i++) { var l = t.Rows[i].ToList(); l.RemoveAt(ci); t.Rows[i] = l.ToArray(); }
                         foreach (var k in t.Keys) k.Cols = k.Cols.Select(x => x > ci ? x - 1 : x).ToArray();
                         if (t.IdentityCol == ci) t.IdentityCol = -1; else if (t.IdentityCol > ci) t.IdentityCol--;
+                        t.InvalidateIndexes();
                     }
                     else t.Keys.RemoveAll(k => k.Name.Equals(el.Name.Value, StringComparison.OrdinalIgnoreCase));
                 }

@@ -20,11 +20,8 @@ sealed partial class Frame
         }
         if (fc.OverClause != null) return CompileWindow(fc, sc);
         if (IsAggregate(name)) return CompileAggregate(fc, sc);
-        if (Cat.Funcs.ContainsKey(Catalog.Key(null, name)) && !IsBuiltin(name)) return CallUserFunction(Catalog.Key(null, name), fc.Parameters, sc);
         return CallBuiltin(name.ToUpperInvariant(), fc.Parameters, sc, fc);
     }
-
-    static bool IsBuiltin(string n) => false;
 
     CExpr CallUserFunction(string key, IList<ScalarExpression> ps, Scope sc)
     {

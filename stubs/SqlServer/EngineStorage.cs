@@ -21,6 +21,7 @@ sealed class UniqueKey
     public int[] Cols = [];
     public bool IsPrimary, IsConstraint;
     public BooleanExpression? Filter;
+    public Dictionary<object?[], List<object?[]>>? Index; // lazily built hash index; dropped on delete/update/undo
 }
 
 sealed class CheckDef { public string Name = ""; public BooleanExpression Expr = null!; public string? Column; }
@@ -43,6 +44,7 @@ sealed class Table
     public decimal IdSeed = 1, IdInc = 1, IdCurrent; public bool IdUsed;
     public bool IsTemp; // table variable or #temp: not part of transactions
     public string FullName => $"{Schema}.{Name}";
+    public void InvalidateIndexes() { foreach (var k in Keys) k.Index = null; }
     public int ColIndex(string name) => Cols.FindIndex(c => string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase));
 }
 

@@ -216,16 +216,17 @@ static class ST
     };
 
     // ---------------- conversions ----------------
-    static SqlServerError ConvErr(object v, SqlType to)
+    static SqlServerError ConvErr(object v, SqlType to, SqlType? from = null)
     {
         var src = OfValue(v);
+        var sname = from != null && IsStr(from.Kind) ? Name(from) : "nvarchar";
         if (v is string s)
         {
             if (IsDate(to.Kind)) return new SqlServerError(241, "Conversion failed when converting date and/or time from character string.");
             if (to.Kind == SqlTypeKind.UniqueIdentifier) return new SqlServerError(8169, "Conversion failed when converting from a character string to uniqueidentifier.");
             if (to.Kind is SqlTypeKind.Decimal or SqlTypeKind.Money or SqlTypeKind.Float or SqlTypeKind.Real)
-                return new SqlServerError(8114, $"Error converting data type nvarchar to {Name(to)}.");
-            return new SqlServerError(245, $"Conversion failed when converting the nvarchar value '{s}' to data type {Name(to)}.");
+                return new SqlServerError(8114, $"Error converting data type {sname} to {Name(to)}.");
+            return new SqlServerError(245, $"Conversion failed when converting the {sname} value '{s}' to data type {Name(to)}.");
         }
         return new SqlServerError(529, $"Explicit conversion from data type {Name(src)} to {Name(to)} is not allowed.");
     }
@@ -252,10 +253,10 @@ static class ST
                     if (bs.Equals("true", StringComparison.OrdinalIgnoreCase)) return true;
                     if (bs.Equals("false", StringComparison.OrdinalIgnoreCase)) return false;
                     if (decimal.TryParse(bs, NumberStyles.Float, CultureInfo.InvariantCulture, out var bd)) return bd != 0;
-                    throw ConvErr(v, to);
+                    throw ConvErr(v, to, from);
                 }
                 if (IsNumVal(v)) return ToDec(v) != 0;
-                throw ConvErr(v, to);
+                throw ConvErr(v, to, from);
             case SqlTypeKind.TinyInt: case SqlTypeKind.SmallInt: case SqlTypeKind.Int: case SqlTypeKind.BigInt:
             {
                 long l;
@@ -264,7 +265,7 @@ static class ST
                     s = s.Trim();
                     if (!long.TryParse(s, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out l))
                     {
-                        if (s.Length == 0) l = 0; else throw ConvErr(v, to);
+                        if (s.Length == 0) l = 0; else throw ConvErr(v, to, from);
                     }
                 }
                 else if (v is decimal d) { d = decimal.Truncate(d); if (d > long.MaxValue || d < long.MinValue) throw Overflow(to); l = (long)d; }
@@ -272,7 +273,7 @@ static class ST
                 else if (IsNumVal(v)) l = ToLong(v);
                 else if (v is byte[] bb) { l = 0; foreach (var x in bb.TakeLast(8)) l = (l << 8) | x; if (to.Kind == SqlTypeKind.Int) return unchecked((int)l); }
                 else if (v is System.DateTime dt && to.Kind == SqlTypeKind.Int) { l = (long)(dt - new System.DateTime(1900, 1, 1)).TotalDays; }
-                else throw ConvErr(v, to);
+                else throw ConvErr(v, to, from);
                 return to.Kind switch
                 {
                     SqlTypeKind.TinyInt => l is >= 0 and <= 255 ? (object)(byte)l : throw Overflow(to),
@@ -291,7 +292,7 @@ static class ST
                     if (!decimal.TryParse(s, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint | (to.Kind == SqlTypeKind.Money ? NumberStyles.AllowThousands : 0), CultureInfo.InvariantCulture, out d))
                     {
                         if (double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var dd) && s.Contains('e', StringComparison.OrdinalIgnoreCase)) d = (decimal)dd;
-                        else throw ConvErr(v, to);
+                        else throw ConvErr(v, to, from);
                     }
                 }
                 else if (v is double or float)
@@ -301,7 +302,7 @@ static class ST
                     d = (decimal)x;
                 }
                 else if (IsNumVal(v)) d = ToDec(v);
-                else throw ConvErr(v, to);
+                else throw ConvErr(v, to, from);
                 int sc = to.Kind == SqlTypeKind.Money ? 4 : to.Scale, pr = to.Kind == SqlTypeKind.Money ? 19 : to.Precision;
                 d = WithScale(d, sc);
                 if (pr - sc < 29)
@@ -315,9 +316,9 @@ static class ST
             case SqlTypeKind.Float: case SqlTypeKind.Real:
             {
                 double x;
-                if (v is string s) { if (!double.TryParse(s.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out x)) throw ConvErr(v, to); }
+                if (v is string s) { if (!double.TryParse(s.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out x)) throw ConvErr(v, to, from); }
                 else if (IsNumVal(v)) x = ToDbl(v);
-                else throw ConvErr(v, to);
+                else throw ConvErr(v, to, from);
                 return to.Kind == SqlTypeKind.Real ? (object)(float)x : x;
             }
             case SqlTypeKind.NVarChar: case SqlTypeKind.VarChar: case SqlTypeKind.NChar: case SqlTypeKind.Char:
@@ -340,7 +341,7 @@ static class ST
                     short sh => BitConverter.GetBytes(sh).Reverse().ToArray(),
                     byte by => [by],
                     bool bo => [(byte)(bo ? 1 : 0)],
-                    _ => throw ConvErr(v, to)
+                    _ => throw ConvErr(v, to, from)
                 };
                 if (to.Length > 0 && b.Length > to.Length) b = b[..to.Length];
                 if (to.Kind == SqlTypeKind.Binary && to.Length > 0 && b.Length < to.Length) { var nb = new byte[to.Length]; b.CopyTo(nb, 0); b = nb; }
@@ -353,10 +354,10 @@ static class ST
                     gs = gs.Trim();
                     if (gs.Length > 36 && !gs.StartsWith('{')) gs = gs[..36];
                     if (System.Guid.TryParse(gs, out var g)) return g;
-                    throw ConvErr(v, to);
+                    throw ConvErr(v, to, from);
                 }
                 if (v is byte[] gb && gb.Length >= 16) return new System.Guid(gb[..16]);
-                throw ConvErr(v, to);
+                throw ConvErr(v, to, from);
             case SqlTypeKind.DateTime2: case SqlTypeKind.DateTime: case SqlTypeKind.Date:
             {
                 System.DateTime dt;
@@ -365,7 +366,7 @@ static class ST
                 else if (v is string s) dt = ParseDate(s, to);
                 else if (v is TimeSpan ts) dt = new System.DateTime(1900, 1, 1) + ts;
                 else if (IsNumVal(v) && to.Kind == SqlTypeKind.DateTime) dt = new System.DateTime(1900, 1, 1).AddDays(ToDbl(v));
-                else throw ConvErr(v, to);
+                else throw ConvErr(v, to, from);
                 if (to.Kind == SqlTypeKind.Date) return dt.Date;
                 if (to.Kind == SqlTypeKind.DateTime) return RoundTicks(dt.Ticks, 3, x => new System.DateTime(x));
                 return RoundTicks(dt.Ticks, to.Scale, x => new System.DateTime(x));
@@ -377,9 +378,9 @@ static class ST
                 else if (v is System.DateTime dt) o = new DateTimeOffset(System.DateTime.SpecifyKind(dt, DateTimeKind.Unspecified), TimeSpan.Zero);
                 else if (v is string s)
                 {
-                    if (!DateTimeOffset.TryParse(s.Trim(), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out o)) throw ConvErr(v, to);
+                    if (!DateTimeOffset.TryParse(s.Trim(), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out o)) throw ConvErr(v, to, from);
                 }
-                else throw ConvErr(v, to);
+                else throw ConvErr(v, to, from);
                 var t = RoundTicks(o.Ticks, to.Scale, x => x);
                 return new DateTimeOffset(t, o.Offset);
             }
@@ -390,11 +391,11 @@ static class ST
                 else if (v is System.DateTime dt) ts = dt.TimeOfDay;
                 else if (v is DateTimeOffset o) ts = o.TimeOfDay;
                 else if (v is string s) { if (!TimeSpan.TryParse(s.Trim(), CultureInfo.InvariantCulture, out ts)) ts = ParseDate(s, ST.DateTime2).TimeOfDay; }
-                else throw ConvErr(v, to);
+                else throw ConvErr(v, to, from);
                 return new TimeSpan(RoundTicks(ts.Ticks, to.Scale, x => x) % TimeSpan.TicksPerDay);
             }
         }
-        throw ConvErr(v, to);
+        throw ConvErr(v, to, from);
     }
 
     static T RoundTicks<T>(long ticks, int scale, Func<long, T> mk)
