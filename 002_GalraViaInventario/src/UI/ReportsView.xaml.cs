@@ -271,7 +271,7 @@ public partial class ReportsView : UserControl
         if (dialog.ShowDialog(Window.GetWindow(this)) != true) return;
         try
         {
-            ReportsPdfWriter.Save(current, dialog.FileName, null, current.BusinessLogo);
+            ReportsPdfWriter.Save(current, dialog.FileName, logoPath, current.BusinessLogo);
             StatusText.Text = QuarilioLanguage.Text("Informe PDF generado. El documento no certifica impuestos ni pagos de nomina.");
         }
         catch (Exception error)
