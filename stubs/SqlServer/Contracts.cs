@@ -8,7 +8,7 @@ public enum SqlTypeKind { Bit, TinyInt, SmallInt, Int, BigInt, Decimal, Float, R
 /// <summary>Length in characters (n-types) or bytes; -1 = max. Precision/Scale for decimal, Scale for datetime2/time.</summary>
 public sealed record SqlType(SqlTypeKind Kind, int Length = 0, byte Precision = 0, byte Scale = 0);
 
-public sealed record ResultColumn(string Name, SqlType Type, bool Nullable = true);
+public sealed record ResultColumn(string Name, SqlType Type);
 
 public sealed class ResultSet
 {
@@ -42,11 +42,6 @@ public interface ISqlSession : IDisposable
     IReadOnlyList<ExecutionItem> ExecuteBatch(string sql);
     /// <summary>Runs an RPC: a procedure name (dbo.X, sys.sp_set_session_context, sp_executesql with @stmt/@params).</summary>
     IReadOnlyList<ExecutionItem> ExecuteRpc(string procedureName, IReadOnlyList<RpcParameter> parameters);
-    /// <summary>Open transaction count (@@TRANCOUNT) after the last call; the TDS layer may report ENVCHANGE from it.</summary>
-    int TransactionCount { get; }
-    void BeginTransaction();
-    void CommitTransaction();
-    void RollbackTransaction();
 }
 
 public interface ISqlEngine

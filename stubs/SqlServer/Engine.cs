@@ -71,18 +71,14 @@ sealed class Session : ISqlSession
     internal readonly SqlEngine E;
     internal readonly int Spid;
     internal readonly Dictionary<string, (object? Value, bool ReadOnly)> Context = new(StringComparer.OrdinalIgnoreCase);
-    internal readonly Dictionary<string, Table> TempTables = new(StringComparer.OrdinalIgnoreCase);
     internal int TranCount;
     internal bool NoCount, XactAbort, Doomed;
     internal long RowCount;
-    internal decimal? LastIdentity;
     internal readonly List<Undo> Log = [];
     internal readonly List<SqlServerError> ErrorStack = [];
     internal List<ExecutionItem> Out = [];
-    internal int LastError;
 
     public Session(SqlEngine e, int spid) { E = e; Spid = spid; }
-    public int TransactionCount => TranCount;
 
     public IReadOnlyList<ExecutionItem> ExecuteBatch(string sql)
     {
@@ -124,12 +120,6 @@ sealed class Session : ISqlSession
                     EmitOutputs(parameters, outs);
                     Out.Add(new ReturnStatusItem(0));
                 }
-                else if (name.Equals("sp_set_session_context", StringComparison.OrdinalIgnoreCase))
-                {
-                    var args = parameters.Select(p => new Frame.Arg(p.Name, p.Value, p.IsOutput, p.Type)).ToList();
-                    frame.SetSessionContext(args);
-                    Out.Add(new ReturnStatusItem(0));
-                }
                 else
                 {
                     var proc = frame.FindProc(schema, name);
@@ -150,18 +140,6 @@ sealed class Session : ISqlSession
             if (parameters[i].IsOutput && outs.TryGetValue(i, out var o))
                 Out.Add(new ReturnValueItem(i, parameters[i].Name, o.T, o.V));
     }
-
-    public void BeginTransaction() { lock (E.Gate) TranCount++; }
-    public void CommitTransaction()
-    {
-        lock (E.Gate)
-        {
-            if (TranCount == 0) return;
-            if (Doomed) { RollbackAll(); throw new SqlServerError(3930, "The current transaction cannot be committed and cannot support operations that write to the log file. Roll back the transaction."); }
-            if (--TranCount == 0) Log.Clear();
-        }
-    }
-    public void RollbackTransaction() { lock (E.Gate) RollbackAll(); }
 
     internal void RollbackAll()
     {

@@ -11,6 +11,7 @@ sealed partial class Frame
 
     void ExecSelect(SelectStatement sel)
     {
+        if (sel.Into != null) throw new SqlServerError(102, "SELECT INTO is not supported by this stand-in.");
         var root = RootScope(sel.WithCtesAndXmlNamespaces);
         if (sel.QueryExpression is QuerySpecification qs && qs.SelectElements.Any(e => e is SelectSetVariable))
         {
@@ -19,26 +20,6 @@ sealed partial class Frame
         }
         var plan = CompileQuery(sel.QueryExpression, root);
         var rows = plan.Run(RootCtx);
-        if (sel.Into != null)
-        {
-            var name = sel.Into.BaseIdentifier.Value;
-            var t = new Table { Name = name, Schema = sel.Into.SchemaIdentifier?.Value ?? "dbo" };
-            foreach (var c in plan.Cols) t.Cols.Add(new Column { Name = c.Name, Type = c.Type });
-            if (name.StartsWith('#'))
-            {
-                if (S.TempTables.ContainsKey(name)) throw new SqlServerError(2714, $"There is already an object named '{name}' in the database.");
-                S.TempTables[name] = t;
-            }
-            else
-            {
-                var key = Catalog.Key(sel.Into);
-                if (Cat.ObjectIds.ContainsKey(key)) throw new SqlServerError(2714, $"There is already an object named '{name}' in the database.");
-                Cat.Tables[key] = t; Cat.Register(key, "U");
-            }
-            foreach (var r in rows) { t.Rows.Add(r); LogInsert(t, r); }
-            S.RowCount = rows.Count; EmitCount(rows.Count);
-            return;
-        }
         var rs = new ResultSet();
         rs.Columns.AddRange(plan.Cols);
         rs.Rows.AddRange(rows);
@@ -69,7 +50,7 @@ sealed partial class Frame
 
     object? StoreValue(Table t, int ci, object? v, SqlType? from)
     {
-        if (v == null || v is DefaultMarker) return null;
+        if (v == null) return null;
         var col = t.Cols[ci]; var ty = col.Type;
         if (ST.IsStr(ty.Kind) && ty.Length > 0)
         {
@@ -82,34 +63,11 @@ sealed partial class Frame
         return ST.Convert(v, ty, 0, from);
     }
 
-    void ComputeColumns(Table t, object?[] row)
-    {
-        for (int i = 0; i < t.Cols.Count; i++)
-        {
-            var col = t.Cols[i];
-            if (col.Computed == null) continue;
-            var sc = new Scope(null); foreach (var c in t.Cols) sc.Cols.Add(new ColInfo(null, c.Name, c.Type));
-            row[i] = ST.Coerce(Compile(col.Computed, sc).F(new Ctx { Row = row }), col.Type);
-        }
-    }
-
     void CheckNotNull(Table t, object?[] row, string verb)
     {
         for (int i = 0; i < t.Cols.Count; i++)
             if (row[i] == null && !t.Cols[i].Nullable)
                 throw new SqlServerError(515, $"Cannot insert the value NULL into column '{t.Cols[i].Name}', table '{Db}.{t.Schema}.{t.Name}'; column does not allow nulls. {verb} fails.");
-    }
-
-    readonly Dictionary<UniqueKey, Func<Ctx, bool?>> filterCache = new();
-    bool InFilter(Table t, UniqueKey k, object?[] row)
-    {
-        if (k.Filter == null) return true;
-        if (!filterCache.TryGetValue(k, out var f))
-        {
-            var sc = new Scope(null); foreach (var c in t.Cols) sc.Cols.Add(new ColInfo(null, c.Name, c.Type));
-            f = CompileBool(k.Filter, sc); filterCache[k] = f;
-        }
-        return f(new Ctx { Row = row }) == true;
     }
 
     void BuildIndex(Table t, UniqueKey k)
@@ -120,7 +78,7 @@ sealed partial class Frame
 
     void AddToIndex(Table t, UniqueKey k, object?[] r)
     {
-        if (k.Index == null || !InFilter(t, k, r)) return;
+        if (k.Index == null) return;
         var key = k.Cols.Select(ci => r[ci]).ToArray();
         if (!k.Index.TryGetValue(key, out var l)) k.Index[key] = l = [];
         l.Add(r);
@@ -130,7 +88,6 @@ sealed partial class Frame
     {
         foreach (var k in t.Keys)
         {
-            if (!InFilter(t, k, row)) continue;
             if (k.Index == null) BuildIndex(t, k);
             var key = k.Cols.Select(ci => row[ci]).ToArray();
             if (!k.Index!.TryGetValue(key, out var cands) || cands.All(r => ReferenceEquals(r, row))) continue;
@@ -145,7 +102,6 @@ sealed partial class Frame
     List<object?[]> InsertRows(Table t, int[] cols, List<object?[]> rows, SqlType?[] types)
     {
         var res = new List<object?[]>();
-        bool idIns = identityInsert.Contains(t.FullName);
         foreach (var src in rows)
         {
             var row = new object?[t.Cols.Count];
@@ -153,9 +109,7 @@ sealed partial class Frame
             for (int k = 0; k < cols.Length; k++)
             {
                 int ci = cols[k]; var v = src[k];
-                if (v is DefaultMarker) continue;
-                if (t.Cols[ci].Computed != null) throw new SqlServerError(271, $"The column \"{t.Cols[ci].Name}\" cannot be modified because it is either a computed column or is the result of a UNION operator.");
-                if (ci == t.IdentityCol && !idIns) throw new SqlServerError(544, $"Cannot insert explicit value for identity column in table '{t.Name}' when IDENTITY_INSERT is set to OFF.");
+                if (ci == t.IdentityCol) throw new SqlServerError(544, $"Cannot insert explicit value for identity column in table '{t.Name}' when IDENTITY_INSERT is set to OFF.");
                 row[ci] = StoreValue(t, ci, v, types[k]); supplied[ci] = true;
             }
             for (int i = 0; i < t.Cols.Count; i++)
@@ -165,12 +119,6 @@ sealed partial class Frame
                 if (col.Identity) row[i] = ST.Convert(NextIdentity(t), col.Type);
                 else if (col.Default != null) row[i] = StoreValue(t, i, EvalScalar(col.Default, out var dt), dt);
             }
-            if (idIns && t.IdentityCol >= 0 && supplied[t.IdentityCol] && row[t.IdentityCol] != null)
-            {
-                var v = ST.ToDec(row[t.IdentityCol]!);
-                if (!t.IdUsed || v > t.IdCurrent) { t.IdCurrent = v; t.IdUsed = true; }
-            }
-            ComputeColumns(t, row);
             CheckNotNull(t, row, "INSERT");
             UniqueCheck(t, row);
             t.Rows.Add(row); LogInsert(t, row);
@@ -180,7 +128,7 @@ sealed partial class Frame
         if (t.IdentityCol >= 0 && res.Count > 0)
         {
             var last = ST.ToDec(res[^1][t.IdentityCol]!);
-            ScopeIdentity = last; S.LastIdentity = last;
+            ScopeIdentity = last;
         }
         return res;
     }
@@ -191,14 +139,11 @@ sealed partial class Frame
         var t = TargetTable(spec.Target);
         int[] cols = spec.Columns.Count > 0
             ? spec.Columns.Select(c => ColIdx(t, c)).ToArray()
-            : Enumerable.Range(0, t.Cols.Count).Where(i => !(t.Cols[i].Identity && !identityInsert.Contains(t.FullName)) && t.Cols[i].Computed == null).ToArray();
+            : Enumerable.Range(0, t.Cols.Count).Where(i => !t.Cols[i].Identity).ToArray();
         List<object?[]> rows; SqlType?[] types;
         switch (spec.InsertSource)
         {
-            case ValuesInsertSource vs when vs.IsDefaultValues:
-                cols = []; rows = [Array.Empty<object?>()]; types = [];
-                break;
-            case ValuesInsertSource vs:
+            case ValuesInsertSource vs when !vs.IsDefaultValues:
             {
                 rows = []; types = new SqlType?[cols.Length];
                 foreach (var rv in vs.RowValues)
@@ -218,14 +163,6 @@ sealed partial class Frame
                 var plan = CompileQuery(ss.Select, root);
                 if (plan.Cols.Count != cols.Length) throw new SqlServerError(120, "The select list for the INSERT statement contains fewer items than the insert list. The number of SELECT values must match the number of INSERT columns.");
                 rows = plan.Run(RootCtx); types = plan.Cols.Select(c => (SqlType?)c.Type).ToArray();
-                break;
-            }
-            case ExecuteInsertSource es:
-            {
-                var cap = new List<List<object?[]>>();
-                var save = Capture; Capture = cap;
-                try { ExecExecute(es.Execute); } finally { Capture = save; }
-                rows = cap.SelectMany(x => x).ToList(); types = new SqlType?[cols.Length];
                 break;
             }
             default: throw new SqlServerError(102, "Unsupported INSERT source");
@@ -268,26 +205,16 @@ sealed partial class Frame
         var (src, target, sc) = DmlSource(spec.Target, spec.FromClause, root);
         var t = target.Table!;
         var where = spec.WhereClause?.SearchCondition != null ? CompileBool(spec.WhereClause.SearchCondition, sc) : null;
-        var sets = new List<(int Col, Var? V, AssignmentKind K, CExpr E)>();
+        var sets = new List<(int Col, CExpr E)>();
         foreach (var s in spec.SetClauses)
         {
-            if (s is not AssignmentSetClause a) throw new SqlServerError(102, "Unsupported SET clause");
+            if (s is not AssignmentSetClause { Column: not null, Variable: null, AssignmentKind: AssignmentKind.Equals } a) throw new SqlServerError(102, "Unsupported SET clause");
             var e = Compile(a.NewValue, sc);
-            int ci = -1;
-            if (a.Column != null)
-            {
-                ci = ColIdx(t, a.Column);
-                if (t.Cols[ci].Identity) throw new SqlServerError(8102, $"Cannot update identity column '{t.Cols[ci].Name}'.");
-                if (a.AssignmentKind != AssignmentKind.Equals)
-                {
-                    var cur = ColAt(0, target.Offset + ci, t.Cols[ci].Type);
-                    e = Binary(CompoundOp(a.AssignmentKind), cur, e);
-                }
-            }
-            sets.Add((ci, a.Variable != null ? GetVar(a.Variable.Name) : null, a.Column != null ? AssignmentKind.Equals : a.AssignmentKind, e));
+            int ci = ColIdx(t, a.Column);
+            if (t.Cols[ci].Identity) throw new SqlServerError(8102, $"Cannot update identity column '{t.Cols[ci].Name}'.");
+            sets.Add((ci, e));
         }
-        var top = spec.TopRowFilter != null ? Compile(spec.TopRowFilter.Expression, root) : null;
-        long limit = top != null ? ST.ToLong(top.F(RootCtx) ?? 0) : long.MaxValue;
+        if (spec.TopRowFilter != null) throw new SqlServerError(102, "UPDATE TOP is not supported by this stand-in.");
         var seen = new HashSet<object?[]>(ReferenceEqualityComparer.Instance);
         var changes = new List<(object?[] Row, object?[] New)>();
         foreach (var r in src.Rows(RootCtx).ToList())
@@ -295,25 +222,17 @@ sealed partial class Frame
             var c = new Ctx { Row = r, Outer = RootCtx };
             if (where != null && where(c) != true) continue;
             if (r[target.RefIdx] is not object?[] tr || !seen.Add(tr)) continue;
-            if (changes.Count >= limit) break;
             var nv = (object?[])tr.Clone();
             foreach (var s in sets)
             {
                 var v = s.E.F(c);
-                if (s.Col >= 0)
-                {
-                    if (v is DefaultMarker) v = t.Cols[s.Col].Default != null ? EvalScalar(t.Cols[s.Col].Default!, out _) : null;
-                    nv[s.Col] = StoreValue(t, s.Col, v, s.E.T);
-                    if (s.V != null) s.V.Value = ST.Coerce(nv[s.Col], s.V.Type, t.Cols[s.Col].Type);
-                }
-                else if (s.V != null) Assign(s.V, s.K, new CExpr(s.E.T, _ => v), c);
+                nv[s.Col] = StoreValue(t, s.Col, v, s.E.T);
             }
             changes.Add((tr, nv));
         }
         if (changes.Count > 0) t.InvalidateIndexes();
         foreach (var (row, nv) in changes)
         {
-            ComputeColumns(t, nv);
             CheckNotNull(t, nv, "UPDATE");
             LogUpdate(t, row, (object?[])row.Clone());
             Array.Copy(nv, row, row.Length);
@@ -322,14 +241,6 @@ sealed partial class Frame
         S.RowCount = changes.Count; EmitCount(changes.Count);
     }
 
-    static BinaryExpressionType CompoundOp(AssignmentKind k) => k switch
-    {
-        AssignmentKind.AddEquals => BinaryExpressionType.Add, AssignmentKind.SubtractEquals => BinaryExpressionType.Subtract,
-        AssignmentKind.MultiplyEquals => BinaryExpressionType.Multiply, AssignmentKind.DivideEquals => BinaryExpressionType.Divide,
-        AssignmentKind.ModEquals => BinaryExpressionType.Modulo, AssignmentKind.BitwiseAndEquals => BinaryExpressionType.BitwiseAnd,
-        AssignmentKind.BitwiseOrEquals => BinaryExpressionType.BitwiseOr, _ => BinaryExpressionType.BitwiseXor
-    };
-
     void ExecDelete(DeleteSpecification spec, WithCtesAndXmlNamespaces? with)
     {
         if (spec.OutputClause != null || spec.OutputIntoClause != null) throw new SqlServerError(102, "OUTPUT is not supported by this stand-in.");
@@ -337,12 +248,10 @@ sealed partial class Frame
         var (src, target, sc) = DmlSource(spec.Target, spec.FromClause, root);
         var t = target.Table!;
         var where = spec.WhereClause?.SearchCondition != null ? CompileBool(spec.WhereClause.SearchCondition, sc) : null;
-        var top = spec.TopRowFilter != null ? Compile(spec.TopRowFilter.Expression, root) : null;
-        long limit = top != null ? ST.ToLong(top.F(RootCtx) ?? 0) : long.MaxValue;
+        if (spec.TopRowFilter != null) throw new SqlServerError(102, "DELETE TOP is not supported by this stand-in.");
         var del = new HashSet<object?[]>(ReferenceEqualityComparer.Instance);
         foreach (var r in src.Rows(RootCtx).ToList())
         {
-            if (del.Count >= limit) break;
             if (where != null && where(new Ctx { Row = r, Outer = RootCtx }) != true) continue;
             if (r[target.RefIdx] is object?[] tr) del.Add(tr);
         }
@@ -354,7 +263,4 @@ sealed partial class Frame
         }
         S.RowCount = del.Count; EmitCount(del.Count);
     }
-
-    void ExecMerge(MergeSpecification spec, WithCtesAndXmlNamespaces? with)
-        => throw new SqlServerError(102, "MERGE is not supported by this stand-in.");
 }

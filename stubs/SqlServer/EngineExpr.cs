@@ -11,7 +11,6 @@ sealed class Ctx
     public object?[] Row = [];
     public Ctx? Outer;
     public object?[]? Agg;
-    public object?[]? Win;
 }
 
 sealed record CExpr(SqlType T, Func<Ctx, object?> F, bool NullLit = false);
@@ -25,8 +24,7 @@ sealed class ColInfo
 
 sealed class SrcInfo { public string Alias = ""; public Table? Table; public int Offset; public int RefIdx = -1; }
 
-sealed class AggSpec { public string Fn = ""; public CExpr? Arg; public bool Distinct; public string? Sep; public List<(CExpr E, bool Desc)>? Order; public SqlType T = ST.Int; }
-sealed class WinSpec { public string Fn = ""; public CExpr? Arg; public CExpr? Arg2; public CExpr? Arg3; public List<CExpr> Part = []; public List<(CExpr E, bool Desc)> Order = []; public SqlType T = ST.Int; }
+sealed class AggSpec { public string Fn = ""; public CExpr? Arg; public bool Distinct; public SqlType T = ST.Int; }
 
 sealed class Scope
 {
@@ -35,7 +33,6 @@ sealed class Scope
     public Scope? Parent;
     public Dictionary<string, CommonTableExpression>? Ctes;
     public List<AggSpec>? Aggs;
-    public List<WinSpec>? Wins;
     public Scope(Scope? parent) { Parent = parent; }
 }
 
@@ -45,13 +42,7 @@ sealed partial class Frame
     CExpr ColumnRef(ColumnReferenceExpression cr, Scope sc)
     {
         if (cr.ColumnType != ColumnType.Regular || cr.MultiPartIdentifier == null)
-        {
-            if (cr.ColumnType == ColumnType.IdentityCol)
-            {
-                foreach (var s in sc.Srcs) if (s.Table is { IdentityCol: >= 0 } t) return ColAt(0, s.Offset + t.IdentityCol, t.Cols[t.IdentityCol].Type);
-            }
             throw new SqlServerError(207, "Invalid column name '*'.");
-        }
         var ids = cr.MultiPartIdentifier.Identifiers;
         string col = ids[^1].Value;
         string? qual = ids.Count >= 2 ? ids[^2].Value : null;
@@ -112,11 +103,8 @@ sealed partial class Frame
                 int s = parts.Length > 1 ? parts[1].Length : 0; int p = Math.Max(parts[0].TrimStart('0').Length + s, Math.Max(s, 1));
                 return Const(ST.Dec(p, s), ST.WithScale(decimal.Parse(txt, System.Globalization.CultureInfo.InvariantCulture), s));
             }
-            case RealLiteral rl: return Const(ST.Float, double.Parse(rl.Value, System.Globalization.CultureInfo.InvariantCulture));
-            case MoneyLiteral ml: return Const(ST.Money, ST.WithScale(decimal.Parse(ml.Value.TrimStart('$'), System.Globalization.CultureInfo.InvariantCulture), 4));
             case StringLiteral sl: return Const(sl.IsNational ? ST.NVar(Math.Max(1, sl.Value.Length)) : ST.Var(Math.Max(1, sl.Value.Length)), sl.Value);
-            case BinaryLiteral bl: { var b = ST.ParseHex(bl.Value, false); return Const(new SqlType(SqlTypeKind.VarBinary, Math.Max(1, b.Length)), b); }
-            case DefaultLiteral: return new CExpr(ST.Int, _ => DefaultMarker.I, true);
+            case BinaryLiteral bl: { var b = ST.ParseHex(bl.Value); return Const(new SqlType(SqlTypeKind.VarBinary, Math.Max(1, b.Length)), b); }
             case VariableReference vr:
             {
                 var v = GetVar(vr.Name);
@@ -124,32 +112,20 @@ sealed partial class Frame
             }
             case GlobalVariableExpression gv: return GlobalVar(gv.Name);
             case ColumnReferenceExpression cr: return ColumnRef(cr, sc);
-            case UnaryExpression u:
+            case UnaryExpression { UnaryExpressionType: UnaryExpressionType.Negative } u:
             {
                 var a = Compile(u.Expression, sc);
-                if (u.UnaryExpressionType == UnaryExpressionType.Positive) return a;
                 var t = a.T.Kind == SqlTypeKind.Bit ? ST.Int : a.T;
-                if (u.UnaryExpressionType == UnaryExpressionType.Negative)
-                    return new CExpr(t, c => a.F(c) is { } v ? Neg(v, t) : null);
-                return new CExpr(t, c => a.F(c) is { } v ? ST.Convert(~ST.ToLong(v), t) : null);
+                return new CExpr(t, c => a.F(c) is { } v ? Neg(v, t) : null);
             }
             case BinaryExpression be: return Binary(be.BinaryExpressionType, Compile(be.FirstExpression, sc), Compile(be.SecondExpression, sc));
             case CastCall cc: { var a = Compile(cc.Parameter, sc); var t = ST.FromDataType(cc.DataType, true); return new CExpr(t, c => ST.Convert(a.F(c), t, 0, a.T)); }
-            case TryCastCall tc: { var a = Compile(tc.Parameter, sc); var t = ST.FromDataType(tc.DataType, true); return new CExpr(t, c => TryConv(a.F(c), t, 0, a.T)); }
             case ConvertCall cv:
             {
                 var a = Compile(cv.Parameter, sc); var t = ST.FromDataType(cv.DataType, true);
                 var st = cv.Style != null ? Compile(cv.Style, sc) : null;
                 return new CExpr(t, c => ST.Convert(a.F(c), t, st == null ? 0 : (int)ST.ToLong(st.F(c) ?? 0), a.T));
             }
-            case TryConvertCall tcv:
-            {
-                var a = Compile(tcv.Parameter, sc); var t = ST.FromDataType(tcv.DataType, true);
-                var st = tcv.Style != null ? Compile(tcv.Style, sc) : null;
-                return new CExpr(t, c => TryConv(a.F(c), t, st == null ? 0 : (int)ST.ToLong(st.F(c) ?? 0), a.T));
-            }
-            case TryParseCall tp: { var a = Compile(tp.StringValue, sc); var t = ST.FromDataType(tp.DataType, true); return new CExpr(t, c => TryConv(a.F(c), t, 0, a.T)); }
-            case ParseCall pc: { var a = Compile(pc.StringValue, sc); var t = ST.FromDataType(pc.DataType, true); return new CExpr(t, c => ST.Convert(a.F(c), t, 0, a.T)); }
             case SearchedCaseExpression sce:
             {
                 var whens = sce.WhenClauses.Select(w => (P: CompileBool(w.WhenExpression, sc), V: Compile(w.ThenExpression, sc))).ToList();
@@ -187,12 +163,6 @@ sealed partial class Frame
                 var a = Compile(ni.FirstExpression, sc); var b = Compile(ni.SecondExpression, sc);
                 return new CExpr(a.T, c => { var x = a.F(c); return x != null && ST.Eq(x, b.F(c)) ? null : x; });
             }
-            case IIfCall iif:
-            {
-                var p = CompileBool(iif.Predicate, sc); var a = Compile(iif.ThenExpression, sc); var b = Compile(iif.ElseExpression, sc);
-                var t = MergeTypes([a, b]); var fa = Coercer(a, t); var fb = Coercer(b, t);
-                return new CExpr(t, c => p(c) == true ? fa(c) : fb(c));
-            }
             case ScalarSubquery sq:
             {
                 var plan = CompileQuery(sq.QueryExpression, sc);
@@ -222,26 +192,12 @@ sealed partial class Frame
             }
             case LeftFunctionCall lf: return CallBuiltin("LEFT", lf.Parameters, sc, null);
             case RightFunctionCall rf: return CallBuiltin("RIGHT", rf.Parameters, sc, null);
-            case ParameterlessCall plc:
-                return plc.ParameterlessCallType switch
-                {
-                    ParameterlessCallType.CurrentTimestamp => new CExpr(ST.DateTime, _ => ST.Convert(DateTime.Now, ST.DateTime)),
-                    _ => Const(ST.NVar(128), "dbo")
-                };
             case FunctionCall fc: return CompileFunction(fc, sc);
-            case NextValueForExpression nv: throw new SqlServerError(208, $"Invalid object name '{nv.SequenceName.BaseIdentifier.Value}'.");
         }
         throw new SqlServerError(102, $"Unsupported expression: {e.GetType().Name}");
     }
 
-    internal sealed class DefaultMarker { public static readonly DefaultMarker I = new(); }
-
     static CExpr Const(SqlType t, object? v) => new(t, _ => v);
-
-    static object? TryConv(object? v, SqlType t, int style, SqlType from)
-    {
-        try { return ST.Convert(v, t, style, from); } catch (SqlServerError) { return null; }
-    }
 
     internal static SqlType MergeTypes(IEnumerable<CExpr?> xs)
     {
@@ -283,8 +239,7 @@ sealed partial class Frame
                 return ST.Dec(p, s);
             }
             case BinaryExpressionType.Multiply: p = p1 + p2 + 1; s = s1 + s2; break;
-            case BinaryExpressionType.Divide: s = Math.Max(6, s1 + p2 + 1); p = p1 - s1 + s2 + s; break;
-            default: s = Math.Max(s1, s2); p = Math.Min(p1 - s1, p2 - s2) + s; return ST.Dec(Math.Max(p, 1), s);
+            default: s = Math.Max(6, s1 + p2 + 1); p = p1 - s1 + s2 + s; break;
         }
         if (p > 38)
         {
@@ -325,12 +280,12 @@ sealed partial class Frame
         var hk = ST.Prec(ta.Kind) >= ST.Prec(tb.Kind) ? ta : tb;
         if (ST.IsStr(hk.Kind) || hk.Kind == SqlTypeKind.UniqueIdentifier || ST.IsBin(hk.Kind) || ST.IsDate(hk.Kind))
             throw new SqlServerError(402, $"The data types {ST.Name(ta)} and {ST.Name(tb)} are incompatible in the {op.ToString().ToLowerInvariant()} operator.");
-        bool bitwise = op is BinaryExpressionType.BitwiseAnd or BinaryExpressionType.BitwiseOr or BinaryExpressionType.BitwiseXor;
+        if (op is not (BinaryExpressionType.Add or BinaryExpressionType.Subtract or BinaryExpressionType.Multiply or BinaryExpressionType.Divide))
+            throw new SqlServerError(102, $"The {op} operator is not supported by this stand-in.");
         if (hk.Kind is SqlTypeKind.Float or SqlTypeKind.Real) rt = ST.Float;
         else if (hk.Kind == SqlTypeKind.Decimal) rt = DecResult(op, ta, tb);
         else if (hk.Kind == SqlTypeKind.Money) rt = ST.Money;
-        else rt = hk.Kind == SqlTypeKind.Bit && !bitwise ? ST.Int : hk;
-        if (bitwise && !ST.IsInt(rt.Kind)) throw new SqlServerError(402, $"The data types {ST.Name(ta)} and {ST.Name(tb)} are incompatible in the {op} operator.");
+        else rt = hk.Kind == SqlTypeKind.Bit ? ST.Int : hk;
         var fa = a.F; var fb = b.F; var rtt = rt;
         if (ST.IsInt(rt.Kind))
         {
@@ -343,13 +298,10 @@ sealed partial class Frame
                     res = op switch
                     {
                         BinaryExpressionType.Add => checked(l + r), BinaryExpressionType.Subtract => checked(l - r), BinaryExpressionType.Multiply => checked(l * r),
-                        BinaryExpressionType.Divide => r == 0 ? throw new SqlServerError(8134, "Divide by zero error encountered.") : l / r,
-                        BinaryExpressionType.Modulo => r == 0 ? throw new SqlServerError(8134, "Divide by zero error encountered.") : l % r,
-                        BinaryExpressionType.BitwiseAnd => l & r, BinaryExpressionType.BitwiseOr => l | r, BinaryExpressionType.BitwiseXor => l ^ r, _ => 0
+                        _ => r == 0 ? throw new SqlServerError(8134, "Divide by zero error encountered.") : l / r
                     };
                 }
                 catch (OverflowException) { throw new SqlServerError(8115, $"Arithmetic overflow error converting expression to data type {ST.Name(rtt)}."); }
-                if (rtt.Kind == SqlTypeKind.Bit) return res != 0;
                 return ST.Convert(res, rtt);
             });
         }
@@ -362,8 +314,7 @@ sealed partial class Frame
                 return op switch
                 {
                     BinaryExpressionType.Add => l + r, BinaryExpressionType.Subtract => l - r, BinaryExpressionType.Multiply => l * r,
-                    BinaryExpressionType.Divide => r == 0 ? throw new SqlServerError(8134, "Divide by zero error encountered.") : l / r,
-                    _ => r == 0 ? throw new SqlServerError(8134, "Divide by zero error encountered.") : l % r
+                    _ => r == 0 ? throw new SqlServerError(8134, "Divide by zero error encountered.") : l / r
                 };
             });
         }
@@ -376,8 +327,7 @@ sealed partial class Frame
                 res = op switch
                 {
                     BinaryExpressionType.Add => l + r, BinaryExpressionType.Subtract => l - r, BinaryExpressionType.Multiply => l * r,
-                    BinaryExpressionType.Divide => r == 0 ? throw new SqlServerError(8134, "Divide by zero error encountered.") : l / r,
-                    _ => r == 0 ? throw new SqlServerError(8134, "Divide by zero error encountered.") : l % r
+                    _ => r == 0 ? throw new SqlServerError(8134, "Divide by zero error encountered.") : l / r
                 };
             }
             catch (OverflowException) { throw new SqlServerError(8115, "Arithmetic overflow error converting expression to data type numeric."); }
@@ -407,7 +357,8 @@ sealed partial class Frame
                 {
                     BooleanComparisonType.Equals => x => x == 0, BooleanComparisonType.GreaterThan => x => x > 0, BooleanComparisonType.LessThan => x => x < 0,
                     BooleanComparisonType.GreaterThanOrEqualTo => x => x >= 0, BooleanComparisonType.LessThanOrEqualTo => x => x <= 0,
-                    BooleanComparisonType.NotLessThan => x => x >= 0, BooleanComparisonType.NotGreaterThan => x => x <= 0, _ => x => x != 0
+                    BooleanComparisonType.NotEqualToBrackets => x => x != 0,
+                    _ => throw new SqlServerError(102, $"The {ct} comparison is not supported by this stand-in.")
                 };
                 return c => { var x = l.F(c); if (x == null) return null; var y = r.F(c); if (y == null) return null; return test(ST.Compare(x, y)); };
             }
@@ -415,19 +366,6 @@ sealed partial class Frame
             {
                 var e = Compile(isn.Expression, sc); bool not = isn.IsNot;
                 return c => (e.F(c) == null) != not;
-            }
-            case BooleanTernaryExpression bt:
-            {
-                var v = Compile(bt.FirstExpression, sc); var lo = Compile(bt.SecondExpression, sc); var hi = Compile(bt.ThirdExpression, sc);
-                bool not = bt.TernaryExpressionType == BooleanTernaryExpressionType.NotBetween;
-                return c =>
-                {
-                    var x = v.F(c); var a = lo.F(c); var z = hi.F(c);
-                    bool? r1 = x == null || a == null ? null : ST.Compare(x, a) >= 0;
-                    bool? r2 = x == null || z == null ? null : ST.Compare(x, z) <= 0;
-                    bool? r = r1 == false || r2 == false ? false : r1 == true && r2 == true ? true : null;
-                    return not ? !r : r;
-                };
             }
             case InPredicate ip:
             {
@@ -455,12 +393,13 @@ sealed partial class Frame
             }
             case LikePredicate lp:
             {
+                if (lp.EscapeExpression != null) throw new SqlServerError(102, "LIKE ... ESCAPE is not supported by this stand-in.");
                 var v = Compile(lp.FirstExpression, sc); var p = Compile(lp.SecondExpression, sc);
-                var esc = lp.EscapeExpression != null ? Compile(lp.EscapeExpression, sc) : null; bool not = lp.NotDefined;
+                bool not = lp.NotDefined;
                 return c =>
                 {
                     var x = v.F(c); var pat = p.F(c); if (x == null || pat == null) return null;
-                    var rx = LikeRegex(ST.ToStr(pat), esc?.F(c) as string);
+                    var rx = LikeRegex(ST.ToStr(pat));
                     var r = rx.IsMatch(ST.ToStr(x));
                     return not ? !r : r;
                 };
@@ -470,43 +409,14 @@ sealed partial class Frame
                 var plan = CompileQuery(ep.Subquery.QueryExpression, sc);
                 return c => plan.Run(c).Count > 0;
             }
-            case SubqueryComparisonPredicate scp:
-            {
-                var v = Compile(scp.Expression, sc);
-                var plan = CompileQuery(scp.Subquery.QueryExpression, sc);
-                var ct = scp.ComparisonType; bool all = scp.SubqueryComparisonPredicateType == SubqueryComparisonPredicateType.All;
-                return c =>
-                {
-                    var x = v.F(c); var rows = plan.Run(c);
-                    bool? acc = all ? true : false;
-                    foreach (var r in rows)
-                    {
-                        bool? t = x == null || r[0] == null ? null : CmpTest(ct, ST.Compare(x, r[0]!));
-                        if (all) { if (t == false) return false; if (t == null) acc = null; }
-                        else { if (t == true) return true; if (t == null) acc = null; }
-                    }
-                    return acc;
-                };
-            }
-            case DistinctPredicate dp:
-            {
-                var l = Compile(dp.FirstExpression, sc); var r = Compile(dp.SecondExpression, sc); bool not = dp.IsNot;
-                return c => { var x = l.F(c); var y = r.F(c); bool same = x == null ? y == null : y != null && ST.Compare(x, y) == 0; return not ? same : !same; };
-            }
         }
         throw new SqlServerError(102, $"Unsupported predicate: {b.GetType().Name}");
     }
 
-    static bool CmpTest(BooleanComparisonType ct, int x) => ct switch
-    {
-        BooleanComparisonType.Equals => x == 0, BooleanComparisonType.GreaterThan => x > 0, BooleanComparisonType.LessThan => x < 0,
-        BooleanComparisonType.GreaterThanOrEqualTo => x >= 0, BooleanComparisonType.LessThanOrEqualTo => x <= 0, _ => x != 0
-    };
-
     static readonly Dictionary<string, Regex> LikeCache = new();
-    static Regex LikeRegex(string pat, string? esc)
+    static Regex LikeRegex(string pat)
     {
-        var key = pat + "\u0001" + esc;
+        var key = pat;
         lock (LikeCache)
         {
             if (LikeCache.TryGetValue(key, out var rx)) return rx;
@@ -514,7 +424,6 @@ sealed partial class Frame
             for (int i = 0; i < pat.Length; i++)
             {
                 char ch = pat[i];
-                if (esc != null && esc.Length > 0 && ch == esc[0] && i + 1 < pat.Length) { sb.Append(Regex.Escape(pat[++i].ToString())); continue; }
                 if (ch == '%') sb.Append(".*");
                 else if (ch == '_') sb.Append('.');
                 else if (ch == '[')
@@ -545,17 +454,6 @@ sealed partial class Frame
         {
             case "@@ROWCOUNT": return new CExpr(ST.Int, _ => (int)S.RowCount);
             case "@@TRANCOUNT": return new CExpr(ST.Int, _ => S.TranCount);
-            case "@@IDENTITY": return new CExpr(ST.Dec(38, 0), _ => S.LastIdentity);
-            case "@@ERROR": return new CExpr(ST.Int, _ => S.LastError);
-            case "@@SPID": return new CExpr(ST.SmallInt, _ => (short)S.Spid);
-            case "@@FETCH_STATUS": return new CExpr(ST.Int, _ => -1);
-            case "@@NESTLEVEL": return new CExpr(ST.Int, _ => Depth);
-            case "@@DATEFIRST": return new CExpr(ST.TinyInt, _ => (byte)7);
-            case "@@VERSION": return Const(ST.NVar(300), "Microsoft SQL Server stand-in (not the real product)");
-            case "@@SERVERNAME": return Const(ST.NVar(128), "localhost");
-            case "@@LANGUAGE": return Const(ST.NVar(128), "us_english");
-            case "@@PROCID": return new CExpr(ST.Int, _ => Proc != null && Cat.ObjectIds.TryGetValue(Proc, out var id) ? id : 0);
-            case "@@MAX_PRECISION": return new CExpr(ST.TinyInt, _ => (byte)38);
         }
         throw new SqlServerError(137, $"Must declare the scalar variable \"{name}\".");
     }

@@ -1,5 +1,5 @@
 // Part of a stand-in for Microsoft SQL Server (not the real product): in-memory tables, constraints and the
-// catalog (tables, views, procedures, functions) of the T-SQL engine.
+// catalog (tables, procedures, functions) of the T-SQL engine.
 #nullable enable annotations
 using Microsoft.SqlServer.TransactSql.ScriptDom;
 
@@ -12,7 +12,6 @@ sealed class Column
     public bool Nullable = true;
     public bool Identity;
     public ScalarExpression? Default;
-    public ScalarExpression? Computed;
 }
 
 sealed class UniqueKey
@@ -20,16 +19,7 @@ sealed class UniqueKey
     public string Name = "";
     public int[] Cols = [];
     public bool IsPrimary, IsConstraint;
-    public BooleanExpression? Filter;
     public Dictionary<object?[], List<object?[]>>? Index; // lazily built hash index; dropped on delete/update/undo
-}
-
-sealed class CheckDef { public string Name = ""; public BooleanExpression Expr = null!; public string? Column; }
-
-sealed class ForeignKeyDef
-{
-    public string Name = ""; public int[] Cols = []; public string RefTable = ""; public string[] RefCols = [];
-    public DeleteUpdateAction OnDelete, OnUpdate;
 }
 
 sealed class Table
@@ -38,11 +28,9 @@ sealed class Table
     public List<Column> Cols = [];
     public List<object?[]> Rows = [];
     public List<UniqueKey> Keys = [];
-    public List<CheckDef> Checks = [];
-    public List<ForeignKeyDef> Fks = [];
     public int IdentityCol = -1;
     public decimal IdSeed = 1, IdInc = 1, IdCurrent; public bool IdUsed;
-    public bool IsTemp; // table variable or #temp: not part of transactions
+    public bool IsTemp; // table variable: not part of transactions
     public string FullName => $"{Schema}.{Name}";
     public void InvalidateIndexes() { foreach (var k in Keys) k.Index = null; }
     public int ColIndex(string name) => Cols.FindIndex(c => string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase));
@@ -63,18 +51,14 @@ sealed class FuncDef
     public StatementList? Body;
 }
 
-sealed class ViewDef { public string Schema = "dbo", Name = ""; public List<string> Columns = []; public SelectStatement Select = null!; }
-
 sealed class Catalog
 {
     static readonly StringComparer C = StringComparer.OrdinalIgnoreCase;
     public readonly Dictionary<string, Table> Tables = new(C);
     public readonly Dictionary<string, ProcDef> Procs = new(C);
     public readonly Dictionary<string, FuncDef> Funcs = new(C);
-    public readonly Dictionary<string, ViewDef> Views = new(C);
     public readonly Dictionary<string, int> ObjectIds = new(C);
     public readonly Dictionary<string, string> ObjectTypes = new(C);
-    public readonly Dictionary<string, Table> TableTypes = new(C);
     int nextId = 245575913;
 
     public static string Key(string? schema, string name) => $"{(string.IsNullOrEmpty(schema) ? "dbo" : schema)}.{name}";
@@ -85,7 +69,6 @@ sealed class Catalog
         if (!ObjectIds.ContainsKey(key)) ObjectIds[key] = nextId += 16000;
         ObjectTypes[key] = type;
     }
-    public void Unregister(string key) { ObjectIds.Remove(key); ObjectTypes.Remove(key); }
 }
 
 enum UndoKind { Insert, Delete, Update }

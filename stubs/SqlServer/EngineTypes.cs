@@ -82,41 +82,20 @@ static class ST
             {
                 case SqlDataTypeOption.BigInt: return BigInt;
                 case SqlDataTypeOption.Int: return Int;
-                case SqlDataTypeOption.SmallInt: return SmallInt;
-                case SqlDataTypeOption.TinyInt: return TinyInt;
                 case SqlDataTypeOption.Bit: return Bit;
-                case SqlDataTypeOption.Decimal: case SqlDataTypeOption.Numeric: return Dec(P(0, 18), P(1, 0));
-                case SqlDataTypeOption.Money: case SqlDataTypeOption.SmallMoney: return Money;
-                case SqlDataTypeOption.Float: return ps.Count > 0 && P(0, 53) <= 24 ? Real : Float;
-                case SqlDataTypeOption.Real: return Real;
-                case SqlDataTypeOption.DateTime: case SqlDataTypeOption.SmallDateTime: return DateTime;
+                case SqlDataTypeOption.Decimal: return Dec(P(0, 18), P(1, 0));
+                case SqlDataTypeOption.DateTime: return DateTime;
                 case SqlDataTypeOption.DateTime2: return new(SqlTypeKind.DateTime2, 0, 0, (byte)P(0, 7));
-                case SqlDataTypeOption.DateTimeOffset: return new(SqlTypeKind.DateTimeOffset, 0, 0, (byte)P(0, 7));
-                case SqlDataTypeOption.Time: return new(SqlTypeKind.Time, 0, 0, (byte)P(0, 7));
                 case SqlDataTypeOption.Date: return Date;
-                case SqlDataTypeOption.Char: return new(SqlTypeKind.Char, P(0, defLen));
                 case SqlDataTypeOption.VarChar: return new(SqlTypeKind.VarChar, P(0, defLen));
-                case SqlDataTypeOption.Text: return new(SqlTypeKind.VarChar, -1);
-                case SqlDataTypeOption.NChar: return new(SqlTypeKind.NChar, P(0, defLen));
                 case SqlDataTypeOption.NVarChar: return new(SqlTypeKind.NVarChar, P(0, defLen));
-                case SqlDataTypeOption.NText: return NVarMax;
                 case SqlDataTypeOption.Binary: return new(SqlTypeKind.Binary, P(0, defLen));
                 case SqlDataTypeOption.VarBinary: return new(SqlTypeKind.VarBinary, P(0, defLen));
-                case SqlDataTypeOption.Image: return VarBinMax;
-                case SqlDataTypeOption.Timestamp: case SqlDataTypeOption.Rowversion: return new(SqlTypeKind.Binary, 8);
                 case SqlDataTypeOption.UniqueIdentifier: return Guid;
-                case SqlDataTypeOption.Sql_Variant: return Variant;
             }
             throw new SqlServerError(2715, $"Column, parameter, or variable: cannot find data type {s.SqlDataTypeOption}.");
         }
-        if (dt is XmlDataTypeReference) return NVarMax;
-        var name = dt.Name.BaseIdentifier.Value.ToLowerInvariant();
-        return name switch
-        {
-            "sysname" => NVar(128), "bigint" => BigInt, "int" => Int, "bit" => Bit, "uniqueidentifier" => Guid,
-            "nvarchar" => NVar(castContext ? 30 : 1), "datetime2" => DateTime2, "date" => Date, "xml" => NVarMax,
-            _ => throw new SqlServerError(2715, $"Column, parameter, or variable #1: Cannot find data type {dt.Name.BaseIdentifier.Value}.")
-        };
+        throw new SqlServerError(2715, $"Column, parameter, or variable #1: Cannot find data type {dt.Name.BaseIdentifier.Value}.");
     }
 
     public static string Name(SqlType t) => t.Kind switch
@@ -333,7 +312,7 @@ static class ST
                 byte[] b = v switch
                 {
                     byte[] x => x,
-                    string s when style is 1 or 2 => ParseHex(s, style == 1),
+                    string s when style == 2 => ParseHex(s),
                     string s => (from is { } f && !IsUni(f.Kind)) ? Encoding.Latin1.GetBytes(s) : Encoding.Unicode.GetBytes(s),
                     System.Guid g => g.ToByteArray(),
                     int i => BitConverter.GetBytes(i).Reverse().ToArray(),
@@ -426,11 +405,10 @@ static class ST
         throw new SqlServerError(241, "Conversion failed when converting date and/or time from character string.");
     }
 
-    public static byte[] ParseHex(string s, bool prefix)
+    public static byte[] ParseHex(string s)
     {
         s = s.Trim();
         if (s.StartsWith("0x", StringComparison.OrdinalIgnoreCase)) s = s[2..];
-        else if (prefix) throw new SqlServerError(8114, "Error converting data type varchar to varbinary.");
         if (s.Length % 2 == 1) s = "0" + s;
         try { return System.Convert.FromHexString(s); } catch { throw new SqlServerError(8114, "Error converting data type varchar to varbinary."); }
     }
@@ -445,17 +423,13 @@ static class ST
             case string s: return s;
             case bool b: return b ? "1" : "0";
             case decimal d:
-                if (from is { Kind: SqlTypeKind.Money }) return style == 1 ? d.ToString("#,0.00", inv) : d.ToString("0.00", inv);
+                if (from is { Kind: SqlTypeKind.Money }) return d.ToString("0.00", inv);
                 return d.ToString(inv);
-            case double x:
-                if (style == 0) return FloatStr(x);
-                return x.ToString("E16", inv);
+            case double x: return FloatStr(x);
             case float f: return FloatStr(f);
             case byte or short or int or long: return System.Convert.ToString(v, inv)!;
             case System.Guid g: return g.ToString().ToUpperInvariant();
             case byte[] bytes:
-                if (style == 1) return "0x" + System.Convert.ToHexString(bytes);
-                if (style == 2) return System.Convert.ToHexString(bytes);
                 return from is { } fb && !IsUni(fb.Kind) ? Encoding.Latin1.GetString(bytes) : Encoding.Unicode.GetString(bytes.Length % 2 == 0 ? bytes : bytes[..^1]);
             case TimeSpan ts:
             {
@@ -465,44 +439,14 @@ static class ST
             case System.DateTime dt:
             {
                 var k = from?.Kind ?? SqlTypeKind.DateTime2; int sc = from?.Scale ?? 7;
-                if (k == SqlTypeKind.Date) return style switch
-                {
-                    101 => dt.ToString("MM/dd/yyyy", inv), 103 => dt.ToString("dd/MM/yyyy", inv), 104 => dt.ToString("dd.MM.yyyy", inv),
-                    112 => dt.ToString("yyyyMMdd", inv), 1 => dt.ToString("MM/dd/yy", inv), _ => dt.ToString("yyyy-MM-dd", inv)
-                };
-                if (k == SqlTypeKind.DateTime) sc = 3;
-                switch (style)
-                {
-                    case 0 or 100 when k == SqlTypeKind.DateTime: return dt.ToString("MMM dd yyyy h:mmtt", inv).Replace(" 0", "  ");
-                    case 20 or 120: return dt.ToString("yyyy-MM-dd HH:mm:ss", inv);
-                    case 23: return dt.ToString("yyyy-MM-dd", inv);
-                    case 126 or 127:
-                    {
-                        var r = dt.ToString("yyyy-MM-ddTHH:mm:ss", inv);
-                        var fr = Frac(dt.Ticks, sc);
-                        if (k == SqlTypeKind.DateTime) fr = dt.Millisecond == 0 ? "" : fr;
-                        return r + fr;
-                    }
-                    case 101: return dt.ToString("MM/dd/yyyy", inv);
-                    case 103: return dt.ToString("dd/MM/yyyy", inv);
-                    case 104: return dt.ToString("dd.MM.yyyy", inv);
-                    case 108: return dt.ToString("HH:mm:ss", inv);
-                    case 112: return dt.ToString("yyyyMMdd", inv);
-                    case 114: return dt.ToString("HH:mm:ss:fff", inv);
-                    default: return dt.ToString("yyyy-MM-dd HH:mm:ss", inv) + Frac(dt.Ticks, sc);
-                }
+                if (k == SqlTypeKind.Date) return dt.ToString("yyyy-MM-dd", inv);
+                if (k == SqlTypeKind.DateTime) return dt.ToString("MMM dd yyyy h:mmtt", inv).Replace(" 0", "  ");
+                return dt.ToString("yyyy-MM-dd HH:mm:ss", inv) + Frac(dt.Ticks, sc);
             }
             case DateTimeOffset o:
             {
                 int sc = from?.Scale ?? 7;
                 var off = (o.Offset < TimeSpan.Zero ? "-" : "+") + o.Offset.ToString(@"hh\:mm", inv);
-                if (style is 126 or 127)
-                {
-                    var body = o.DateTime.ToString("yyyy-MM-ddTHH:mm:ss", inv) + Frac(o.Ticks, sc);
-                    return body + (o.Offset == TimeSpan.Zero && style == 127 ? "Z" : off);
-                }
-                if (style is 20 or 120) return o.DateTime.ToString("yyyy-MM-dd HH:mm:ss", inv) + " " + off;
-                if (style == 23) return o.DateTime.ToString("yyyy-MM-dd", inv);
                 return o.DateTime.ToString("yyyy-MM-dd HH:mm:ss", inv) + Frac(o.Ticks, sc) + " " + off;
             }
         }

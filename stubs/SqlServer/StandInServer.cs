@@ -39,9 +39,6 @@ public sealed class StandInServer : IDisposable
         return new StandInServer(engine, port);
     }
 
-    /// <summary>Starts listening over an already prepared engine.</summary>
-    public static StandInServer Start(ISqlEngine engine, int port = 0) => new(engine, port);
-
     private async Task AcceptLoop()
     {
         while (!_stop.IsCancellationRequested)

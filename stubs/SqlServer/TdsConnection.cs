@@ -1,5 +1,5 @@
 // Stand-in for Microsoft SQL Server (not the real product): one client connection speaking TDS 7.4 —
-// PRELOGIN, TLS inside PRELOGIN packets, LOGIN7, then SQLBatch / RPC / transaction-manager / attention requests.
+// PRELOGIN, TLS inside PRELOGIN packets, LOGIN7, then SQLBatch / RPC / attention requests.
 using System.Buffers.Binary;
 using System.Net.Security;
 using System.Net.Sockets;
@@ -14,22 +14,12 @@ internal sealed class TdsConnection(Socket socket, ISqlEngine engine, X509Certif
     private const string ServerName = "QUARILIO-STANDIN";
     private const int LoginPacketSize = 4096;
 
-    private static readonly string[] ProcIdNames =
-    [
-        "", "sp_cursor", "sp_cursoropen", "sp_cursorprepare", "sp_cursorexecute", "sp_cursorprepexec", "sp_cursorunprepare",
-        "sp_cursorfetch", "sp_cursoroption", "sp_cursorclose", "sp_executesql", "sp_prepare", "sp_execute", "sp_prepexec",
-        "sp_prepexecrpc", "sp_unprepare",
-    ];
-
     private readonly Socket _socket = socket;
     private readonly NetworkStream _raw = new(socket, ownsSocket: true);
     private Stream _stream = null!;
-    private bool _loginOnlyEncryption;
     private ISqlSession? _session;
     private int _packetSize = LoginPacketSize;
     private byte _packetId = 1;
-    private long _transactionDescriptor;
-    private long _nextDescriptor;
 
     public void Run()
     {
@@ -125,20 +115,9 @@ internal sealed class TdsConnection(Socket socket, ISqlEngine engine, X509Certif
         var msg = ReadMessage();
         if (msg is null || msg.Value.Type != TdsPacket.PreLogin) return false;
 
-        byte clientEncryption = 0;
-        var p = msg.Value.Payload;
-        for (int i = 0; i + 5 <= p.Length && p[i] != 0xFF; i += 5)
-        {
-            int off = BinaryPrimitives.ReadUInt16BigEndian(p.AsSpan(i + 1));
-            int len = BinaryPrimitives.ReadUInt16BigEndian(p.AsSpan(i + 3));
-            if (p[i] == 0x01 && len >= 1 && off < p.Length) clientEncryption = p[off];
-        }
-        // ENCRYPT_ON(1)/REQ(3) from the client -> we answer ON: the whole session is encrypted.
-        // ENCRYPT_OFF(0) -> we answer OFF: only the LOGIN7 packet travels inside TLS.
-        // ENCRYPT_NOT_SUP(2) -> we answer NOT_SUP and talk in the clear.
-        bool encrypt = clientEncryption != 0x02;
-        _loginOnlyEncryption = clientEncryption == 0x00;
-        byte answer = clientEncryption switch { 0x00 => 0x00, 0x02 => 0x02, _ => 0x01 };
+        // The application always connects with Encrypt=Mandatory (SqlTransportPolicy), so the client asks for
+        // ENCRYPT_ON and we answer ON: the whole session is encrypted.
+        byte answer = 0x01;
         byte[] version = [16, 0, 0x03, 0xE8, 0, 0];
         var options = new (byte Token, byte[] Data)[]
         {
@@ -159,7 +138,6 @@ internal sealed class TdsConnection(Socket socket, ISqlEngine engine, X509Certif
         foreach (var (_, data) in options) w.Bytes(data);
         Send(TdsPacket.TabularResult, w);
 
-        if (!encrypt) return true;
         var wrapper = new TdsTlsHandshakeStream(_stream);
         var ssl = new SslStream(wrapper, leaveInnerStreamOpen: false);
         ssl.AuthenticateAsServer(new SslServerAuthenticationOptions
@@ -183,7 +161,6 @@ internal sealed class TdsConnection(Socket socket, ISqlEngine engine, X509Certif
         if (msg is null || msg.Value.Type != TdsPacket.Login7) return false;
         var p = msg.Value.Payload;
         if (p.Length < 94) return false;
-        if (_loginOnlyEncryption) _stream = _raw;   // ENCRYPT_OFF: back to clear text after LOGIN7
 
         int requestedPacketSize = BinaryPrimitives.ReadInt32LittleEndian(p.AsSpan(8));
         bool hasFeatureExt = (p[27] & 0x10) != 0;
@@ -225,15 +202,13 @@ internal sealed class TdsConnection(Socket socket, ISqlEngine engine, X509Certif
             Send(TdsPacket.TabularResult, w);
             return;
         }
-        if ((status & (TdsPacket.StatusResetConnection | TdsPacket.StatusResetConnectionSkipTran)) != 0)
+        if ((status & TdsPacket.StatusResetConnection) != 0)
         {
             try { _session?.Dispose(); } catch { }
             _session = engine.OpenSession();
-            _transactionDescriptor = 0;
             TdsTokens.WriteEnvChangeBytes(w, 18, [], []);   // RESETCONNECTION ack
         }
         var session = _session!;
-        int tranBefore = session.TransactionCount;
 
         switch (type)
         {
@@ -248,10 +223,6 @@ internal sealed class TdsConnection(Socket socket, ISqlEngine engine, X509Certif
             case TdsPacket.Rpc:
                 HandleRpc(w, session, payload);
                 break;
-            case TdsPacket.TransactionManager:
-                HandleTransactionManager(w, session, payload);
-                Send(TdsPacket.TabularResult, w);
-                return;
             default:
                 {
                     var items = new ExecutionItem[] { new ErrorItem(new SqlServerError(50000, $"TDS request type 0x{type:X2} is not supported by the stand-in.")) };
@@ -259,34 +230,7 @@ internal sealed class TdsConnection(Socket socket, ISqlEngine engine, X509Certif
                     break;
                 }
         }
-        Send(TdsPacket.TabularResult, PrependTransactionChange(w, tranBefore, session.TransactionCount));
-    }
-
-    /// <summary>When a batch/RPC opened or closed the outermost transaction, the client learns it via ENVCHANGE 8/9.</summary>
-    private TdsWriter PrependTransactionChange(TdsWriter body, int before, int after)
-    {
-        if ((before == 0) == (after == 0)) return body;
-        var w = new TdsWriter();
-        if (after > 0) BeginDescriptor(w);
-        else EndDescriptor(w, _lastHadError ? (byte)10 : (byte)9);   // an error that ended the transaction = rollback
-        w.Bytes(body.Written);
-        return w;
-    }
-
-    private void BeginDescriptor(TdsWriter w)
-    {
-        _transactionDescriptor = ++_nextDescriptor;
-        Span<byte> d = stackalloc byte[8];
-        BinaryPrimitives.WriteInt64LittleEndian(d, _transactionDescriptor);
-        TdsTokens.WriteEnvChangeBytes(w, 8, d, []);
-    }
-
-    private void EndDescriptor(TdsWriter w, byte envType)
-    {
-        Span<byte> d = stackalloc byte[8];
-        BinaryPrimitives.WriteInt64LittleEndian(d, _transactionDescriptor);
-        TdsTokens.WriteEnvChangeBytes(w, envType, [], d);
-        _transactionDescriptor = 0;
+        Send(TdsPacket.TabularResult, w);
     }
 
     private static void SkipAllHeaders(TdsReader r)
@@ -296,16 +240,11 @@ internal sealed class TdsConnection(Socket socket, ISqlEngine engine, X509Certif
         if (total >= 4 && total <= r.Remaining) r.Skip(total);
     }
 
-    private bool _lastHadError;
-
-    private IReadOnlyList<ExecutionItem> Execute(Func<IReadOnlyList<ExecutionItem>> run)
+    private static IReadOnlyList<ExecutionItem> Execute(Func<IReadOnlyList<ExecutionItem>> run)
     {
-        _lastHadError = true;
         try
         {
-            var items = run();
-            _lastHadError = items.Any(i => i is ErrorItem);
-            return items;
+            return run();
         }
         catch (SqlServerError e)
         {
@@ -331,7 +270,6 @@ internal sealed class TdsConnection(Socket socket, ISqlEngine engine, X509Certif
         bool error = false;
         foreach (var item in items)
         {
-            int before = w.Length;
             switch (item)
             {
                 case ResultSetItem rs:
@@ -346,13 +284,7 @@ internal sealed class TdsConnection(Socket socket, ISqlEngine engine, X509Certif
                     lastDoneStatus = TdsTokens.WriteDone(w, TdsTokens.Done, TdsTokens.DoneMore | TdsTokens.DoneError, 0, 0);
                     error = true;
                     continue;
-                case ReturnStatusItem st:
-                    TdsTokens.WriteReturnStatus(w, st.Status);
-                    break;
-                default:
-                    continue;   // RETURNVALUE has no meaning for a batch
             }
-            if (w.Length != before) lastDoneStatus = -1;
         }
         if (lastDoneStatus >= 0 && lastDoneStatus == w.Length - 12)
             w.PatchUShort(lastDoneStatus, w.ReadUShortAt(lastDoneStatus) & ~TdsTokens.DoneMore);
@@ -377,7 +309,7 @@ internal sealed class TdsConnection(Socket socket, ISqlEngine engine, X509Certif
                 if (nameLen == 0xFFFF)
                 {
                     int procId = r.UShort();
-                    name = procId < ProcIdNames.Length ? ProcIdNames[procId] : $"procid_{procId}";
+                    name = procId == 10 ? "sp_executesql" : $"procid_{procId}";
                 }
                 else name = r.Unicode(nameLen);
                 r.UShort();   // option flags (WithRecompile, NoMetaData, ReuseMetaData)
@@ -392,7 +324,7 @@ internal sealed class TdsConnection(Socket socket, ISqlEngine engine, X509Certif
                     if (pname.Length > 0 && pname[0] != '@') pname = "@" + pname;
                     parameters.Add(new RpcParameter(pname, TdsTypes.ToSqlType(ti), value, (flags & 0x01) != 0));
                 }
-                if (name.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase) || name.EndsWith(".sp_executesql", StringComparison.OrdinalIgnoreCase))
+                if (name == "sp_executesql")
                 {
                     if (parameters.Count > 0 && parameters[0].Name.Length == 0) parameters[0] = parameters[0] with { Name = "@stmt" };
                     if (parameters.Count > 1 && parameters[1].Name.Length == 0) parameters[1] = parameters[1] with { Name = "@params" };
@@ -445,41 +377,5 @@ internal sealed class TdsConnection(Socket socket, ISqlEngine engine, X509Certif
         }
         ushort status = (ushort)((last ? 0 : TdsTokens.DoneMore) | (error ? TdsTokens.DoneError : 0));
         TdsTokens.WriteDone(w, TdsTokens.DoneProc, status, TdsTokens.CmdExecute, 0);
-    }
-
-    // ------------------------------------------------------------------ transaction manager
-
-    private void HandleTransactionManager(TdsWriter w, ISqlSession session, byte[] payload)
-    {
-        var r = new TdsReader(payload);
-        SkipAllHeaders(r);
-        int request = r.UShort();
-        try
-        {
-            switch (request)
-            {
-                case 5:   // TM_BEGIN_XACT
-                    session.BeginTransaction();
-                    if (session.TransactionCount == 1) BeginDescriptor(w);
-                    break;
-                case 7:   // TM_COMMIT_XACT
-                    session.CommitTransaction();
-                    if (session.TransactionCount == 0) EndDescriptor(w, 9);
-                    break;
-                case 8:   // TM_ROLLBACK_XACT
-                    session.RollbackTransaction();
-                    if (session.TransactionCount == 0) EndDescriptor(w, 10);
-                    break;
-                default:
-                    throw new SqlServerError(50000, $"Transaction manager request {request} is not supported by the stand-in.");
-            }
-            TdsTokens.WriteDone(w, TdsTokens.Done, TdsTokens.DoneFinal, 0, 0);
-        }
-        catch (Exception e)
-        {
-            var err = e as SqlServerError ?? new SqlServerError(50000, e.Message);
-            TdsTokens.WriteError(w, err, ServerName);
-            TdsTokens.WriteDone(w, TdsTokens.Done, TdsTokens.DoneError, 0, 0);
-        }
     }
 }

@@ -24,11 +24,8 @@ internal sealed class TdsWriter
     public void UShort(int v) { Ensure(2); BinaryPrimitives.WriteUInt16LittleEndian(_buf.AsSpan(_len), (ushort)v); _len += 2; }
     public void UShortBE(int v) { Ensure(2); BinaryPrimitives.WriteUInt16BigEndian(_buf.AsSpan(_len), (ushort)v); _len += 2; }
     public void Int(int v) { Ensure(4); BinaryPrimitives.WriteInt32LittleEndian(_buf.AsSpan(_len), v); _len += 4; }
-    public void UInt(uint v) { Ensure(4); BinaryPrimitives.WriteUInt32LittleEndian(_buf.AsSpan(_len), v); _len += 4; }
     public void Long(long v) { Ensure(8); BinaryPrimitives.WriteInt64LittleEndian(_buf.AsSpan(_len), v); _len += 8; }
     public void ULong(ulong v) { Ensure(8); BinaryPrimitives.WriteUInt64LittleEndian(_buf.AsSpan(_len), v); _len += 8; }
-    public void Double(double v) { Ensure(8); BinaryPrimitives.WriteDoubleLittleEndian(_buf.AsSpan(_len), v); _len += 8; }
-    public void Single(float v) { Ensure(4); BinaryPrimitives.WriteSingleLittleEndian(_buf.AsSpan(_len), v); _len += 4; }
 
     /// <summary>Low <paramref name="count"/> bytes of v, little-endian.</summary>
     public void UIntN(long v, int count) { for (int i = 0; i < count; i++) Byte((byte)(v >> (8 * i))); }
@@ -71,17 +68,13 @@ internal sealed class TdsReader(byte[] data, int start = 0)
     public byte Byte() => Take(1)[0];
     public ushort UShort() => BinaryPrimitives.ReadUInt16LittleEndian(Take(2));
     public int Int() => BinaryPrimitives.ReadInt32LittleEndian(Take(4));
-    public uint UInt() => BinaryPrimitives.ReadUInt32LittleEndian(Take(4));
     public long Long() => BinaryPrimitives.ReadInt64LittleEndian(Take(8));
     public ulong ULong() => BinaryPrimitives.ReadUInt64LittleEndian(Take(8));
-    public double Double() => BinaryPrimitives.ReadDoubleLittleEndian(Take(8));
-    public float Single() => BinaryPrimitives.ReadSingleLittleEndian(Take(4));
     public byte[] Bytes(int n) => Take(n).ToArray();
     public void Skip(int n) => Take(n);
     public long UIntN(int count) { long v = 0; var s = Take(count); for (int i = 0; i < count; i++) v |= (long)s[i] << (8 * i); return v; }
     public string Unicode(int chars) => Encoding.Unicode.GetString(Take(chars * 2));
     public string BVarChar() => Unicode(Byte());
-    public string USVarChar() => Unicode(UShort());
 }
 
 internal static class TdsPacket
@@ -89,9 +82,8 @@ internal static class TdsPacket
     public const int HeaderSize = 8;
     public const byte StatusEom = 0x01;
     public const byte StatusResetConnection = 0x08;
-    public const byte StatusResetConnectionSkipTran = 0x10;
 
-    public const byte SqlBatch = 0x01, Rpc = 0x03, TabularResult = 0x04, Attention = 0x06, TransactionManager = 0x0E,
+    public const byte SqlBatch = 0x01, Rpc = 0x03, TabularResult = 0x04, Attention = 0x06,
         Login7 = 0x10, PreLogin = 0x12;
 
     /// <summary>Frames a message into packets of at most <paramref name="packetSize"/> bytes (EOM on the last).</summary>
@@ -173,12 +165,7 @@ internal sealed class TdsTlsHandshakeStream(Stream inner) : Stream
         _inner.Write(TdsPacket.Frame(TdsPacket.PreLogin, buffer, 4096, 0, ref _packetId));
     }
 
-    public override Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken ct) => Task.FromResult(Read(buffer, offset, count));
-    public override ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken ct = default) => ValueTask.FromResult(Read(buffer.Span));
-    public override Task WriteAsync(byte[] buffer, int offset, int count, CancellationToken ct) { Write(buffer, offset, count); return Task.CompletedTask; }
-    public override ValueTask WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken ct = default) { Write(buffer.Span); return ValueTask.CompletedTask; }
     public override void Flush() => _inner.Flush();
-    public override Task FlushAsync(CancellationToken ct) { Flush(); return Task.CompletedTask; }
 
     public override bool CanRead => true;
     public override bool CanSeek => false;
@@ -187,10 +174,4 @@ internal sealed class TdsTlsHandshakeStream(Stream inner) : Stream
     public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
     public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
     public override void SetLength(long value) => throw new NotSupportedException();
-
-    protected override void Dispose(bool disposing)
-    {
-        if (disposing) _inner.Dispose();
-        base.Dispose(disposing);
-    }
 }
