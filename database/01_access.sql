@@ -514,6 +514,23 @@ BEGIN
     SELECT @created;
 END
 GO
+-- Recomputes the legacy Can* flags from the permissions of one user or of a role's users (never the primary administrator).
+CREATE OR ALTER PROCEDURE dbo.QuarilioSyncLegacyFlags
+    @UserId int = NULL,
+    @RoleId int = NULL
+AS
+BEGIN
+    SET NOCOUNT ON; SET XACT_ABORT ON;
+    UPDATE dbo.InventoryUsers
+    SET CanOperateRegister = dbo.QuarilioGrantedPermission(Id, N'cash.operate'),
+        CanAuthorizeRefund = dbo.QuarilioGrantedPermission(Id, N'cash.authorizeRefund'),
+        CanManageProducts = dbo.QuarilioGrantedPermission(Id, N'inventory.products'),
+        CanReceive = dbo.QuarilioGrantedPermission(Id, N'inventory.receive'),
+        CanAdjust = dbo.QuarilioGrantedPermission(Id, N'inventory.adjust'),
+        CanOpenBottles = dbo.QuarilioGrantedPermission(Id, N'inventory.bottles')
+    WHERE (Id = @UserId OR SecurityRoleId = @RoleId) AND IsPrimaryAdministrator = 0;
+END
+GO
 CREATE OR ALTER PROCEDURE dbo.QuarilioSaveSecurityRole
     @currentToken uniqueidentifier,
     @id int = NULL,
@@ -555,15 +572,10 @@ BEGIN
         DELETE FROM dbo.SecurityRolePermissions WHERE RoleId = @id;
         INSERT INTO dbo.SecurityRolePermissions(RoleId, PermissionCode) SELECT @id, Code FROM @codes;
         IF @changed = 1
-            UPDATE dbo.InventoryUsers
-            SET CredentialRevision = CRYPT_GEN_RANDOM(32),
-                CanOperateRegister = dbo.QuarilioGrantedPermission(Id, N'cash.operate'),
-                CanAuthorizeRefund = dbo.QuarilioGrantedPermission(Id, N'cash.authorizeRefund'),
-                CanManageProducts = dbo.QuarilioGrantedPermission(Id, N'inventory.products'),
-                CanReceive = dbo.QuarilioGrantedPermission(Id, N'inventory.receive'),
-                CanAdjust = dbo.QuarilioGrantedPermission(Id, N'inventory.adjust'),
-                CanOpenBottles = dbo.QuarilioGrantedPermission(Id, N'inventory.bottles')
-            WHERE SecurityRoleId = @id AND IsPrimaryAdministrator = 0;
+        BEGIN
+            UPDATE dbo.InventoryUsers SET CredentialRevision = CRYPT_GEN_RANDOM(32) WHERE SecurityRoleId = @id AND IsPrimaryAdministrator = 0;
+            EXEC dbo.QuarilioSyncLegacyFlags @RoleId = @id;
+        END
         INSERT INTO dbo.SecurityAudit(CreatedUtc, ActorUserId, Action, TargetId, Details)
         VALUES (SYSUTCDATETIME(), @actor, N'Guardar rol', @id, ISNULL(@details, N'{}'));
         COMMIT;
@@ -643,14 +655,7 @@ BEGIN
         END
         DELETE FROM dbo.SecurityUserPermissions WHERE UserId = @id;
         INSERT INTO dbo.SecurityUserPermissions(UserId, PermissionCode, Allowed) SELECT @id, Code, Allowed FROM @overrides;
-        UPDATE dbo.InventoryUsers
-        SET CanOperateRegister = dbo.QuarilioGrantedPermission(Id, N'cash.operate'),
-            CanAuthorizeRefund = dbo.QuarilioGrantedPermission(Id, N'cash.authorizeRefund'),
-            CanManageProducts = dbo.QuarilioGrantedPermission(Id, N'inventory.products'),
-            CanReceive = dbo.QuarilioGrantedPermission(Id, N'inventory.receive'),
-            CanAdjust = dbo.QuarilioGrantedPermission(Id, N'inventory.adjust'),
-            CanOpenBottles = dbo.QuarilioGrantedPermission(Id, N'inventory.bottles')
-        WHERE Id = @id AND IsPrimaryAdministrator = 0;
+        EXEC dbo.QuarilioSyncLegacyFlags @UserId = @id;
         INSERT INTO dbo.SecurityAudit(CreatedUtc, ActorUserId, Action, TargetId, Details)
         VALUES (SYSUTCDATETIME(), @actor, N'Guardar cuenta', @id, ISNULL(@details, N'{}'));
         COMMIT;

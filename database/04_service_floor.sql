@@ -268,13 +268,11 @@ BEGIN
     END CATCH
 END
 GO
-CREATE OR ALTER PROCEDURE dbo.ServiceStaffGetMiniClose @StaffId int, @SessionToken uniqueidentifier, @TabId bigint
+-- The mini-close receipt of a tab: its header, then its confirmed lines.
+CREATE OR ALTER PROCEDURE dbo.ServiceFloorMiniClose @TabId bigint
 AS
 BEGIN
-    SET NOCOUNT ON; SET XACT_ABORT ON;
-    EXEC dbo.ServiceFloorRequireStaff @StaffId = @StaffId, @Token = @SessionToken;
-    IF NOT EXISTS (SELECT 1 FROM dbo.ServiceTabs WHERE Id = @TabId AND Status = N'ABIERTA' AND StaffId = @StaffId)
-        THROW 54971, N'Mesa no disponible.', 1;
+    SET NOCOUNT ON;
     SELECT ISNULL(t.TableLabel, N'Barra') AS [Table], ISNULL(s.DisplayName, N'Sin asignar') AS Staff, t.Version,
            t.Alias AS CustomerAlias, t.OpenedUtc, t.PaymentRequestedUtc
     FROM dbo.ServiceTabs t LEFT JOIN dbo.ServiceStaff s ON s.Id = t.StaffId
@@ -284,6 +282,16 @@ BEGIN
     FROM dbo.ServiceTabLines l
     WHERE l.TabId = @TabId AND l.IsDraft = 0 AND l.Quantity > 0
     ORDER BY l.Id;
+END
+GO
+CREATE OR ALTER PROCEDURE dbo.ServiceStaffGetMiniClose @StaffId int, @SessionToken uniqueidentifier, @TabId bigint
+AS
+BEGIN
+    SET NOCOUNT ON; SET XACT_ABORT ON;
+    EXEC dbo.ServiceFloorRequireStaff @StaffId = @StaffId, @Token = @SessionToken;
+    IF NOT EXISTS (SELECT 1 FROM dbo.ServiceTabs WHERE Id = @TabId AND Status = N'ABIERTA' AND StaffId = @StaffId)
+        THROW 54971, N'Mesa no disponible.', 1;
+    EXEC dbo.ServiceFloorMiniClose @TabId = @TabId;
 END
 GO
 CREATE OR ALTER PROCEDURE dbo.ServiceStaffTableDetail @StaffId int, @SessionToken uniqueidentifier, @TabId bigint
@@ -525,15 +533,7 @@ BEGIN
         IF @@TRANCOUNT > 0 ROLLBACK;
         THROW;
     END CATCH
-    SELECT ISNULL(t.TableLabel, N'Barra') AS [Table], ISNULL(s.DisplayName, N'Sin asignar') AS Staff, t.Version,
-           t.Alias AS CustomerAlias, t.OpenedUtc, t.PaymentRequestedUtc
-    FROM dbo.ServiceTabs t LEFT JOIN dbo.ServiceStaff s ON s.Id = t.StaffId
-    WHERE t.Id = @TabId;
-    SELECT l.Id, l.Name AS Product, CAST(l.Quantity AS int) AS Quantity, l.UnitPrice,
-           CAST(ROUND(l.Quantity * l.UnitPrice, 2) AS decimal(18,2)) AS Total, l.ProductId, CAST(ISNULL(l.ServingMl, 0) AS decimal(18,3)) AS ServingMl
-    FROM dbo.ServiceTabLines l
-    WHERE l.TabId = @TabId AND l.IsDraft = 0 AND l.Quantity > 0
-    ORDER BY l.Id;
+    EXEC dbo.ServiceFloorMiniClose @TabId = @TabId;
 END
 GO
 CREATE OR ALTER PROCEDURE dbo.ServiceTouchOrderResult @StaffId int, @SessionToken uniqueidentifier, @OperationKey uniqueidentifier

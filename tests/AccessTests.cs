@@ -13,11 +13,7 @@ public sealed class AccessTests(SqlFixture db)
 
     async Task<object?> ScalarAsync(string sql, params (string Name, object Value)[] args)
     {
-        await using var c = new SqlConnection(Cs);
-        await c.OpenAsync();
-        await using var q = new SqlCommand(sql, c);
-        foreach (var (name, value) in args) q.Parameters.AddWithValue(name, value);
-        var v = await q.ExecuteScalarAsync();
+        var v = await TestData.ScalarAsync(Cs, sql, args);
         return v is DBNull ? null : v;
     }
 

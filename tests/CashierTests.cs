@@ -19,7 +19,7 @@ public sealed class CashierTests(SqlFixture db)
     internal static async Task<Cashier> CashierAsync(string cs, bool refund = false)
     {
         var u = await TestData.UserAsync(cs, register: true, refund: refund);
-        return new(u.Id, u.UserName, u.Password, await TestData.LoginAsync(cs, u.UserName, u.Password));
+        return new(u.Id, u.UserName, u.Password, (await TestData.SignInAsync(cs, u.UserName, u.Password)).Token);
     }
 
     internal static Task<long> OpenShiftAsync(string cs, Cashier c, decimal opening = 50m) =>
@@ -28,24 +28,14 @@ public sealed class CashierTests(SqlFixture db)
     /// <summary>A table opened and filled by a waiter through the staff PIN service (job 8); its version is then 2.</summary>
     internal static async Task<WaiterTab> WaiterTabAsync(string cs, decimal price, int quantity, decimal stock = 10m)
     {
-        var (staffId, pin) = await FloorData.StaffAsync(cs);
-        var product = await FloorData.ProductAsync(cs, price, stock);
+        var (staffId, waitress, pin) = await TestData.StaffAsync(cs);
+        var product = (await TestData.ProductAsync(cs, stock, price: price)).Id;
         var staff = new ServiceStaffService(cs);
         var token = await staff.StartSessionAsync(staffId, pin, default, Unique("LAN")) ?? throw new InvalidOperationException("PIN rechazado");
         var table = Unique("Mesa");
         var tab = await staff.OpenTableAsync(staffId, token, table);
         await staff.AddLineAsync(Guid.NewGuid(), staffId, token, tab, 1, product, quantity, 0m);
-        var waitress = (string)(await ScalarAsync(cs, "SELECT DisplayName FROM dbo.ServiceStaff WHERE Id = @id", ("@id", staffId)))!;
         return new(tab, product, waitress, table, staffId, pin);
-    }
-
-    internal static async Task<object?> ScalarAsync(string cs, string sql, params (string Name, object Value)[] args)
-    {
-        await using var c = new SqlConnection(cs);
-        await c.OpenAsync();
-        await using var q = new SqlCommand(sql, c);
-        foreach (var (name, value) in args) q.Parameters.AddWithValue(name, value);
-        return await q.ExecuteScalarAsync();
     }
 
     internal static Task<long> PayAsync(string cs, Cashier c, long tab, int version, long shift, string method, decimal paid,
@@ -67,7 +57,7 @@ public sealed class CashierTests(SqlFixture db)
         Assert.Equal(shift, await shifts.OpenAsync(openKey, c.Id, c.Name, 100m, default, c.Token));   // lost reply retried
         Assert.Equal(shift, await sessions.GetOpenShiftAsync(c.Id));
 
-        var product = await FloorData.ProductAsync(Cs, 7m, 5);
+        var product = (await TestData.ProductAsync(Cs, 5, price: 7m)).Id;
         await new RegisterService(Cs).PostSaleAsync(new RegisterSaleRequest(Guid.NewGuid(), shift, c.Id, c.Name, "EFECTIVO", 20m,
             [new RegisterLine(product, 2)]));
         var refunds = new RegisterRefundService(Cs, c.Token);
@@ -204,7 +194,7 @@ public sealed class CashierTests(SqlFixture db)
         var shift = await OpenShiftAsync(Cs, c);
         var sale = await PayAsync(Cs, c, tab.Id, 2, shift, "MIXTO", 9m, cash: 3m, card: 3m, zelle: 2m, reference: "ZL-77");
         var soldAs = await FloorData.ProductNameAsync(Cs, tab.Product);
-        await ScalarAsync(Cs, "UPDATE dbo.Products SET Name = @n WHERE Id = @id", ("@n", Unique("Renombrado")), ("@id", tab.Product));
+        await TestData.ScalarAsync(Cs, "UPDATE dbo.Products SET Name = @n WHERE Id = @id", ("@n", Unique("Renombrado")), ("@id", tab.Product));
 
         var reader = new RegisterCashierReadService(Cs, c.Token);
         var receipt = await reader.ReceiptDetailsAsync(sale);
@@ -228,7 +218,7 @@ public sealed class CashierTests(SqlFixture db)
         var c = await CashierAsync(Cs);
         var shift = await OpenShiftAsync(Cs, c);
         var sale = await PayAsync(Cs, c, tab.Id, 2, shift, "EFECTIVO", 60m);
-        var barcode = (string)(await ScalarAsync(Cs, "SELECT Barcode FROM dbo.Products WHERE Id = @id", ("@id", tab.Product)))!;
+        var barcode = (string)(await TestData.ScalarAsync(Cs, "SELECT Barcode FROM dbo.Products WHERE Id = @id", ("@id", tab.Product)))!;
         var supervisor = await TestData.UserAsync(Cs, refund: true);
 
         var bottles = new BottleTrackingService(Cs, c.Token);
@@ -259,7 +249,7 @@ public sealed class CashierTests(SqlFixture db)
         var tab = await WaiterTabAsync(Cs, 20m, 2);
         var c = await CashierAsync(Cs, refund: true);
         var shift = await OpenShiftAsync(Cs, c);
-        var barcode = (string)(await ScalarAsync(Cs, "SELECT Barcode FROM dbo.Products WHERE Id = @id", ("@id", tab.Product)))!;
+        var barcode = (string)(await TestData.ScalarAsync(Cs, "SELECT Barcode FROM dbo.Products WHERE Id = @id", ("@id", tab.Product)))!;
 
         // Open tab: the bottle comes back, the balance drops and the table stays open.
         await ApplicationSession.StartAsync(c.Name, c.Password, Cs);
@@ -300,9 +290,8 @@ public sealed class CashierTests(SqlFixture db)
     {
         var c = await CashierAsync(Cs);
         var shift = await OpenShiftAsync(Cs, c);
-        var product = await FloorData.ProductAsync(Cs, 2.5m, 10);
-        var (staffId, _) = await FloorData.StaffAsync(Cs);
-        var waitress = (string)(await ScalarAsync(Cs, "SELECT DisplayName FROM dbo.ServiceStaff WHERE Id = @id", ("@id", staffId)))!;
+        var product = (await TestData.ProductAsync(Cs, 10, price: 2.5m)).Id;
+        var waitress = (await TestData.StaffAsync(Cs)).Name;
 
         var register = new RegisterTabService(Cs, c.Token);
         var tab = await register.OpenAsync(Unique("Barra"), waitress);

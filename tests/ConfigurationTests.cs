@@ -14,7 +14,7 @@ public sealed class ConfigurationTests(SqlFixture db)
     {
         var c = await CashierTests.CashierAsync(Cs);
         var shift = await CashierTests.OpenShiftAsync(Cs, c);
-        var product = await FloorData.ProductAsync(Cs, 3m, 5);
+        var product = (await TestData.ProductAsync(Cs, 5, price: 3m)).Id;
         var sale = await new RegisterService(Cs).PostSaleAsync(new RegisterSaleRequest(Guid.NewGuid(), shift, c.Id, c.Name, "EFECTIVO", 3m, [new RegisterLine(product, 1)]));
         return (sale, c);
     }
@@ -24,7 +24,7 @@ public sealed class ConfigurationTests(SqlFixture db)
     public async Task AdministratorUpdatesBusinessDataOnceAndOldReceiptsKeepTheirSnapshot()
     {
         var admin = await TestData.UserAsync(Cs, manager: true, primaryAdmin: true);
-        var token = await TestData.LoginAsync(Cs, admin.UserName, admin.Password);
+        var token = (await TestData.SignInAsync(Cs, admin.UserName, admin.Password)).Token;
         var (oldSale, cashier) = await CounterSaleAsync();
         var reader = new RegisterCashierReadService(Cs, cashier.Token);
         var oldBusiness = (await reader.ReceiptDetailsAsync(oldSale)).Business;
@@ -111,12 +111,12 @@ public sealed class ConfigurationTests(SqlFixture db)
         var calendar = new CelebrationCalendar(Cs);
         var christmas = new DateOnly(2031, 12, 25);
 
-        var today = Assert.Single(await calendar.ClaimTodayAsync(await TestData.LoginAsync(Cs, first.UserName, first.Password), christmas));
+        var today = Assert.Single(await calendar.ClaimTodayAsync((await TestData.SignInAsync(Cs, first.UserName, first.Password)).Token, christmas));
         Assert.Equal(["DO", "US"], today.Countries.Order());
         Assert.Equal("Navidad", today.Title);
-        var again = await TestData.LoginAsync(Cs, first.UserName, first.Password);
+        var again = (await TestData.SignInAsync(Cs, first.UserName, first.Password)).Token;
         Assert.Empty(await calendar.ClaimTodayAsync(again, christmas));
-        Assert.Single(await calendar.ClaimTodayAsync(await TestData.LoginAsync(Cs, second.UserName, second.Password), christmas));
+        Assert.Single(await calendar.ClaimTodayAsync((await TestData.SignInAsync(Cs, second.UserName, second.Password)).Token, christmas));
         Assert.Empty(await calendar.ClaimTodayAsync(again, new DateOnly(2031, 3, 3)));
         var denied = await Assert.ThrowsAsync<SqlException>(() => calendar.ClaimTodayAsync(Guid.NewGuid(), christmas));
         Assert.Equal(54607, SqlNumber(denied));

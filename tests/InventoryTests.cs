@@ -12,15 +12,6 @@ public sealed class InventoryTests(SqlFixture db)
 
     static async Task<int> Error(Func<Task> call) => (await Assert.ThrowsAsync<SqlException>(call)).Number;
 
-    async Task<object?> ScalarAsync(string sql, int productId)
-    {
-        await using var c = new SqlConnection(Cs);
-        await c.OpenAsync();
-        await using var q = new SqlCommand(sql, c);
-        q.Parameters.AddWithValue("@p", productId);
-        return await q.ExecuteScalarAsync();
-    }
-
     // Job 19: stock overview, open bottles, movements, lots, expiring lots and audit as InventoryView reads them.
     [Fact]
     public async Task InventoryViewReadsStockBottlesMovementsLotsExpiryAndAudit()
@@ -51,7 +42,7 @@ public sealed class InventoryTests(SqlFixture db)
         Assert.Equal((4m, 700m, 1m, 1), (audit.SealedUnits, audit.OpenMl, audit.ExpiredUnits, audit.ActiveBottles));
 
         var cashier = await TestData.UserAsync(Cs, register: true);
-        var cashierToken = await TestData.LoginAsync(Cs, cashier.UserName, cashier.Password);
+        var cashierToken = (await TestData.SignInAsync(Cs, cashier.UserName, cashier.Password)).Token;
         Assert.Equal(54607, await Error(() => new InventoryReadService(Cs, cashierToken).OverviewAsync()));
     }
 
@@ -74,7 +65,7 @@ public sealed class InventoryTests(SqlFixture db)
         Assert.Empty(receipts.ReadAll());
         await Assert.ThrowsAsync<InvalidOperationException>(() => receiptCheck.CheckAsync(receipt, product.Id, 5m, user.UserName));
         Assert.False((await receiptCheck.CheckAsync(Guid.NewGuid(), product.Id, 6m, user.UserName)).Confirmed);
-        Assert.Equal(2L, Convert.ToInt64(await ScalarAsync("SELECT COUNT_BIG(*) FROM dbo.InventoryBottleCodes WHERE ProductId = @p AND Code LIKE N'AB-000_'", product.Id)));
+        Assert.Equal(2L, Convert.ToInt64(await TestData.ScalarAsync(Cs, "SELECT COUNT_BIG(*) FROM dbo.InventoryBottleCodes WHERE ProductId = @p AND Code LIKE N'AB-000_'", ("@p", product.Id))));
 
         Assert.True(await ops.ReconcileSealedCountAsync(product.Id, 4m, user.UserName, Guid.NewGuid()));
         Assert.True(await ops.OpenBottleAsync(product.Id, user.UserName, Guid.NewGuid()));

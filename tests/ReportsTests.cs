@@ -15,7 +15,7 @@ public sealed class ReportsTests(SqlFixture db)
     public async Task PaidTabShowsUpInTheReportFiguresAndTheDiscountHistory()
     {
         var tab = await CashierTests.WaiterTabAsync(Cs, 8m, 2);
-        await CashierTests.ScalarAsync(Cs, "UPDATE dbo.ServiceStaff SET CompensationMode = N'COMISION', CommissionPercent = 10 WHERE Id = @id", ("@id", tab.StaffId));
+        await TestData.ScalarAsync(Cs, "UPDATE dbo.ServiceStaff SET CompensationMode = N'COMISION', CommissionPercent = 10 WHERE Id = @id", ("@id", tab.StaffId));
         var c = await CashierTests.CashierAsync(Cs);
         var shift = await CashierTests.OpenShiftAsync(Cs, c);
         var key = Guid.NewGuid();
@@ -25,7 +25,7 @@ public sealed class ReportsTests(SqlFixture db)
             null, null, 15m, "ZL-9", 1m, approval!.Token, c.Token);
 
         var admin = await TestData.UserAsync(Cs, primaryAdmin: true);
-        var adminToken = await TestData.LoginAsync(Cs, admin.UserName, admin.Password);
+        var adminToken = (await TestData.SignInAsync(Cs, admin.UserName, admin.Password)).Token;
         var now = DateTime.UtcNow;
         var report = await new ReportsService(Cs, adminToken).ReadAsync(admin.Id, now.AddHours(-1), now.AddHours(1));
 
@@ -75,7 +75,7 @@ public sealed class ReportsTests(SqlFixture db)
         var tab = await CashierTests.WaiterTabAsync(Cs, 12m, 2);
         var c = await CashierTests.CashierAsync(Cs);
         var shift = await CashierTests.OpenShiftAsync(Cs, c);
-        var barcode = (string)(await CashierTests.ScalarAsync(Cs, "SELECT Barcode FROM dbo.Products WHERE Id = @id", ("@id", tab.Product)))!;
+        var barcode = (string)(await TestData.ScalarAsync(Cs, "SELECT Barcode FROM dbo.Products WHERE Id = @id", ("@id", tab.Product)))!;
         await ApplicationSession.StartAsync(c.Name, c.Password, Cs);
         var bottles = new BottleTrackingService(Cs, c.Token);
         var match = (await bottles.MatchOpenAsync(tab.Id, barcode))!;

@@ -249,39 +249,15 @@ public sealed class ServiceFloorTests(SqlFixture db)
     }
 }
 
-/// <summary>Service-floor data makers (straight SQL on tables other areas own): staff with a PIN, priced products with stock,
-/// venue tables, coded bottles, stock left. Also used by the cashier and configuration tests.</summary>
+/// <summary>Service-floor data makers (straight SQL on tables other areas own): venue tables, coded bottles, stock left.
+/// Also used by the cashier tests; staff and products come from <see cref="TestData"/>.</summary>
 static class FloorData
 {
-    static async Task<object?> ScalarAsync(string cs, string sql, params (string Name, object Value)[] args)
-    {
-        await using var c = new SqlConnection(cs);
-        await c.OpenAsync();
-        await using var q = new SqlCommand(sql, c);
-        foreach (var (name, value) in args) q.Parameters.AddWithValue(name, value);
-        return await q.ExecuteScalarAsync();
-    }
-
-    public static async Task<(int Id, string Pin)> StaffAsync(string cs)
-    {
-        var (id, _, pin) = await TestData.StaffAsync(cs);
-        return (id, pin);
-    }
-
-    public static async Task<int> ProductAsync(string cs, decimal price, decimal units, decimal sizeMl = 750m)
-    {
-        var id = Convert.ToInt32(await ScalarAsync(cs,
-            "INSERT dbo.Products(Barcode, Name, Category, SizeMl, SalePrice, CostPrice) VALUES (@b, @n, N'Bebidas', @s, @p, 1); SELECT CAST(SCOPE_IDENTITY() AS int);",
-            ("@b", "B" + Guid.NewGuid().ToString("N")[..12]), ("@n", "Producto " + Guid.NewGuid().ToString("N")[..8]), ("@s", sizeMl), ("@p", price)));
-        if (units > 0) await TestData.LotAsync(cs, id, units);
-        return id;
-    }
-
     /// <summary>An individually coded bottle of the product's first lot (as registered at reception).</summary>
     public static async Task<string> BottleCodeAsync(string cs, int productId)
     {
         var code = "BOT-" + Guid.NewGuid().ToString("N")[..10].ToUpperInvariant();
-        await ScalarAsync(cs,
+        await TestData.ScalarAsync(cs,
             "INSERT dbo.InventoryBottleCodes(Code, ProductId, LotId, OperationKey) SELECT TOP (1) @c, @p, Id, NEWID() FROM dbo.InventoryLots WHERE ProductId = @p ORDER BY Id;",
             ("@c", code), ("@p", productId));
         return code;
@@ -291,15 +267,15 @@ static class FloorData
     public static async Task<string> VenueTableAsync(string cs)
     {
         var label = "Terraza " + Guid.NewGuid().ToString("N")[..8];
-        await ScalarAsync(cs,
+        await TestData.ScalarAsync(cs,
             "INSERT dbo.ServiceVenueZones(Name) VALUES (@z); INSERT dbo.ServiceVenueTables(TableLabel, ZoneId, Capacity) VALUES (@t, CAST(SCOPE_IDENTITY() AS int), 4);",
             ("@z", "Zona " + label), ("@t", label));
         return label;
     }
 
     public static async Task<decimal> AvailableAsync(string cs, int productId) =>
-        Convert.ToDecimal(await ScalarAsync(cs, "SELECT dbo.QuarilioAvailableUnits(@id)", ("@id", productId)));
+        Convert.ToDecimal(await TestData.ScalarAsync(cs, "SELECT dbo.QuarilioAvailableUnits(@id)", ("@id", productId)));
 
     public static async Task<string> ProductNameAsync(string cs, int productId) =>
-        (string)(await ScalarAsync(cs, "SELECT Name FROM dbo.Products WHERE Id = @id", ("@id", productId)))!;
+        (string)(await TestData.ScalarAsync(cs, "SELECT Name FROM dbo.Products WHERE Id = @id", ("@id", productId)))!;
 }

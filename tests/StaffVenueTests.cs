@@ -17,26 +17,17 @@ public sealed class StaffVenueTests(SqlFixture db)
     async Task<Guid> PinSessionAsync(int staffId, string pin) =>
         await new ServiceStaffService(Cs).StartSessionAsync(staffId, pin, default, Unique("LAN")) ?? throw new InvalidOperationException("PIN rechazado");
 
-    async Task ExecAsync(string sql, params (string Name, object Value)[] args)
-    {
-        await using var c = new SqlConnection(Cs);
-        await c.OpenAsync();
-        await using var q = new SqlCommand(sql, c);
-        foreach (var (name, value) in args) q.Parameters.AddWithValue(name, value);
-        await q.ExecuteNonQueryAsync();
-    }
-
     /// <summary>A waitress on 10 % commission and a counter sale of 2 × 20 attributed to her by the cashier (05_cashier snapshots the policy).</summary>
     async Task<(int StaffId, string Pin, long SaleId)> CommissionSaleAsync()
     {
         var staff = await TestData.StaffAsync(Cs);
-        await ExecAsync("UPDATE dbo.ServiceStaff SET CompensationMode = N'COMISION', CommissionPercent = 10, TipsEnabled = 1 WHERE Id = @id", ("@id", staff.Id));
+        await TestData.ScalarAsync(Cs, "UPDATE dbo.ServiceStaff SET CompensationMode = N'COMISION', CommissionPercent = 10, TipsEnabled = 1 WHERE Id = @id", ("@id", staff.Id));
         var cashier = await CashierTests.CashierAsync(Cs);
         var shift = await CashierTests.OpenShiftAsync(Cs, cashier);
         var product = await TestData.ProductAsync(Cs, 5m);
         var sale = await new RegisterService(Cs).PostSaleAsync(new RegisterSaleRequest(Guid.NewGuid(), shift, cashier.Id, cashier.Name, "EFECTIVO", 40m,
             [new RegisterLine(product.Id, 2)], null, staff.Name));
-        await ExecAsync("INSERT dbo.ServiceTipAllocations(StaffId, SaleId, Reference, Channel, Assigned, Settled) VALUES (@s, @sale, N'ZL-1', N'ZELLE', 5, 2)",
+        await TestData.ScalarAsync(Cs, "INSERT dbo.ServiceTipAllocations(StaffId, SaleId, Reference, Channel, Assigned, Settled) VALUES (@s, @sale, N'ZL-1', N'ZELLE', 5, 2)",
             ("@s", staff.Id), ("@sale", sale));
         return (staff.Id, staff.Pin, sale);
     }
@@ -46,7 +37,7 @@ public sealed class StaffVenueTests(SqlFixture db)
     public async Task DirectoryListsActiveStaffAndThePinOpensASession()
     {
         var staff = await TestData.StaffAsync(Cs);
-        await ExecAsync("UPDATE dbo.ServiceStaff SET Phone = N'809-555-0100', CompensationMode = N'COMISION', CommissionPercent = 8 WHERE Id = @id", ("@id", staff.Id));
+        await TestData.ScalarAsync(Cs, "UPDATE dbo.ServiceStaff SET Phone = N'809-555-0100', CompensationMode = N'COMISION', CommissionPercent = 8 WHERE Id = @id", ("@id", staff.Id));
         var service = new ServiceStaffService(Cs);
 
         var row = Assert.Single(await service.ListAsync(), x => x.Id == staff.Id);
@@ -86,7 +77,7 @@ public sealed class StaffVenueTests(SqlFixture db)
     public async Task ShiftSummaryNetsRefundsAndAddsTipsToTheSettlement()
     {
         var (staffId, pin, sale) = await CommissionSaleAsync();
-        await ExecAsync("""
+        await TestData.ScalarAsync(Cs, """
             INSERT dbo.RegisterRefunds(SaleId, ShiftId, CashierUserId, CashierUserName, SupervisorUserId, SupervisorUserName, CashAmount, CardAmount,
                 ZelleAmount, Amount, Reason, OperationKey, CreatedUtc)
             SELECT Id, ShiftId, CashierUserId, CashierUserName, CashierUserId, CashierUserName, 10, 0, 0, 10, N'Botella devuelta', NEWID(), SYSUTCDATETIME()

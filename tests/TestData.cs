@@ -13,28 +13,14 @@ internal static partial class TestData
         var salt = System.Security.Cryptography.RandomNumberGenerator.GetBytes(16);
         var key = System.Security.Cryptography.Rfc2898DeriveBytes.Pbkdf2(password, salt, 210000,
             System.Security.Cryptography.HashAlgorithmName.SHA256, 32);
-        await using var c = new Microsoft.Data.SqlClient.SqlConnection(cs);
-        await c.OpenAsync();
-        await using var q = new Microsoft.Data.SqlClient.SqlCommand(
+        var id = Convert.ToInt32(await ScalarAsync(cs,
             "INSERT dbo.InventoryUsers(UserName, DisplayName, PasswordHash, CredentialRevision, IsActive, CanOperateRegister, CanAuthorizeRefund, " +
-            "CanManageProducts, IsPrimaryAdministrator) VALUES (@n, @d, @h, @r, 1, @reg, @ref, @man, @adm); SELECT CAST(SCOPE_IDENTITY() AS int);", c);
-        q.Parameters.AddWithValue("@n", name);
-        q.Parameters.AddWithValue("@d", "Nombre " + name);
-        q.Parameters.AddWithValue("@h", $"PBKDF2-SHA256:210000:{Convert.ToBase64String(salt)}:{Convert.ToBase64String(key)}");
-        q.Parameters.AddWithValue("@r", System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
-        q.Parameters.AddWithValue("@reg", register);
-        q.Parameters.AddWithValue("@ref", refund);
-        q.Parameters.AddWithValue("@man", manager);
-        q.Parameters.AddWithValue("@adm", primaryAdmin);
-        return (Convert.ToInt32(await q.ExecuteScalarAsync()), name, password);
-    }
-
-    /// <summary>Signs in through the program's login (QuarilioLoginParameters + QuarilioAuthenticate) and returns the application session token.</summary>
-    public static async Task<Guid> LoginAsync(string cs, string userName, string password)
-    {
-        var token = Guid.NewGuid();
-        var login = await new GalraVia.Inventario.Services.InventoryAccess(cs).LoginWithRevisionAsync(userName, password, default, token);
-        return login is null ? throw new InvalidOperationException("Inicio de sesión rechazado.") : token;
+            "CanManageProducts, IsPrimaryAdministrator) VALUES (@n, @d, @h, @r, 1, @reg, @ref, @man, @adm); SELECT CAST(SCOPE_IDENTITY() AS int);",
+            ("@n", name), ("@d", "Nombre " + name),
+            ("@h", $"PBKDF2-SHA256:210000:{Convert.ToBase64String(salt)}:{Convert.ToBase64String(key)}"),
+            ("@r", System.Security.Cryptography.RandomNumberGenerator.GetBytes(32)),
+            ("@reg", register), ("@ref", refund), ("@man", manager), ("@adm", primaryAdmin)));
+        return (id, name, password);
     }
 
     /// <summary>A signed-in inventory account with the given legacy inventory flags (no role): identity and application token.</summary>
@@ -42,33 +28,22 @@ internal static partial class TestData
         bool products = false, bool receive = false, bool adjust = false, bool bottles = false)
     {
         var u = await UserAsync(cs, manager: products);
-        await using (var c = new Microsoft.Data.SqlClient.SqlConnection(cs))
-        {
-            await c.OpenAsync();
-            await using var q = new Microsoft.Data.SqlClient.SqlCommand(
-                "UPDATE dbo.InventoryUsers SET CanReceive = @r, CanAdjust = @a, CanOpenBottles = @b WHERE Id = @id", c);
-            q.Parameters.AddWithValue("@r", receive); q.Parameters.AddWithValue("@a", adjust);
-            q.Parameters.AddWithValue("@b", bottles); q.Parameters.AddWithValue("@id", u.Id);
-            await q.ExecuteNonQueryAsync();
-        }
-        var token = await LoginAsync(cs, u.UserName, u.Password);
+        await ScalarAsync(cs, "UPDATE dbo.InventoryUsers SET CanReceive = @r, CanAdjust = @a, CanOpenBottles = @b WHERE Id = @id",
+            ("@r", receive), ("@a", adjust), ("@b", bottles), ("@id", u.Id));
+        var token = (await SignInAsync(cs, u.UserName, u.Password)).Token;
         return (new(u.Id, u.UserName, products, receive, adjust, bottles), token, u.Password);
     }
 
-    /// <summary>An active product (unique barcode) and, when units &gt; 0, one lot of it.</summary>
+    /// <summary>An active product (unique barcode, sale price <paramref name="price"/>) and, when units &gt; 0, one lot of it.</summary>
     public static async Task<(int Id, string Barcode, string Name)> ProductAsync(string cs, decimal units = 0m, decimal sizeMl = 750m,
-        DateTime? expiry = null, bool tracksExpiry = false)
+        DateTime? expiry = null, bool tracksExpiry = false, decimal price = 20m)
     {
         var barcode = "P" + Guid.NewGuid().ToString("N")[..12].ToUpperInvariant();
         var name = "Producto " + barcode;
-        await using var c = new Microsoft.Data.SqlClient.SqlConnection(cs);
-        await c.OpenAsync();
-        await using var q = new Microsoft.Data.SqlClient.SqlCommand(
-            "INSERT dbo.Products(Barcode, Name, Category, SizeMl, SalePrice, CostPrice, TracksExpiry) VALUES (@b, @n, N'Licores', @s, 20, 8, @t); " +
-            "SELECT CAST(SCOPE_IDENTITY() AS int);", c);
-        q.Parameters.AddWithValue("@b", barcode); q.Parameters.AddWithValue("@n", name);
-        q.Parameters.AddWithValue("@s", sizeMl); q.Parameters.AddWithValue("@t", tracksExpiry);
-        var id = Convert.ToInt32(await q.ExecuteScalarAsync());
+        var id = Convert.ToInt32(await ScalarAsync(cs,
+            "INSERT dbo.Products(Barcode, Name, Category, SizeMl, SalePrice, CostPrice, TracksExpiry) VALUES (@b, @n, N'Licores', @s, @price, 8, @t); " +
+            "SELECT CAST(SCOPE_IDENTITY() AS int);",
+            ("@b", barcode), ("@n", name), ("@s", sizeMl), ("@price", price), ("@t", tracksExpiry)));
         if (units > 0) await LotAsync(cs, id, units, expiry);
         return (id, barcode, name);
     }
@@ -136,13 +111,19 @@ internal static partial class TestData
     {
         var name = "Mesera " + Guid.NewGuid().ToString("N")[..10];
         var pin = System.Security.Cryptography.RandomNumberGenerator.GetInt32(10_000_000, 100_000_000).ToString();
+        var id = Convert.ToInt32(await ScalarAsync(cs,
+            "INSERT dbo.ServiceStaff(DisplayName, IsActive, PinHash) VALUES (@n, 1, HASHBYTES('SHA2_256', N'QUARILIO-PIN:' + @p)); " +
+            "SELECT CAST(SCOPE_IDENTITY() AS int);", ("@n", name), ("@p", pin)));
+        return (id, name, pin);
+    }
+
+    /// <summary>Runs one statement batch with the given parameters and returns the first column of the first row (null when there is no row).</summary>
+    public static async Task<object?> ScalarAsync(string cs, string sql, params (string Name, object Value)[] args)
+    {
         await using var c = new Microsoft.Data.SqlClient.SqlConnection(cs);
         await c.OpenAsync();
-        await using var q = new Microsoft.Data.SqlClient.SqlCommand(
-            "INSERT dbo.ServiceStaff(DisplayName, IsActive, PinHash) VALUES (@n, 1, HASHBYTES('SHA2_256', N'QUARILIO-PIN:' + @p)); " +
-            "SELECT CAST(SCOPE_IDENTITY() AS int);", c);
-        q.Parameters.AddWithValue("@n", name);
-        q.Parameters.AddWithValue("@p", pin);
-        return (Convert.ToInt32(await q.ExecuteScalarAsync()), name, pin);
+        await using var q = new Microsoft.Data.SqlClient.SqlCommand(sql, c);
+        foreach (var (name, value) in args) q.Parameters.AddWithValue(name, value);
+        return await q.ExecuteScalarAsync();
     }
 }
