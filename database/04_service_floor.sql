@@ -234,7 +234,7 @@ BEGIN
             THROW 54979, N'La cuenta está pendiente de cobro. No puedes agregar artículos.', 1;
         IF @Version <> @ExpectedVersion
             THROW 54972, N'La mesa cambió. Actualiza e inténtalo de nuevo.', 1;
-        SELECT @Name = Name, @Price = SalePrice, @Cost = CostPrice, @Size = SizeMl, @Active = IsActive FROM dbo.Products WHERE Id = @ProductId;
+        SELECT @Name = Name, @Price = SalePrice, @Cost = CostPrice, @Size = SizeMl, @Active = IsActive FROM dbo.Products WITH (UPDLOCK, HOLDLOCK) WHERE Id = @ProductId;
         IF @Name IS NULL OR @Active = 0
             THROW 54973, N'Producto no disponible.', 1;
         IF @ServingMl > 0 AND (@Size <= 0 OR @ServingMl > @Size)
@@ -446,7 +446,7 @@ BEGIN
         BEGIN TRAN;
         EXEC dbo.ServiceFloorRequireStaff @StaffId = @StaffId, @Token = @SessionToken;
         INSERT @Tabs(TabId)
-        SELECT DISTINCT l.TabId FROM dbo.ServiceTabLines l JOIN dbo.ServiceTabs t ON t.Id = l.TabId
+        SELECT DISTINCT l.TabId FROM dbo.ServiceTabLines l JOIN dbo.ServiceTabs t WITH (UPDLOCK, HOLDLOCK) ON t.Id = l.TabId
         WHERE l.IsDraft = 1 AND l.StaffId = @StaffId AND t.Status = N'ABIERTA';
         WHILE 1 = 1
         BEGIN

@@ -467,6 +467,8 @@ BEGIN
             THROW 51303, N'La cuenta cambió. Actualiza Caja.', 1;
         IF EXISTS(SELECT 1 FROM dbo.ServiceTabLines WITH (UPDLOCK, HOLDLOCK) WHERE TabId = @TabId AND Quantity > 0)
             THROW 51303, N'La cuenta tiene consumo; no se puede liberar.', 1;
+        UPDATE dbo.InventoryBottleCodes SET Status = N'EN_STOCK', UpdatedUtc = SYSUTCDATETIME()
+        WHERE Status = N'EN_MESA' AND Code IN (SELECT Code FROM dbo.ServiceTabBottles WHERE TabId = @TabId AND DetachedUtc IS NULL);
         UPDATE dbo.ServiceTabBottles SET DetachedUtc = SYSUTCDATETIME() WHERE TabId = @TabId AND DetachedUtc IS NULL;
         UPDATE dbo.ServiceTabs SET Status = N'LIBERADA', ClosedUtc = SYSUTCDATETIME(), Version = Version + 1, ShiftId = @ShiftId
         WHERE Id = @TabId;
@@ -620,7 +622,7 @@ BEGIN
     BEGIN CATCH
         IF @@TRANCOUNT > 0 ROLLBACK;
         DECLARE @error int = ERROR_NUMBER();
-        IF @error IN (51007, 51008, 51009, 51011, 51300, 51301, 51302, 51303, 51305, 54961)
+        IF @error IN (51007, 51008, 51009, 51011, 51300, 51301, 51302, 51303, 51305, 54960, 54961)
            AND @OperationKey IS NOT NULL AND @CashierUserId IS NOT NULL
            AND NOT EXISTS(SELECT 1 FROM dbo.RegisterSales WHERE OperationKey = @OperationKey)
            AND NOT EXISTS(SELECT 1 FROM dbo.RegisterRejectedOperations WHERE OperationKey = @OperationKey)

@@ -163,6 +163,22 @@ public sealed class CashierTests(SqlFixture db)
         Assert.True(sale > 0);
     }
 
+    // A payment refused for lack of stock is a confirmed rejection; after a lost reply its key reconciles as cancelled.
+    [Fact]
+    public async Task AStockRejectedPaymentReconcilesAsCancelled()
+    {
+        var tab = await WaiterTabAsync(Cs, 5m, 2, stock: 2m);
+        await TestData.ScalarAsync(Cs, "UPDATE dbo.ServiceTabLines SET StockConsumed = 0 WHERE TabId = @t", ("@t", tab.Id));
+        var c = await CashierAsync(Cs);
+        var shift = await OpenShiftAsync(Cs, c);
+        var key = Guid.NewGuid();
+        var ex = await Assert.ThrowsAsync<SqlException>(() => PayAsync(Cs, c, tab.Id, 2, shift, "EFECTIVO", 10m, key: key));
+        Assert.True(RegisterPaymentFailure.IsConfirmedRejection(ex));
+        Assert.Equal(54956, SqlNumber(ex));
+        var result = await new RegisterPaymentReconciliationService(Cs, c.Token).CheckAsync(key, tab.Id, c.Id);
+        Assert.Equal(((long?)null, "ABIERTA", true), (result.SaleId, result.TabStatus, result.Cancelled));
+    }
+
     // Job 16: release of an empty table (desktop only; the procedure takes the desktop session).
     [Fact]
     public async Task CashierReleasesAnEmptyTableButNotOneWithConsumption()

@@ -15,14 +15,16 @@ public sealed class PasswordRecoveryService(string connectionString)
     public async Task<string[]?> GenerateAsync(string user, string password, Guid? session = null)
     {
         var proof = Guid.NewGuid();
-        if (await new InventoryAccess(connectionString).LoginWithRevisionAsync(user, password, default, proof) is null) return null;
+        var access = new InventoryAccess(connectionString);
+        if (await access.LoginWithRevisionAsync(user, password, default, proof) is null) return null;
         string[] codes = [.. Enumerable.Range(0, 8).Select(_ => RandomNumberGenerator.GetString(Alphabet, 4) + "-" + RandomNumberGenerator.GetString(Alphabet, 4))];
         await using var c = new SqlConnection(connectionString); await c.OpenAsync();
         await using var q = new SqlCommand("dbo.QuarilioGenerateRecoveryCodes", c) { CommandType = CommandType.StoredProcedure };
         q.Parameters.Add("@SessionToken", SqlDbType.UniqueIdentifier).Value = proof;
         q.Parameters.Add("@CurrentSession", SqlDbType.UniqueIdentifier).Value = session is null ? DBNull.Value : session.Value;
         q.Parameters.Add("@Codes", SqlDbType.NVarChar, -1).Value = JsonSerializer.Serialize(codes.Select(code => Convert.ToHexString(Hash(code))));
-        return await q.ExecuteScalarAsync() is true ? codes : null;
+        try { return await q.ExecuteScalarAsync() is true ? codes : null; }
+        catch { await access.RevokeSqlSessionAsync(proof, default); throw; }
     }
 
     /// <summary>Sin contraseña nueva solo verifica el código; con ella lo consume y cambia la contraseña.</summary>
