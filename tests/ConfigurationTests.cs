@@ -1,5 +1,7 @@
 using GalraVia.Inventario.Services;
 using Microsoft.Data.SqlClient;
+using System.Text.Json;
+using System.Text.RegularExpressions;
 
 namespace Quarilio.Tests;
 
@@ -120,5 +122,17 @@ public sealed class ConfigurationTests(SqlFixture db)
         Assert.Empty(await calendar.ClaimTodayAsync(again, new DateOnly(2031, 3, 3)));
         var denied = await Assert.ThrowsAsync<SqlException>(() => calendar.ClaimTodayAsync(Guid.NewGuid(), christmas));
         Assert.Equal(54607, SqlNumber(denied));
+    }
+
+    // Job 29: in English mode every refusal of the database reaches the user through Translations.en.json.
+    [Fact]
+    public void EveryDatabaseRefusalHasItsEnglishText()
+    {
+        var table = Path.Combine(SqlFixture.SchemaFolder, "../002_GalraViaInventario/src/GalraVia.Inventario/UI/Translations.en.json");
+        var english = JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(table))!;
+        var refusals = Directory.GetFiles(SqlFixture.SchemaFolder, "*.sql")
+            .SelectMany(file => Regex.Matches(File.ReadAllText(file), @"THROW\s+\d+\s*,\s*N'((?:[^']|'')*)'").Select(m => m.Groups[1].Value.Replace("''", "'")));
+        var untranslated = refusals.Distinct().Where(message => !english.ContainsKey(message)).ToList();
+        Assert.Empty(untranslated);
     }
 }

@@ -11,7 +11,7 @@ public sealed class SqlFixture : IDisposable
     /// <summary>A new, empty database of its own (for tests that need a first run).</summary>
     public static StandInServer StartFresh() => StandInServer.Start(SchemaFolder);
 
-    static string SchemaFolder
+    internal static string SchemaFolder
     {
         get
         {
