@@ -102,6 +102,25 @@ public sealed class ConfigurationTests(SqlFixture db)
         Assert.Equal(new byte[] { 4, 5 }, await SqlReleaseManifestStore.ReadDurableAsync(cs));
         Assert.False(await SqlReleaseManifestStore.RememberDurableAsync(cs, new byte[8193], new Version(9, 0, 0)));   // above the feed limit
         Assert.Equal(new byte[] { 4, 5 }, await SqlReleaseManifestStore.ReadDurableAsync(cs));
+
+        // A feed that stalls past its ten seconds, before or after its headers, is temporarily unavailable, not a failed check.
+        using var key = System.Security.Cryptography.RSA.Create();
+        foreach (var headers in new[] { false, true })
+        {
+            var check = await new ReleaseUpdates(new HttpClient(new StalledFeed(headers)), key,
+                Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "latest.json")).CheckAsync(new Version(1, 0, 0));
+            Assert.Equal((null, false), (check.RequiredUpdate, check.Verified));
+        }
+    }
+
+    sealed class StalledFeed(bool headers) : HttpMessageHandler
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            if (headers) return new() { Content = new StreamContent(new System.IO.Pipelines.Pipe().Reader.AsStream()) };
+            await Task.Delay(Timeout.Infinite, ct);
+            return new();
+        }
     }
 
     // Job 34: the day's celebrations are shown once per user.

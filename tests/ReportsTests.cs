@@ -76,14 +76,14 @@ public sealed class ReportsTests(SqlFixture db)
         var c = await CashierTests.CashierAsync(Cs);
         var shift = await CashierTests.OpenShiftAsync(Cs, c);
         var barcode = (string)(await TestData.ScalarAsync(Cs, "SELECT Barcode FROM dbo.Products WHERE Id = @id", ("@id", tab.Product)))!;
-        await ApplicationSession.StartAsync(c.Name, c.Password, Cs);
+        var admin = await TestData.UserAsync(Cs, primaryAdmin: true);
+        await ApplicationSession.StartAsync(admin.UserName, admin.Password, Cs);   // the service's own session signs, not this one
         var bottles = new BottleTrackingService(Cs, c.Token);
         var match = (await bottles.MatchOpenAsync(tab.Id, barcode))!;
         await bottles.ReturnOpenAsync(Guid.NewGuid(), await new RegisterTabService(Cs, c.Token).GetAsync(tab.Id), match, "Sellada", "No la quiso", shift);
 
-        var admin = await TestData.UserAsync(Cs, primaryAdmin: true);
-        await ApplicationSession.StartAsync(admin.UserName, admin.Password, Cs);
         var now = DateTime.UtcNow;
+        Assert.Equal(54607, SqlNumber(await Assert.ThrowsAsync<SqlException>(() => bottles.HistoryAsync(now.AddHours(-1), now.AddHours(1)))));
         var row = Assert.Single(await new BottleTrackingService(Cs).HistoryAsync(now.AddHours(-1), now.AddHours(1)), h => h.Staff == tab.Waitress);
         Assert.Equal((barcode.ToUpperInvariant(), 12m, "Sellada · No la quiso", "Nombre " + c.Name), (row.Barcode, row.Amount, row.Reason, row.Cashier));
         Assert.Contains(tab.Table, row.Account);

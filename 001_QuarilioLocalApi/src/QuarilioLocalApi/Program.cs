@@ -340,7 +340,10 @@ internal class Program
                 request.UserName, request.Password, ct, sqlToken);
             var cashier = login is null ? null : login.Identity;
             if (cashier is null || !await CashierCanOperateAsync(cashier, ct))
+            {
+                if (cashier is not null) await access.RevokeSqlSessionAsync(sqlToken, ct);
                 throw new UnauthorizedAccessException();
+            }
             var expires = DateTimeOffset.UtcNow.AddHours(4);
             var jwt = await IssueAsync(context, new ApiSession
             {
@@ -362,9 +365,13 @@ internal class Program
             var login = await access.LoginWithRevisionAsync(
                 request.UserName, request.Password, ct, sqlToken);
             if (login is null || !login.Identity.CanManageProducts)
+            {
+                if (login is not null) await access.RevokeSqlSessionAsync(sqlToken, ct);
                 throw new UnauthorizedAccessException();
+            }
             var admin = login.Identity;
-            await access.RequireAsync(admin, "products", ct);
+            try { await access.RequireAsync(admin, "products", ct); }
+            catch { await access.RevokeSqlSessionAsync(sqlToken, ct); throw; }
             var expires = DateTimeOffset.UtcNow.AddMinutes(30);
             var jwt = await IssueAsync(context, new ApiSession
             {
@@ -388,7 +395,8 @@ internal class Program
                 request.UserName, request.Password, ct, sqlToken);
             var identity = login?.Identity ??
                 throw new UnauthorizedAccessException();
-            await access.RequireInventoryViewAsync(identity, ct);
+            try { await access.RequireInventoryViewAsync(identity, ct); }
+            catch { await access.RevokeSqlSessionAsync(sqlToken, ct); throw; }
             var expires = DateTimeOffset.UtcNow.AddHours(1);
             var jwt = await IssueAsync(context, new ApiSession
             {

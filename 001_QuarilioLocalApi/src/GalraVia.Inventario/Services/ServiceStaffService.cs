@@ -184,7 +184,7 @@ public sealed class ServiceStaffService
         if (mime != "image/png" && mime != "image/jpeg") throw new ArgumentException("Formato no permitido.");
         await using var c = new SqlConnection(_connectionString); await c.OpenAsync(ct);
         await using var q = new SqlCommand("dbo.ServiceStaffSetPhoto", c) { CommandType = CommandType.StoredProcedure };
-        q.Parameters.Add("@SessionToken", SqlDbType.UniqueIdentifier).Value = ApplicationSession.Token;
+        q.Parameters.Add("@SessionToken", SqlDbType.UniqueIdentifier).Value = _sessionToken ?? ApplicationSession.Token;
         q.Parameters.Add("@StaffId", SqlDbType.Int).Value = staffId;
         q.Parameters.Add("@Photo", SqlDbType.VarBinary, -1).Value = bytes;
         q.Parameters.Add("@Mime", SqlDbType.NVarChar, 20).Value = mime;

@@ -84,6 +84,10 @@ internal sealed partial class ReleaseUpdates
         {
             return new(null, true);
         }
+        catch (OperationCanceledException) when (cancellation.IsCancellationRequested)
+        {
+            return new(null, true);
+        }
         using var responseLease = response;
         if (response.IsSuccessStatusCode && response.Content.Headers.ContentLength > FeedLimit)
             return new(null);
@@ -97,7 +101,9 @@ internal sealed partial class ReleaseUpdates
         response.EnsureSuccessStatusCode();
         await using var stream = await response.Content.ReadAsStreamAsync(cancellation.Token);
         var envelope = new byte[FeedLimit + 1];
-        var length = await stream.ReadAtLeastAsync(envelope, envelope.Length, false, cancellation.Token);
+        int length;
+        try { length = await stream.ReadAtLeastAsync(envelope, envelope.Length, false, cancellation.Token); }
+        catch (OperationCanceledException) when (cancellation.IsCancellationRequested) { return new(null, true); }
         return length == envelope.Length ? new(null) : new(new(ReadSignedManifest(envelope.AsMemory(0, length)),
             envelope.AsSpan(0, length).ToArray()));
     }

@@ -30,7 +30,7 @@ public sealed class BottleTrackingService
         await db.OpenAsync();
         using var q = new SqlCommand("dbo.QuarilioBarcodeReturnHistory", db)
         { CommandType = CommandType.StoredProcedure };
-        q.Parameters.Add("@SessionToken", SqlDbType.UniqueIdentifier).Value = ApplicationSession.Token;
+        q.Parameters.Add("@SessionToken", SqlDbType.UniqueIdentifier).Value = sessionToken ?? ApplicationSession.Token;
         q.Parameters.Add("@FromUtc", SqlDbType.DateTime2).Value = fromUtc;
         q.Parameters.Add("@ToUtc", SqlDbType.DateTime2).Value = toUtc;
         using var r = await q.ExecuteReaderAsync();
@@ -113,7 +113,7 @@ public sealed class BottleTrackingService
         q.Parameters.Add("@Condition", SqlDbType.NVarChar, 12).Value = condition;
         q.Parameters.Add("@Reason", SqlDbType.NVarChar, 400).Value = reason;
         q.Parameters.Add("@ShiftId", SqlDbType.BigInt).Value = shift;
-        q.Parameters.Add("@SessionToken", SqlDbType.UniqueIdentifier).Value = ApplicationSession.Token;
+        q.Parameters.Add("@SessionToken", SqlDbType.UniqueIdentifier).Value = sessionToken ?? ApplicationSession.Token;
         await q.ExecuteNonQueryAsync();
     }
 }
