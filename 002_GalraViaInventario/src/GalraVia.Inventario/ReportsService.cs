@@ -16,7 +16,7 @@ public sealed class ReportsService(string connectionString,Guid? sessionToken=nu
         await using var c=new SqlConnection(connectionString);
         await c.OpenAsync(ct);
         await using var q=new SqlCommand("dbo.QuarilioDiscountHistory",c){CommandType=CommandType.StoredProcedure};
-        q.Parameters.Add("@SessionToken",SqlDbType.UniqueIdentifier).Value=ApplicationSession.Token;
+        q.Parameters.Add("@SessionToken",SqlDbType.UniqueIdentifier).Value=sessionToken??ApplicationSession.Token;
         q.Parameters.Add("@FromUtc",SqlDbType.DateTime2).Value=fromUtc;
         q.Parameters.Add("@ToUtc",SqlDbType.DateTime2).Value=toUtc;
         await using var r=await q.ExecuteReaderAsync(ct);

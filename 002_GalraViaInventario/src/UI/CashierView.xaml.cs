@@ -332,7 +332,7 @@ public partial class CashierView : UserControl
         }
         catch (Exception exception)
         {
-            if (!boardRefreshFailed) UiMessages.Friendly(exception);
+            if (!boardRefreshFailed) ShowFailure(UiMessages.Friendly(exception));
             boardRefreshFailed = true;
         }
         finally

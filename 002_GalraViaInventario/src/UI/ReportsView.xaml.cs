@@ -20,6 +20,7 @@ public partial class ReportsView : UserControl
     private ReportBundle? current;
     private string? logoPath;
     private bool loading;
+    private bool reloadRequested;
     private int historyRevision;
     private int discountRevision;
 
@@ -147,7 +148,7 @@ public partial class ReportsView : UserControl
 
     private async Task RefreshReportsAsync()
     {
-        if (loading) return;
+        if (loading) { reloadRequested = true; return; }
         if (StartDate.SelectedDate is not { } fromDate ||
             EndDate.SelectedDate is not { } toDate || toDate.Date < fromDate.Date ||
             toDate.Date.AddDays(1) - fromDate.Date > TimeSpan.FromDays(366))
@@ -203,6 +204,11 @@ public partial class ReportsView : UserControl
         finally
         {
             loading = false;
+        }
+        if (reloadRequested)
+        {
+            reloadRequested = false;
+            await RefreshReportsAsync();
         }
     }
 

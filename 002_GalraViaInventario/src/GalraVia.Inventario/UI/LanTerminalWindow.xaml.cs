@@ -106,9 +106,11 @@ public partial class LanTerminalWindow : Window
             return;
         }
         var area = windows.First(x => !x.Primary).WorkingArea;
+        var dpi = System.Windows.Media.VisualTreeHelper.GetDpi(this);
         lanCustomerDisplay = new CustomerDisplayWindow
         {
-            Left = area.Left, Top = area.Top, Width = area.Width, Height = area.Height,
+            Left = area.Left / dpi.DpiScaleX, Top = area.Top / dpi.DpiScaleY,
+            Width = area.Width / dpi.DpiScaleX, Height = area.Height / dpi.DpiScaleY,
             WindowState = WindowState.Normal
         };
         lanCustomerDisplay.Closed += (_, _) => lanCustomerDisplay = null;
@@ -238,14 +240,15 @@ public partial class LanTerminalWindow : Window
         if (uncertainStaffOpen || uncertainStaffOrder) throw new InvalidOperationException("Verifica primero la operación incierta y actualiza mesas.");
         var name = NewTableName.Text.Trim();
         if (name.Length == 0 || name.Length > 80) throw new ArgumentException("Nombre de mesa inválido.");
+        LanCreatedTable? result = null;
         try
         {
-            var result = await api.OpenTableAsync(name);
+            result = await api.OpenTableAsync(name);
             NewTableName.Clear();
             await RefreshStaffAsync();
             StaffStatus.Text = QuarilioLanguage.Text("Mesa abierta #") + result.TabId;
         }
-        catch (Exception)
+        catch (Exception) when (result is null)
         {
             uncertainStaffOpen = true;
             StaffStatus.Text = QuarilioLanguage.Text("Resultado de apertura incierto. ACTUALIZA Y VERIFICA LA MESA; no repitas automáticamente.");
@@ -265,13 +268,15 @@ public partial class LanTerminalWindow : Window
             serving < 0 || serving > 1000000 || decimal.Round(serving, 3) != serving)
             throw new ArgumentException("Cantidad o porción inválida.");
         var key = Guid.NewGuid();
+        var added = false;
         try
         {
             await api.AddLineAsync(tab.Id, key, tab.Version, product.Id, quantity, serving);
+            added = true;
             await RefreshStaffAsync();
             StaffStatus.Text = QuarilioLanguage.Format("Producto agregado a mesa {0}.", tab.Table);
         }
-        catch
+        catch when (!added)
         {
             uncertainStaffOrder = true;
             StaffStatus.Text = QuarilioLanguage.Text("Resultado del pedido incierto (clave ") + key + "). Consulta la mesa; NO dupliques el pedido.";
@@ -619,7 +624,7 @@ public partial class LanTerminalWindow : Window
             throw;
         }
         try { await RefreshReservationsAsync(); }
-        catch { BookingStatus.Text = QuarilioLanguage.Text("Reserva confirmada; no se pudo actualizar la lista."); }
+        catch { BookingStatus.Text = QuarilioLanguage.Text("Reserva confirmada; no se pudo actualizar la lista."); return; }
         BookingStatus.Text = QuarilioLanguage.Format("Reserva #{0} confirmada; sin cobro automático.", created.ReservationId);
     });
 
