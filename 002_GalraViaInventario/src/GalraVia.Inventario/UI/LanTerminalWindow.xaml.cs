@@ -99,13 +99,13 @@ public partial class LanTerminalWindow : Window
             lanCustomerDisplay.Activate();
             return;
         }
-        var windows = System.Windows.Forms.Screen.AllScreens;
-        if (windows.Length < 2)
+        var screens = System.Windows.Forms.Screen.AllScreens;
+        if (screens.Length < 2)
         {
             CashierStatus.Text = QuarilioLanguage.Text("Conecta un segundo monitor y extiende el escritorio en Windows.");
             return;
         }
-        var area = windows.First(x => !x.Primary).WorkingArea;
+        var area = screens.First(x => !x.Primary).WorkingArea;
         var dpi = System.Windows.Media.VisualTreeHelper.GetDpi(this);
         lanCustomerDisplay = new CustomerDisplayWindow
         {
