@@ -506,13 +506,13 @@ public partial class LanTerminalWindow : Window
             latest.Lines.Sum(x => x.LineTotal) != tab.Total)
             throw new InvalidOperationException("La mesa cambió desde la consulta anterior. Actualízala antes de cobrar.");
         var remaining = tab.Total - payment;
-        string? authorizedReason = null;
+        string? discountPassword = null;
         if (remaining > 0)
         {
-            authorizedReason = DiscountAuthorizationDialog.Show(this,
+            discountPassword = DiscountAuthorizationDialog.Show(this,
                 new CashierTable(tab.Id, tab.TableLabel, tab.WaitressLabel, tab.Version, tab.Total, null),
                 payment, remaining, method, secret => Task.FromResult(secret));
-            if (authorizedReason is null) return;
+            if (discountPassword is null) return;
         }
         else if (MessageBox.Show(QuarilioLanguage.Format("¿Confirmar cobro de {0:C} de la mesa {1}?", payment, tab.TableLabel),
                      QuarilioLanguage.Text("QUARILIO · Cobro seguro"), MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
@@ -524,7 +524,7 @@ public partial class LanTerminalWindow : Window
             var sale = await api.PayAsync(tab.Id, key, tab.Version, shiftId.Value, method, receivedCash,
                 method == "MIXTO" ? paymentCash : null,
                 method == "MIXTO" ? paymentCard : null,
-                zelleAmount: paymentZelle, zelleReference: paymentReference, discountAmount: remaining, discountPassword: authorizedReason);
+                zelleAmount: paymentZelle, zelleReference: paymentReference, discountAmount: remaining, discountPassword: discountPassword);
             journal.MarkResolved(key);
             lastSale = sale.SaleId;
             RefundSaleId.Text = sale.SaleId.ToString(System.Globalization.CultureInfo.InvariantCulture);
