@@ -379,7 +379,7 @@ public partial class LanTerminalWindow : Window
         RequireNoPendingShiftClose();
         if (shiftId is not null) throw new InvalidOperationException("Ya tienes un turno abierto.");
         var opening = Money(OpeningCash.Text, "fondo inicial");
-        var key = openingShiftKey ??= Guid.NewGuid();
+        openingShiftKey ??= Guid.NewGuid();
         try
         {
             var shift = await api.OpenShiftAsync(openingShiftKey.Value, opening);
