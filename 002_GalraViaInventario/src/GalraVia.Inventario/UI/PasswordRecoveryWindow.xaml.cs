@@ -12,10 +12,10 @@ public partial class PasswordRecoveryWindow : Window
     private readonly string? user;
     private bool busy;
     private bool showingCodes;
-    internal PasswordRecoveryWindow(Window owner, string connection, string? user = null)
+    internal PasswordRecoveryWindow(Window owner, string connectionString, string? user = null)
     {
         InitializeComponent(); Owner = owner;
-        service = new PasswordRecoveryService(connection); this.user = user;
+        service = new PasswordRecoveryService(connectionString); this.user = user;
         DialogPlacement.Wire(this);
         Closing += (_, e) => e.Cancel = busy;
         Heading.Text = user == null ? QuarilioLanguage.Text("Recuperar contraseña") : QuarilioLanguage.Text("Códigos de recuperación");
