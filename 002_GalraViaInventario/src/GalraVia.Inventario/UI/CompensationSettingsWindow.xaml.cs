@@ -179,15 +179,15 @@ public partial class CompensationSettingsWindow : Window
                 report.PeriodTips.Allocated,
                 report.PeriodTips.Receipts,
                 report.HistoricalTips.Allocated);
-            var revenue = report.Sales.Sum(x => x.EstimatedCommission);
+            var commission = report.Sales.Sum(x => x.EstimatedCommission);
             var externalTips = report.PeriodTips.Allocated;
             SettlementLabel.Text = QuarilioLanguage.Format(
                 "Período UTC: {0:yyyy-MM-dd} a {1:yyyy-MM-dd}\nComisión estimada: {2:C}\nPropinas externas documentadas: {3:C}\nTotal informativo: {4:C}",
                 from,
                 to,
-                revenue,
+                commission,
                 externalTips,
-                revenue + externalTips);
+                commission + externalTips);
             PolicyHistoryGrid.ItemsSource = report.History;
             if (adminMode && report.UnverifiedAttributions > 0)
             {
