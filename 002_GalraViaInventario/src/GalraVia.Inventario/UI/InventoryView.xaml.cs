@@ -79,13 +79,13 @@ public partial class InventoryView : UserControl
     }
     private void UpdateActions()
     {
-        var product = !busy && selectedProduct != null;
+        var canActOnProduct = !busy && selectedProduct != null;
         NewProductButton.IsEnabled = !busy && session.CanManageProducts;
-        EditProductButton.IsEnabled = product && session.CanManageProducts;
-        ReceiveButton.IsEnabled = product && session.CanReceive;
-        AdjustButton.IsEnabled = product && session.CanAdjust;
-        OpenBottleButton.IsEnabled = ShotButton.IsEnabled = product && session.CanOpenBottles;
-        LotsButton.IsEnabled = product;
+        EditProductButton.IsEnabled = canActOnProduct && session.CanManageProducts;
+        ReceiveButton.IsEnabled = canActOnProduct && session.CanReceive;
+        AdjustButton.IsEnabled = canActOnProduct && session.CanAdjust;
+        OpenBottleButton.IsEnabled = ShotButton.IsEnabled = canActOnProduct && session.CanOpenBottles;
+        LotsButton.IsEnabled = canActOnProduct;
         SelectedProductLabel.Text = selectedProduct == null ? "Selecciona un producto para habilitar sus acciones." : "Seleccionado: " + selectedProduct.Name + " · Código: " + selectedProduct.Barcode;
     }
     private async Task<bool> ShowAsync(string view)
