@@ -40,7 +40,7 @@ public sealed class ExpiryManagementWindow:Window
   reason=new(){Name="Reason",MinHeight=48,MaxLength=400};form.Children.Add(reason);
   form.Children.Add(new TextBlock{Text=QuarilioLanguage.Text("Reemplazar retira las vencidas y registra igual cantidad de mercancía nueva. Corregir fecha no cambia las unidades y se usa solo si se ingresó mal."),TextWrapping=TextWrapping.Wrap,Foreground=System.Windows.Media.Brushes.LightBlue,Margin=new(3,10,0,10)});
   WrapPanel panel=new(){HorizontalAlignment=System.Windows.HorizontalAlignment.Center};Grid.SetRow(panel,3);g.Children.Add(panel);
-  foreach(var item in new[]{(QuarilioLanguage.Text("Retirar unidades"),"WITHDRAW"),(QuarilioLanguage.Text("Reemplazar vencidas"),"REPLACE"),(QuarilioLanguage.Text("Corregir fecha"),"DATE")}){Button x=new(){Content=item.Item1,Tag=item.Item2,MinHeight=50};x.Click+=async(_,_)=>await SubmitAsync(item.Item2);panel.Children.Add(x);}
+  foreach(var item in new[]{(QuarilioLanguage.Text("Retirar unidades"),"WITHDRAW"),(QuarilioLanguage.Text("Reemplazar vencidas"),"REPLACE"),(QuarilioLanguage.Text("Corregir fecha"),"DATE")}){Button button=new(){Content=item.Item1,Tag=item.Item2,MinHeight=50};button.Click+=async(_,_)=>await SubmitAsync(item.Item2);panel.Children.Add(button);}
   Button close=new(){Content=QuarilioLanguage.Text("Cerrar"),MinHeight=50};close.Click+=(_,_)=>{if(!busy)Close();};panel.Children.Add(close);
   lots.SelectionChanged+=(_,_)=>{if(lots.SelectedItem is InventoryLot selected)quantity.Text=WholeInventoryUnits.Format(selected.Units);};
   Loaded+=async(_,_)=>{try{await RefreshAsync();}catch(Exception ex){NotificationWindow.Present(this,UiMessages.Friendly(ex),NoticeKind.Error);}};
@@ -50,7 +50,7 @@ public sealed class ExpiryManagementWindow:Window
  public async Task SubmitAsync(string mode)
  {if(busy)return;if(lots.SelectedItem is not InventoryLot selected){NotificationWindow.Present(this,QuarilioLanguage.Text("Selecciona el lote que deseas gestionar."),NoticeKind.Warning);return;}
   int parsed=0;if(mode!="DATE"&&(!int.TryParse(quantity.Text.Trim(),System.Globalization.NumberStyles.None,System.Globalization.CultureInfo.InvariantCulture,out parsed)||parsed<=0)){NotificationWindow.Present(this,QuarilioLanguage.Text("Indica una cantidad entera de unidades."),NoticeKind.Warning);return;}
-  busy=true;try{string one=$"{selected}|{mode}|{parsed}|{date.SelectedDate}|{reason.Text}";if(signature!=one){key=Guid.NewGuid();signature=one;}
+  busy=true;try{string current=$"{selected}|{mode}|{parsed}|{date.SelectedDate}|{reason.Text}";if(signature!=current){key=Guid.NewGuid();signature=current;}
    await service.ChangeAsync(key.Value,selected,mode,mode=="DATE"?0:parsed,mode=="WITHDRAW"?null:date.SelectedDate,reason.Text);Saved=true;key=null;signature=null;await RefreshAsync();NotificationWindow.Present(this,mode=="DATE"?QuarilioLanguage.Text("Fecha corregida. La cantidad y el código del producto no cambiaron."):mode=="REPLACE"?QuarilioLanguage.Text("Mercancía vencida retirada y reemplazada. El producto conserva su código y la cantidad total no aumentó."):QuarilioLanguage.Text("Retiro registrado. Las existencias y alertas se actualizaron."),NoticeKind.Success);}
   catch(Exception ex){NotificationWindow.Present(this,UiMessages.Friendly(ex),NoticeKind.Error);}finally{busy=false;}
  }
