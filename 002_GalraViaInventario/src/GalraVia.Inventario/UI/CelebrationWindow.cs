@@ -38,8 +38,7 @@ internal sealed class CelebrationWindow : Window
         }
         ScrollViewer scroll = new() { Content=content, PanningMode=PanningMode.VerticalOnly, VerticalScrollBarVisibility=ScrollBarVisibility.Auto };
         root.Children.Add(scroll);
-        Border shell = new() { Child=root, BorderBrush=Brushes.DeepSkyBlue, BorderThickness=new Thickness(2), CornerRadius=new CornerRadius(16), Background=(Brush)FindResource("JatSurface") };
-        Content = shell;
+        Content = new Border { Child=root, BorderBrush=Brushes.DeepSkyBlue, BorderThickness=new Thickness(2), CornerRadius=new CornerRadius(16), Background=(Brush)FindResource("JatSurface") };
     }
     void Ok(object sender, RoutedEventArgs e) => Close();
 }
