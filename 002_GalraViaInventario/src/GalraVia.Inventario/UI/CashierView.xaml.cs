@@ -567,8 +567,7 @@ public partial class CashierView : UserControl
             }
             original = original with { Version = current.Version };
             var cashierName = CashierName.Text;
-            var operation = pendingOperation ??= Guid.NewGuid();
-            var operationKey = operation;
+            var operationKey = pendingOperation ??= Guid.NewGuid();
             DiscountApproval? discountApproval = null;
             if (discount > 0)
             {
