@@ -73,19 +73,18 @@ public partial class ReportsWindow : Window
                 await reportInventoryAccess.RequireAsync(admin, "products");
                 current = await service.ReadAsync(admin.UserId, fromUtc, toUtc);
             }
-            var r = current;
-            GrossValue.Text = r.Summary.Gross.ToString("N2", CultureInfo.CurrentCulture);
-            RefundValue.Text = r.Summary.Refunds.ToString("N2", CultureInfo.CurrentCulture);
-            NetValue.Text = r.Summary.NetPeriod.ToString("N2", CultureInfo.CurrentCulture);
-            OperationsValue.Text = $"{r.Summary.SaleCount} / {r.Summary.RefundCount}";
-            DaysGrid.ItemsSource = r.Days;
-            ProductBars.ItemsSource = r.Products.Take(15).ToList();
-            ProductsGrid.ItemsSource = r.Products;
-            CashiersGrid.ItemsSource = r.Cashiers;
-            ShiftsGrid.ItemsSource = r.Shifts;
-            CommissionGrid.ItemsSource = r.Commissions;
-            TipsGrid.ItemsSource = r.Tips;
-            Title = "QUARILIO | Reportes - " + r.Summary.Business;
+            GrossValue.Text = current.Summary.Gross.ToString("N2", CultureInfo.CurrentCulture);
+            RefundValue.Text = current.Summary.Refunds.ToString("N2", CultureInfo.CurrentCulture);
+            NetValue.Text = current.Summary.NetPeriod.ToString("N2", CultureInfo.CurrentCulture);
+            OperationsValue.Text = $"{current.Summary.SaleCount} / {current.Summary.RefundCount}";
+            DaysGrid.ItemsSource = current.Days;
+            ProductBars.ItemsSource = current.Products.Take(15).ToList();
+            ProductsGrid.ItemsSource = current.Products;
+            CashiersGrid.ItemsSource = current.Cashiers;
+            ShiftsGrid.ItemsSource = current.Shifts;
+            CommissionGrid.ItemsSource = current.Commissions;
+            TipsGrid.ItemsSource = current.Tips;
+            Title = "QUARILIO | Reportes - " + current.Summary.Business;
             StatusText.Text = "";
         }
         catch (Exception ex)
