@@ -69,7 +69,7 @@ internal static double ResolvePrintWidth(int? paper,double? printable,double? me
 var width=(paper??90)*UnitsPerMillimeter;
 if(HasWidth(media))width=Math.Min(width,media!.Value);
 if(HasWidth(printable))width=Math.Min(width,printable!.Value);
-if(width<140)throw new InvalidOperationException("Revisa el ancho de papel configurado en la impresora.");
+if(width<ThermalReceiptDocument.MinimumWidth)throw new InvalidOperationException("Revisa el ancho de papel configurado en la impresora.");
 return width;
 }
 static bool HasWidth(double? width)=>width is {} value&&double.IsFinite(value)&&value>0;

@@ -67,7 +67,7 @@ public static class ThermalReceiptDocument
 
         // On narrow receipts every fact is its own paragraph so long values wrap
         // to the column width; wider receipts keep the two-column grid.
-        bool compact = document.PageWidth < 235;
+        bool compact = document.PageWidth < CompactWidth;
         if (compact)
         {
             document.Blocks.Add(Text(QuarilioLanguage.Text("RECIBO: ") + receipt.Id.ToString("D6"), 11, false, TextAlignment.Left));
