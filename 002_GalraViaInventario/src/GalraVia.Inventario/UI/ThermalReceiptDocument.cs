@@ -191,7 +191,7 @@ public static class ThermalReceiptDocument
     {
         if (!double.IsFinite(width) || width < MinimumWidth || width > 500)
             throw new ArgumentOutOfRangeException(nameof(width));
-        FlowDocument d = new() { PageWidth = width, PagePadding = new Thickness(8), ColumnWidth = width - 16,
+        FlowDocument document = new() { PageWidth = width, PagePadding = new Thickness(8), ColumnWidth = width - 16,
             FontFamily = new FontFamily("Consolas"), FontSize = 11, Foreground = Brushes.Black, Background = Brushes.White };
         if (logo is not null)
         {
@@ -199,16 +199,16 @@ public static class ThermalReceiptDocument
             {
                 Source = BusinessLogoImage.Load(logo),
                 Height = 92,
-                Width = Math.Min(180, d.ColumnWidth),
+                Width = Math.Min(180, document.ColumnWidth),
                 Stretch = Stretch.Uniform,
                 HorizontalAlignment = HorizontalAlignment.Center,
                 Margin = new Thickness(0, 2, 0, 7)
             };
-            d.Blocks.Add(new BlockUIContainer(image));
+            document.Blocks.Add(new BlockUIContainer(image));
         }
         if (!string.IsNullOrWhiteSpace(business))
-            d.Blocks.Add(Text(business.ToUpperInvariant(), 14, true, TextAlignment.Center));
-        return d;
+            document.Blocks.Add(Text(business.ToUpperInvariant(), 14, true, TextAlignment.Center));
+        return document;
     }
 
     private static void AddProducts(FlowDocument document, IEnumerable<(int Quantity, string Description, decimal UnitPrice, decimal Total)> items)
@@ -281,10 +281,10 @@ public static class ThermalReceiptDocument
         document.Blocks.Add(Text(QuarilioLanguage.Text("TURNO: ") + shift.ShiftId, 11, false, TextAlignment.Left));
         document.Blocks.Add(Text(LocalReceiptTime(closedUtc), 11, false, TextAlignment.Left));
         Rule(document);
-        Table rows = new() { CellSpacing = 0, Margin = new Thickness(0) };
-        rows.Columns.Add(new TableColumn { Width = new GridLength((width - 16) * 0.57) });
-        rows.Columns.Add(new TableColumn { Width = new GridLength((width - 16) * 0.43) });
-        TableRowGroup rowGroup = new(); rows.RowGroups.Add(rowGroup);
+        Table table = new() { CellSpacing = 0, Margin = new Thickness(0) };
+        table.Columns.Add(new TableColumn { Width = new GridLength((width - 16) * 0.57) });
+        table.Columns.Add(new TableColumn { Width = new GridLength((width - 16) * 0.43) });
+        TableRowGroup rowGroup = new(); table.RowGroups.Add(rowGroup);
         CashLine("Efectivo", shift.CashSales, false, rowGroup, width);
         CashLine("Zelle", shift.ZelleSales, false, rowGroup, width);
         CashLine("Tarjeta", shift.CardSales, false, rowGroup, width);
@@ -294,17 +294,17 @@ public static class ThermalReceiptDocument
             CashLine("Devoluciones", shift.TotalRefunds, false, rowGroup, width);
             CashLine("Total neto", shift.TotalSales - shift.TotalRefunds, true, rowGroup, width);
         }
-        document.Blocks.Add(rows);
+        document.Blocks.Add(table);
         Rule(document);
-        rows = new() { CellSpacing = 0, Margin = new Thickness(0) };
-        rows.Columns.Add(new TableColumn { Width = new GridLength((width - 16) * 0.57) });
-        rows.Columns.Add(new TableColumn { Width = new GridLength((width - 16) * 0.43) });
-        rowGroup = new(); rows.RowGroups.Add(rowGroup);
+        table = new() { CellSpacing = 0, Margin = new Thickness(0) };
+        table.Columns.Add(new TableColumn { Width = new GridLength((width - 16) * 0.57) });
+        table.Columns.Add(new TableColumn { Width = new GridLength((width - 16) * 0.43) });
+        rowGroup = new(); table.RowGroups.Add(rowGroup);
         CashLine("Fondo inicial", shift.OpeningCash, false, rowGroup, width);
         CashLine("Efectivo esperado", expected, false, rowGroup, width);
         CashLine("Efectivo contado", counted, false, rowGroup, width);
         CashLine("Diferencia", difference, true, rowGroup, width);
-        document.Blocks.Add(rows);
+        document.Blocks.Add(table);
         return document;
     }
 
