@@ -33,14 +33,13 @@ public static class ThermalReceiptDocument
 
     private static void Rule(FlowDocument document)
     {
-        System.Windows.Documents.BlockCollection blocks = document.Blocks;
         Border rule = new()
         {
             BorderBrush = Brushes.Black,
             BorderThickness = new Thickness(0, 0, 0, 0.6),
             Margin = new Thickness(0, 7, 0, 7)
         };
-        blocks.Add(new BlockUIContainer(rule));
+        document.Blocks.Add(new BlockUIContainer(rule));
     }
 
     private static TableCell Cell(string value, bool bold = false,
