@@ -15,28 +15,28 @@ internal static class ClosingHistoryDialog
             MascotDialog.Show(QuarilioLanguage.Text("No hay cierres de turno para este cajero."),title,MessageBoxButton.OK,MessageBoxImage.Information);
             return null;
         }
-        Button? printCell=null; Button? previousCell=null; ListBox? listCell=null; long? selectedValue=null; bool loadingValue=false;
+        Button? printButton=null; Button? previousButton=null; ListBox? list=null; long? selectedShift=null; bool loading=false;
         var dialog=new Window{Title=title,Owner=owner,Width=540,Height=480,ShowInTaskbar=false,ResizeMode=ResizeMode.NoResize}; DialogPlacement.Wire(dialog); dialog.Background=(Brush)dialog.FindResource("JatSurface");
         var panel=new DockPanel{Margin=new Thickness(16)};
         var group=new UniformGrid{Rows=1,Margin=new Thickness(0,12,0,0)}; DockPanel.SetDock(group,Dock.Bottom); panel.Children.Add(group);
-        printCell=new(){Content=QuarilioLanguage.Text("Reimprimir cierre"),IsEnabled=false}; previousCell=new(){Content=QuarilioLanguage.Text("Ver anteriores")}; var action=new Button{Content=QuarilioLanguage.Text("Cancelar"),IsCancel=true};
-        group.Children.Add(printCell); group.Children.Add(previousCell); group.Children.Add(action);
-        listCell=new(){DisplayMemberPath="Caption"}; ScrollViewer.SetPanningMode(listCell,PanningMode.VerticalOnly);
-        panel.Children.Add(listCell); dialog.Content=panel;
+        printButton=new(){Content=QuarilioLanguage.Text("Reimprimir cierre"),IsEnabled=false}; previousButton=new(){Content=QuarilioLanguage.Text("Ver anteriores")}; var cancel=new Button{Content=QuarilioLanguage.Text("Cancelar"),IsCancel=true};
+        group.Children.Add(printButton); group.Children.Add(previousButton); group.Children.Add(cancel);
+        list=new(){DisplayMemberPath="Caption"}; ScrollViewer.SetPanningMode(list,PanningMode.VerticalOnly);
+        panel.Children.Add(list); dialog.Content=panel;
         void refresh()
         {
-            listCell.ItemsSource=rows.Select(row=>new HistoryRow(row.ShiftId, QuarilioLanguage.Format("Turno #{0} · {1:g} · Contado {2:C}",row.ShiftId,row.ClosedUtc.ToLocalTime(),row.CountedCash))).ToArray();
-            previousCell.IsEnabled=rows.Count==50;
+            list.ItemsSource=rows.Select(row=>new HistoryRow(row.ShiftId, QuarilioLanguage.Format("Turno #{0} · {1:g} · Contado {2:C}",row.ShiftId,row.ClosedUtc.ToLocalTime(),row.CountedCash))).ToArray();
+            previousButton.IsEnabled=rows.Count==50;
         }
-        void selected(object sender,SelectionChangedEventArgs arguments)=>printCell.IsEnabled=listCell.SelectedItem is HistoryRow;
+        void selected(object sender,SelectionChangedEventArgs arguments)=>printButton.IsEnabled=list.SelectedItem is HistoryRow;
         void print(object sender,RoutedEventArgs arguments)
         {
-            if(listCell.SelectedItem is not HistoryRow row) return;
-            selectedValue=row.ShiftId; dialog.DialogResult=true;
+            if(list.SelectedItem is not HistoryRow row) return;
+            selectedShift=row.ShiftId; dialog.DialogResult=true;
         }
         async void previous(object sender,RoutedEventArgs arguments)
         {
-            if(loadingValue) return; loadingValue=true; previousCell.IsEnabled=false;
+            if(loading) return; loading=true; previousButton.IsEnabled=false;
             try
             {
                 var more=await load(rows[^1].ShiftId);
@@ -45,13 +45,13 @@ internal static class ClosingHistoryDialog
             }
             catch(Exception exception)
             {
-                if(dialog.IsVisible){NotificationWindow.Present(dialog,UiMessages.Friendly(exception),NoticeKind.Warning);previousCell.IsEnabled=true;}
+                if(dialog.IsVisible){NotificationWindow.Present(dialog,UiMessages.Friendly(exception),NoticeKind.Warning);previousButton.IsEnabled=true;}
             }
-            finally{loadingValue=false;}
+            finally{loading=false;}
         }
-        listCell.SelectionChanged+=selected; printCell.Click+=print; previousCell.Click+=previous; refresh();
+        list.SelectionChanged+=selected; printButton.Click+=print; previousButton.Click+=previous; refresh();
         dialog.ShowDialog();
-        return selectedValue;
+        return selectedShift;
     }
     private sealed record HistoryRow(long ShiftId,string Caption);
 }
