@@ -18,14 +18,14 @@ internal sealed class CelebrationCalendar(string connectionString)
         };
         command.Parameters.Add("@Token", SqlDbType.UniqueIdentifier).Value = token;
         command.Parameters.Add("@LocalDate", SqlDbType.Date).Value = localDate.ToDateTime(TimeOnly.MinValue);
-        var rows = new List<(string Id, string Phone, string Occasion, string Name)>();
+        var rows = new List<(string Id, string Country, string Title, string Message)>();
         await using var reader = await command.ExecuteReaderAsync(timeout.Token);
         while (await reader.ReadAsync(timeout.Token))
         {
             rows.Add((reader.GetString(0), reader.GetString(1), reader.GetString(2), reader.GetString(3)));
         }
-        return [.. rows.GroupBy(row => (row.Id, row.Occasion, row.Name))
-            .Select(group => new Celebration(group.Key.Occasion, group.Key.Name, [.. group.Select(row => row.Phone)]))];
+        return [.. rows.GroupBy(row => (row.Id, row.Title, row.Message))
+            .Select(group => new Celebration(group.Key.Title, group.Key.Message, [.. group.Select(row => row.Country)]))];
     }
 }
 
