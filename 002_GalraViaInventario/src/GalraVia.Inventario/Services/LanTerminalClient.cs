@@ -364,8 +364,8 @@ public async Task<RegisterClosingReceipt?> ClosingReceiptAsync(long shiftId, Can
             if (response.StatusCode == HttpStatusCode.Conflict && verb == HttpMethod.Post &&
                 route.StartsWith("cashier/tabs/", StringComparison.Ordinal) && route.EndsWith("/pay", StringComparison.Ordinal) &&
                 response.Headers.TryGetValues("Quarilio-Payment-Rejection", out var paymentRejection) &&
-                int.TryParse(paymentRejection.FirstOrDefault(), out var rejectedVersion))
-                throw new LanConfirmedPaymentRejection(rejectedVersion);
+                int.TryParse(paymentRejection.FirstOrDefault(), out var sqlErrorNumber))
+                throw new LanConfirmedPaymentRejection(sqlErrorNumber);
             if (response.StatusCode == HttpStatusCode.UpgradeRequired &&
                 response.Headers.TryGetValues("Quarilio-Update-Required", out var minimumVersion))
                 throw new InvalidOperationException("Actualiza QUARILIO a la versión " + minimumVersion.FirstOrDefault() + " para iniciar sesión.");
