@@ -205,10 +205,10 @@ RECIBIDO: ${paid:N2}{(missingSnapshot ? "\n* Nombre actual del catálogo: nombre
         decimal cash, card, zelle;
         string? zelleRef;
         string cashierName;
-        await using (var dispo = CashierSql.Read(c, "dbo.QuarilioCashierReceiptAmounts", token))
+        await using (var amounts = CashierSql.Read(c, "dbo.QuarilioCashierReceiptAmounts", token))
         {
-            dispo.Parameters.Add("@id", SqlDbType.BigInt).Value = saleId;
-            await using var d = await dispo.ExecuteReaderAsync(ct);
+            amounts.Parameters.Add("@id", SqlDbType.BigInt).Value = saleId;
+            await using var d = await amounts.ExecuteReaderAsync(ct);
             if (!await d.ReadAsync(ct))
                 throw new InvalidOperationException("Venta no encontrada.");
             cash = d.GetDecimal(0);
