@@ -21,7 +21,7 @@ public sealed class StaffAdministrationService
         await using SqlConnection connection = new(Cs); await connection.OpenAsync();
         await using SqlCommand command = new("dbo.QuarilioSaveStaff", connection) { CommandType = System.Data.CommandType.StoredProcedure };
         command.Parameters.Add("@session", System.Data.SqlDbType.UniqueIdentifier).Value = ApplicationSession.Token; command.Parameters.Add("@key", System.Data.SqlDbType.UniqueIdentifier).Value = key; command.Parameters.Add("@id", System.Data.SqlDbType.Int).Value = id.HasValue ? id.Value : DBNull.Value; command.Parameters.Add("@name", System.Data.SqlDbType.NVarChar, 100).Value = name; command.Parameters.Add("@phone", System.Data.SqlDbType.NVarChar, 40).Value = string.IsNullOrWhiteSpace(phone) ? DBNull.Value : phone; command.Parameters.Add("@address", System.Data.SqlDbType.NVarChar, 240).Value = string.IsNullOrWhiteSpace(address) ? DBNull.Value : address; command.Parameters.Add("@pin", System.Data.SqlDbType.NVarChar, 20).Value = pin == null ? DBNull.Value : pin; command.Parameters.Add("@active", System.Data.SqlDbType.Bit).Value = active; command.Parameters.Add("@admin", System.Data.SqlDbType.Int).Value = ApplicationSession.Require().UserId; command.Parameters.Add("@details", System.Data.SqlDbType.NVarChar, -1).Value = JsonSerializer.Serialize(new { name, phone, address, active, pinChanged = pin != null });
-        object? create = await command.ExecuteScalarAsync(); return Convert.ToInt32(create);
+        return Convert.ToInt32(await command.ExecuteScalarAsync());
     }
     public async Task SetPhotoAsync(int id, byte[]? bytes, string? mime)
     {
