@@ -50,7 +50,7 @@ SELECT TOP(200) a.CreatedUtc,u.UserName,a.Action,a.TargetId,a.Details FROM dbo.S
             permissions,
             [.. roleRows.Select(x => new SecurityRole(x.id, x.name, x.active, rolePermissions.GetValueOrDefault(x.id) ?? []))],
             [.. userRows.Select(x => new SecurityUser(x.id, x.user, x.name, x.active, x.role, x.roleName, userPermissions.GetValueOrDefault(x.id) ?? [], x.primary))],
-            [.. audit.Select(a => a with { Details = SecurityAuditText.Describe(a.Action, a.Details, roleRows.ToDictionary(g => g.id, h => h.name), permissions.ToDictionary(p => p.Code, p => p.Label)) })]);
+            [.. audit.Select(a => a with { Details = SecurityAuditText.Describe(a.Action, a.Details, roleRows.ToDictionary(x => x.id, x => x.name), permissions.ToDictionary(p => p.Code, p => p.Label)) })]);
     }
 
     static void Params(SqlCommand q, params (string name, object? value)[] values)
