@@ -15,7 +15,7 @@ public sealed class TableOperationsService{private readonly string connectionStr
         await using var q=new SqlCommand("dbo.ServiceStaffTableDetail",c){CommandType=CommandType.StoredProcedure};
         q.Parameters.Add("@StaffId",SqlDbType.Int).Value=staffId;q.Parameters.Add("@SessionToken",SqlDbType.UniqueIdentifier).Value=token;q.Parameters.Add("@TabId",SqlDbType.BigInt).Value=tabId;
         await using var r=await q.ExecuteReaderAsync(ct);
-// Compatibilidad temporal: servidores con DATABASE-070 aún devuelven el contrato heredado.
+// Compatibilidad temporal: servidores anteriores aún devuelven el contrato heredado.
         var hasProductDetails=r.FieldCount>=7;
         while(await r.ReadAsync(ct))rows.Add(new(r.GetInt64(0),r.GetString(1),r.GetInt32(2),r.GetDecimal(3),r.GetDecimal(4)){ProductId=hasProductDetails?r.GetInt32(5):0,ServingMl=hasProductDetails?r.GetDecimal(6):0});
         return rows;}
