@@ -893,14 +893,14 @@ internal class Program
                 {
                     if (request.DiscountAmount < 0 ||
                         string.IsNullOrWhiteSpace(request.DiscountPassword))
-                        return CashDiscountRejected(context, 54961);
+                        return PaymentRejected(context, 54961);
                     var authorization = new DiscountAuthorization(request.OperationKey, id,
                         request.ExpectedVersion, request.ShiftId, request.DiscountAmount,
                         request.PaymentMethod, request.Paid, sessionToken);
                     discountApproval = await access.ApproveDiscountAsync(cashier.UserId,
                         cashier.UserName, request.DiscountPassword, authorization, ct);
                     if (discountApproval is null)
-                        return CashDiscountRejected(context, 54961);
+                        return PaymentRejected(context, 54961);
                 }
                 var saleId = await tabs.PayAsync(request.OperationKey, id, request.ExpectedVersion,
                     request.ShiftId, cashier.UserId, cashier.UserName, request.PaymentMethod,
@@ -911,15 +911,15 @@ internal class Program
             }
             catch (UnauthorizedAccessException)
             {
-                return CashDiscountRejected(context, 54607);
+                return PaymentRejected(context, 54607);
             }
             catch (ArgumentException)
             {
-                return CashDiscountRejected(context, 51300);
+                return PaymentRejected(context, 51300);
             }
             catch (SqlException ex) when (RegisterPaymentFailure.IsConfirmedRejection(ex))
             {
-                return CashDiscountRejected(context, ex.Number);
+                return PaymentRejected(context, ex.Number);
             }
         });
         api.MapPost("/cashier/reconcile", async (HttpContext context, ReconcileRequest request,
@@ -1220,7 +1220,7 @@ internal class Program
     }
 
     /// <summary>Reports a refused payment with its SQL error number.</summary>
-    private static IResult CashDiscountRejected(HttpContext context, int sqlErrorNumber)
+    private static IResult PaymentRejected(HttpContext context, int sqlErrorNumber)
     {
         context.Response.Headers["Quarilio-Payment-Rejection"] =
             sqlErrorNumber.ToString(System.Globalization.CultureInfo.InvariantCulture);
