@@ -539,11 +539,11 @@ internal class Program
                 request.ReceiverPin.Any(c => c is < '0' or > '9'))
                 throw new UnauthorizedAccessException();
             var host = "LAN:" + context.Items["Quarilio.TerminalKey"]?.ToString();
-            var destination = await touch.TransferByReceiverPinAsync(
+            var version = await touch.TransferByReceiverPinAsync(
                 request.OperationKey,
                 new TouchOperator(session.StaffId, "", session.StaffSqlToken),
                 id, request.ExpectedVersion, request.ReceiverPin, host, ct);
-            return Results.Ok(new { version = destination });
+            return Results.Ok(new { version });
         }).RequireRateLimiting("auth");
         api.MapGet("/staff/touch/tables/{id:long}/detail",
             async (HttpContext context, long id, CancellationToken ct) =>
