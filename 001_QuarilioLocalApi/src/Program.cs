@@ -347,7 +347,7 @@ internal class Program
             var expires = DateTimeOffset.UtcNow.AddHours(4);
             var jwt = await IssueAsync(context, new ApiSession
             {
-                Kind = "cashier", Cashier = cashier,
+                Kind = "cashier", Identity = cashier,
                 CredentialRevision = login!.CredentialRevision,
                 DesktopSqlToken = sqlToken, ExpiresUtc = expires
             }, ct);
@@ -375,7 +375,7 @@ internal class Program
             var expires = DateTimeOffset.UtcNow.AddMinutes(30);
             var jwt = await IssueAsync(context, new ApiSession
             {
-                Kind = "admin", Cashier = admin,
+                Kind = "admin", Identity = admin,
                 CredentialRevision = login.CredentialRevision,
                 DesktopSqlToken = sqlToken, ExpiresUtc = expires
             }, ct);
@@ -400,7 +400,7 @@ internal class Program
             var expires = DateTimeOffset.UtcNow.AddHours(1);
             var jwt = await IssueAsync(context, new ApiSession
             {
-                Kind = "inventory", Cashier = identity,
+                Kind = "inventory", Identity = identity,
                 CredentialRevision = login!.CredentialRevision,
                 DesktopSqlToken = sqlToken, ExpiresUtc = expires
             }, ct);
@@ -1161,9 +1161,9 @@ internal class Program
         {
             var bearer = SessionStore.Bearer(context) ?? throw new UnauthorizedAccessException();
             var session = sessions.Get(bearer) ?? throw new UnauthorizedAccessException();
-            if (session.Kind is not ("inventory" or "admin") || session.Cashier is null)
+            if (session.Kind is not ("inventory" or "admin") || session.Identity is null)
                 throw new UnauthorizedAccessException();
-            var identity = session.Cashier;
+            var identity = session.Identity;
             await access.RequireCredentialRevisionAsync(identity, session.CredentialRevision, ct);
             await access.RequireInventoryViewAsync(identity, ct);
             if (permission is not null)
@@ -1175,10 +1175,10 @@ internal class Program
             CancellationToken ct)
         {
             var session = sessions.Require(context, "cashier");
-            if (session.Cashier is null || !await CashierCanOperateAsync(session.Cashier, ct))
+            if (session.Identity is null || !await CashierCanOperateAsync(session.Identity, ct))
                 throw new UnauthorizedAccessException();
-            await access.RequireCredentialRevisionAsync(session.Cashier, session.CredentialRevision, ct);
-            return session.Cashier;
+            await access.RequireCredentialRevisionAsync(session.Identity, session.CredentialRevision, ct);
+            return session.Identity;
         }
 
         // Requires an admin session whose credentials are unchanged and that
@@ -1187,7 +1187,7 @@ internal class Program
             CancellationToken ct)
         {
             var session = sessions.Require(context, "admin");
-            var admin = session.Cashier ?? throw new UnauthorizedAccessException();
+            var admin = session.Identity ?? throw new UnauthorizedAccessException();
             await access.RequireCredentialRevisionAsync(admin, session.CredentialRevision, ct);
             await access.RequireAsync(admin, "products", ct);
             return admin;

@@ -29,7 +29,7 @@ public sealed class ApiSession
     public string TerminalKey { get; set; } = "";
     public Guid StaffSqlToken { get; init; }
     public Guid DesktopSqlToken { get; init; }
-    public InventoryIdentity? Cashier { get; init; }
+    public InventoryIdentity? Identity { get; init; }
     public byte[]? CredentialRevision { get; init; }
     public required DateTimeOffset ExpiresUtc { get; init; }
     public bool RevocationRequested => Volatile.Read(ref revocationRequested) != 0;
