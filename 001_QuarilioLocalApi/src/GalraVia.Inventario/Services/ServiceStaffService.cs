@@ -84,8 +84,8 @@ public sealed class ServiceStaffService
         if (!await r.NextResultAsync(ct)) throw new InvalidOperationException("Falta el estado de auditoría.");
         while (await r.ReadAsync(ct)) history.Add(new CompensationAuditRow(r.GetDateTime(0), r.GetString(1), r.GetString(2), r.GetDecimal(3), r.GetDecimal(4), r.IsDBNull(5) ? null : r.GetBoolean(5), r.IsDBNull(6) ? null : r.GetBoolean(6), r.GetString(7), r.GetInt32(8), r.IsDBNull(9) ? null : r.GetString(9), r.IsDBNull(10) ? null : r.GetGuid(10)));
         if (!await r.NextResultAsync(ct) || !await r.ReadAsync(ct)) throw new InvalidOperationException("Falta el control de atribuciones históricas.");
-        var blockedLegacyTips = r.GetInt64(0);
-        return new ServiceStaffCompensationReport(employee, sales, shares, periodTips, historicalTips, history, blockedLegacyTips);
+        var unverifiedAttributions = r.GetInt64(0);
+        return new ServiceStaffCompensationReport(employee, sales, shares, periodTips, historicalTips, history, unverifiedAttributions);
     }
 
     public async Task<IReadOnlyList<ServiceStaffMember>> ListAsync(CancellationToken ct = default)
