@@ -66,8 +66,8 @@ public sealed class InventoryOperations
         CheckActor(actor);reason=reason?.Trim()??"";string motive=$"RETIRO LOTE {lotId}: {reason}";
         if(productId<=0||lotId<=0||key==Guid.Empty||units<=0||units>1000000000m||decimal.Round(units,3)!=units||reason.Length is <3 or>35||motive.Length>80)
             throw new ArgumentException("Indica lote, cantidad positiva y un motivo de 3 a 35 caracteres.");
-        byte[] print=SHA256.HashData(Encoding.UTF8.GetBytes(FormattableString.Invariant($"QUARILIO-RETIRO-1|{productId}|{lotId}|{units:0.000}|{actor}|{reason}")));
-        return await ChangeAsync("WITHDRAW",productId,units,key,print,ct,lotId,reason:reason);
+        byte[] fingerprint=SHA256.HashData(Encoding.UTF8.GetBytes(FormattableString.Invariant($"QUARILIO-RETIRO-1|{productId}|{lotId}|{units:0.000}|{actor}|{reason}")));
+        return await ChangeAsync("WITHDRAW",productId,units,key,fingerprint,ct,lotId,reason:reason);
     }
 
     public async Task<bool> ReceiveLotAsync(int productId,decimal units,DateTime? expiry,string actor,Guid key,CancellationToken ct=default,string? bottleCodes=null)
