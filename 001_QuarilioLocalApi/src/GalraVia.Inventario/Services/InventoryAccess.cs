@@ -96,8 +96,7 @@ public sealed class InventoryAccess
             CommandType = CommandType.StoredProcedure
         };
         q.Parameters.Add("@UserName", SqlDbType.NVarChar, 100).Value = username;
-        var parametersValue = await q.ExecuteScalarAsync(ct);
-        var encodedParameters = parametersValue as string;
+        var encodedParameters = await q.ExecuteScalarAsync(ct) as string;
         if (encodedParameters is null)
         {
             return null;

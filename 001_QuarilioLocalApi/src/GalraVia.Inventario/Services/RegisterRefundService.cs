@@ -49,12 +49,11 @@ public sealed class RegisterRefundService
         command.Parameters.Add("@ShiftId", System.Data.SqlDbType.BigInt).Value = shiftId;
         await using SqlDataReader reader = await command.ExecuteReaderAsync(ct);
         if (!await reader.ReadAsync(ct)) return null;
-        RegisterShiftSummary s = new(reader.GetInt64(0), reader.GetDecimal(3), reader.GetDecimal(7), reader.GetDecimal(8), reader.GetDecimal(9), reader.GetDecimal(10),
+        return new RegisterShiftSummary(reader.GetInt64(0), reader.GetDecimal(3), reader.GetDecimal(7), reader.GetDecimal(8), reader.GetDecimal(9), reader.GetDecimal(10),
                                      reader.IsDBNull(5) ? null : reader.GetDecimal(5), reader.IsDBNull(6) ? null : reader.GetDecimal(6))
         { ZelleSales = reader.GetDecimal(11), ZelleRefunds = reader.GetDecimal(12),
             ClosedUtc = reader.IsDBNull(2) ? null : DateTime.SpecifyKind(reader.GetDateTime(2), DateTimeKind.Utc),
             CountedCash = reader.IsDBNull(4) ? null : reader.GetDecimal(4) };
-        return s;
     }
     /// <summary>Une el corte cerrado almacenado con el nombre del cajero.</summary>
     public async Task<RegisterClosingReceipt?> ClosingReceiptAsync(long shiftId, int cashierId, string username, CancellationToken ct = default)
@@ -67,8 +66,7 @@ public sealed class RegisterRefundService
         await using SqlCommand command = new("SELECT DisplayName FROM dbo.InventoryUsers WHERE Id=@id AND UserName=@username", connection);
         command.Parameters.Add("@id", System.Data.SqlDbType.Int).Value = cashierId;
         command.Parameters.Add("@username", System.Data.SqlDbType.NVarChar, 100).Value = username;
-        object? cashierNameValue = await command.ExecuteScalarAsync(ct);
-        string? cashierName = cashierNameValue as string;
+        string? cashierName = await command.ExecuteScalarAsync(ct) as string;
         return new RegisterClosingReceipt(string.IsNullOrWhiteSpace(cashierName) ? username : cashierName, summary);
     }
 }

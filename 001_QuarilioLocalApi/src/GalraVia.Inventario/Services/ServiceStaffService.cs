@@ -196,8 +196,7 @@ public sealed class ServiceStaffService
         await using var c = new SqlConnection(_connectionString); await c.OpenAsync(ct);
         await using var q = new SqlCommand("dbo.ServiceStaffGetPhoto", c) { CommandType = CommandType.StoredProcedure };
         q.Parameters.Add("@StaffId", SqlDbType.Int).Value = staffId;
-        object? o = await q.ExecuteScalarAsync(ct);
-        return o as byte[];
+        return await q.ExecuteScalarAsync(ct) as byte[];
     }
 
     [Obsolete("Usar RegisterAuthorizedAsync con identidad SQL supervisora.")]
